@@ -1,0 +1,99 @@
+using HarmonyLib;
+using Il2CppNVLMaker;
+using Il2CppNVLMaker.Components;
+using Il2CppSystem.Collections.Generic;
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+namespace BunnyEShopAccess
+{
+    /// <summary>The native script owns the result sprites and registered navigation; this class never mutates them.</summary>
+    internal sealed class GameplayResultHandler
+    {
+        private DateTime _nextPoll;
+        private string _lastResult = string.Empty, _lastCapacity = string.Empty, _lastExtra = string.Empty;
+        private IntPtr _action;
+
+        /// <summary>
+        /// True only while page 3000 is shown with the "edu_result_frame" artwork under it, and
+        /// body 3015 belongs to that page, is a valid nav target and yields a non-empty report. On
+        /// false both outs are null.
+        /// </summary>
+        internal static bool TryGetReportBody(
+            InputManager input,
+            out TextSpriteControl body,
+            out SerializableControl root)
+        {
+            body = null;
+            root = null;
+            Controller controller = input._controller;
+            SerializableControl page = controller.GetSprite(3000);
+            SpriteControl artwork = controller.GetSprite(3001)?.TryCast<SpriteControl>();
+
+            if (page is null || !page.Visible || !page.gameObject.activeInHierarchy ||
+                artwork?._file != "edu_result_frame" || !TitlePageNavigationHandler.BelongsTo(artwork, page))
+                return false;
+
+            body = controller.GetSprite(3015)?.TryCast<TextSpriteControl>();
+            if (body is null || !TitlePageNavigationHandler.BelongsTo(body, page) ||
+                !input.IsValidNav(body) || ReadReport(page).Length == 0)
+            {
+                // The body was assigned before these checks, so it is cleared here and a failed
+                // call never hands back a partial result.
+                body = null;
+                return false;
+            }
+
+            root = page;
+            return true;
+        }
+
+        internal static string ReadReport(SerializableControl report)
+        {
+            Controller controller = report._controller;
+            string animal = ReadText(controller, 3032, report), daily = ReadText(controller, 3033, report),
+                temp = ReadText(controller, 3034, report);
+            // Animal, daily and temperature are required. The other three fields may read empty
+            // and still fill the template.
+            if (animal.Length == 0 || daily.Length == 0 || temp.Length == 0) return string.Empty;
+            return Loc.Get("daily_report", ReadText(controller, 3015, report), animal,
+                ReadText(controller, 3017, report), temp, ReadText(controller, 3016, report), daily);
+        }
+
+        internal static string ReadText(Controller controller, int index, SerializableControl root)
+        {
+            TextSpriteControl sprite = controller.GetSprite(index)?.TryCast<TextSpriteControl>();
+            // Hidden, inactive or foreign sprites read as empty, so text left over from another
+            // page never enters the report.
+            return sprite is null || !sprite.Visible || !sprite.gameObject.activeInHierarchy ||
+                !TitlePageNavigationHandler.BelongsTo(sprite, root) ? string.Empty : TextSanitizer.Clean(sprite._text);
+        }
+
+        internal static bool TryGetButtonLabel(SerializableControl control, out string label)
+        {
+            label = string.Empty;
+            ButtonControl button = control.TryCast<ButtonControl>();
+            SpriteControl detached = button?.GetDetached(0)?.TryCast<SpriteControl>();
+            string nextImage = null;
+            if (button is { Index: 3003 or 7009 } && detached?._file == "edu_btn_result_ok_a")
+            {
+                // Button 3003 pairs with root 3000 and 7009 with root 7000, and the icon sits at
+                // root + 1. For example, 7009 uses root 7000 and icon 7001.
+                int caption = button.Index == 3003 ? 3000 : 7000;
+                SerializableControl root = control._controller.GetSprite(caption);
+                SpriteControl icon = control._controller.GetSprite(caption + 1)?.TryCast<SpriteControl>();
+                if (root is not null && icon is not null && TitlePageNavigationHandler.BelongsTo(control, root) &&
+                    TitlePageNavigationHandler.BelongsTo(icon, root)) nextImage = icon._file;
+            }
+            // nextImage stays null unless the button and the icon share that root.
+            string key = ReportButtonLabelPolicy.KeyFor(detached?._file, control.Index, nextImage);
+            if (key is null) return false;
+            label = Loc.Get(key);
+            return true;
+        }
+    }
+}

@@ -1,0 +1,352 @@
+using System;
+using System.Reflection;
+using HarmonyLib;
+using MelonLoader;
+using Il2CppNVLMaker;
+using UnityEngine.UI;
+
+namespace BunnyEShopAccess
+{
+    // SPC-component: SalesDetailsFocusPatch
+    [HarmonyPatch(typeof(InputManager), nameof(InputManager.Focus))]
+    internal static class SalesDetailsFocusPatch
+    {
+        /// <summary>
+        /// Returning false skips the native Focus call, so focus never lands on the read-only sales
+        /// body.
+        /// </summary>
+        [HarmonyPrefix]
+        private static bool Prefix(SerializableControl sc) =>
+            !SalesDetailsNavigationHandler.IsBody(sc);
+    }
+
+    // SPC-component: SalesDetailsConfirmPatch
+    [HarmonyPatch(typeof(InputManager), nameof(InputManager.UpdateNavigation))]
+    internal static class SalesDetailsConfirmPatch
+    {
+        [HarmonyPrefix]
+        private static bool Prefix(InputManager __instance)
+        {
+            // Every exit here returns true and leaves navigation to the game. Only an unmodified
+            // confirm press on the sales body, with navigation enabled and cancel not pressed,
+            // goes further.
+            if (!__instance.EnableNavigation ||
+                !SalesDetailsNavigationHandler.IsBody(__instance._focus) ||
+                __instance.CancelKeyPressed() ||
+                !__instance.ConfirmKeyPressed())
+            {
+                return true;
+            }
+            if (!SalesDetailsNavigationHandler.CanReview(__instance))
+            {
+                return true;
+            }
+            // The result decides whether native navigation still runs this frame.
+            return ReadOnlyConfirmationHandler.Consume(__instance, "SalesDetails");
+        }
+    }
+
+    // SPC-component: SaveCompletionHandler
+    internal static class SaveCompletionHandler
+    {
+        private static IntPtr _controller;
+        private static IntPtr _page;
+
+        internal static void Saved(Controller controller)
+        {
+            controller.GetInput();
+            SerializableControl page = controller.GetSprite(7000);
+            ButtonControl ret = controller.GetSprite(7009)?.TryCast<ButtonControl>();
+            // The null test covers a missing wrapper. The Unity bool test also rejects a destroyed
+            // object.
+            if (page == null || !page || ret?.OnClick?.AsString() != "sl_return" ||
+                !TitlePageNavigationHandler.BelongsTo(ret, page))
+            {
+                return;
+            }
+            _controller = GameAccess.PointerOf(controller);
+            _page = GameAccess.PointerOf(page);
+            DebugLogger.Log(LogCategory.Handler, "SaveCompletion",
+                $"native slot written;page={page.UID}");
+        }
+
+        internal static void Reset()
+        {
+            _controller = IntPtr.Zero;
+            _page = IntPtr.Zero;
+        }
+    }
+
+    // SPC-component: ManualSaveSlotPatch
+    [HarmonyPatch(typeof(SaveManager), nameof(SaveManager.SaveSlot), new[]
+    {
+        typeof(Controller),
+        typeof(int),
+        typeof(string),
+    })]
+    internal static class ManualSaveSlotPatch
+    {
+        // Runs after the native SaveSlot(Controller, int, string) returns, so the page is checked
+        // only once the slot write has finished.
+        [HarmonyPostfix]
+        private static void Postfix(Controller controller) => SaveCompletionHandler.Saved(controller);
+    }
+
+    // SPC-component: SaveDeleteHandler
+    internal static partial class SaveDeleteHandler
+    {
+        private static Request _pending;
+        private static Request _completed;
+        private static SerializableControl _questionRoot;
+        private static bool _yesAccepted;
+
+        private sealed record Request(
+            SaveSlotFileStore.Snapshot Snapshot,
+            SerializableControl Page,
+            SerializableControl Content,
+            ButtonControl Row,
+            string File,
+            string Question);
+
+        internal static void Reset()
+        {
+            _pending = null;
+            _completed = null;
+            _questionRoot = null;
+            _yesAccepted = false;
+        }
+
+        /// <summary>
+        /// True only on the save/load page, and only while sprite 7099 is the same native object
+        /// captured for a finished request, or for a pending one the player confirmed with yes.
+        /// </summary>
+        internal static bool IsStaleListSpeech(InputManager input)
+        {
+            if (!SaveLoadPageHandler.IsCurrentPage(input))
+            {
+                return false;
+            }
+            // A completed request takes priority. A pending one counts only after yes.
+            Request request = _completed ?? (_yesAccepted ? _pending : null);
+            return request != null &&
+                GameAccess.PointerOf(input._controller.GetSprite(7099)) ==
+                GameAccess.PointerOf(request.Content);
+        }
+
+        /// <summary>
+        /// While a request is pending and no question root is recorded, SaveDeleteOpeningPatch
+        /// suppresses native navigation.
+        /// </summary>
+        internal static bool IsOpening(InputManager input) =>
+            _pending != null && _questionRoot == null && SaveLoadPageHandler.IsCurrentPage(input);
+
+        internal static void Update(InputManager input)
+        {
+            try
+            {
+                // While a request is pending, every update goes to Complete, so another Delete
+                // press cannot start a second request.
+                if (_pending != null)
+                {
+                    Complete(input);
+                    return;
+                }
+                if (!UnityEngine.Application.isFocused ||
+                    MenuBoundaryNavigationHandler.HasModifier() ||
+                    !UnityEngine.Input.GetKeyDown(UnityEngine.KeyCode.Delete) ||
+                    !input.EnableNavigation || !SaveLoadPageHandler.IsCurrentPage(input))
+                {
+                    return;
+                }
+                ButtonControl row = input._focus?.TryCast<ButtonControl>();
+                string action = row?.OnClick?.AsString();
+                // Only focused slot rows whose action starts with "sl_btn" and that the game
+                // accepts as navigable can be deleted.
+                if (row == null || action == null || !action.StartsWith("sl_btn", StringComparison.Ordinal) ||
+                    !input.IsValidNav(row))
+                {
+                    return;
+                }
+                Controller controller = input._controller;
+                ScriptDictionary callback = controller.GetEvent(action)?.TryCast<ScriptDictionary>();
+                if (callback == null)
+                {
+                    throw new InvalidOperationException("The native slot event is missing.");
+                }
+                Event nativeEvent = new Event(action, callback);
+                string currentFile = controller._executor?._contexts?.Top()?.GetFile();
+                DebugLogger.Log(LogCategory.Handler, "SaveDelete",
+                    $"slot event={action};file={nativeEvent.file};currentFile={currentFile};label={nativeEvent.label};" +
+                    $"type={nativeEvent.type};exp={nativeEvent.exp}");
+                // The event's file must be empty or match the running script file, and the policy
+                // must recover a slot from the event itself.
+                if ((!string.IsNullOrEmpty(nativeEvent.file) && nativeEvent.file != currentFile) ||
+                    !SaveDeletePolicy.TryGetSlot(action, row.Index, currentFile, nativeEvent.label,
+                        nativeEvent.type, nativeEvent.exp, out int slot))
+                {
+                    throw new InvalidOperationException("The native slot identity did not match the audited save UI.");
+                }
+                SaveSlotFileStore.Snapshot snapshot = SaveSlotFileStore.Capture(controller.GetSaveRoot(), slot);
+                // A null snapshot ends quietly, with no prompt and no failure message.
+                if (snapshot == null)
+                {
+                    return;
+                }
+                // The game's file name must be the slot number plus ".nvlsav", e.g. slot 14 gives
+                // "14.nvlsav".
+                if (controller._saveMgr.GetSlotFile(slot) != slot + ".nvlsav")
+                {
+                    throw new InvalidOperationException("The native slot path disagrees with its file.");
+                }
+                SerializableControl page = TitlePageNavigationHandler.GetPageRoot(input);
+                SerializableControl content = controller.GetSprite(7099);
+                if (page == null || content == null)
+                {
+                    throw new InvalidOperationException("The native save list is not ready.");
+                }
+                // Slots 0-5 use the auto prompt numbered from 1. Later slots restart at 1, e.g.
+                // slot 3 gives 4 and slot 8 gives 3.
+                string question = Loc.Get(slot < 6 ? "delete_auto_question" : "delete_save_question",
+                    slot < 6 ? slot + 1 : slot - 5);
+                ScriptDictionary parameters = new ScriptDictionary();
+                parameters["msg"] = ScriptData.Create(question).Cast<IScriptValue>();
+                parameters["y"] = ScriptData.Null.Cast<IScriptValue>();
+                parameters["image"] = ScriptData.Null.Cast<IScriptValue>();
+                // The request is stored before sending, so it already exists while the game runs
+                // the prompt call. If the send fails, the catch clears it.
+                _pending = new Request(snapshot, page, content, row, currentFile, question);
+                if (!Send(controller, "macro_menu", "*askyesno", "call", parameters))
+                {
+                    throw new InvalidOperationException("The native confirmation call was rejected.");
+                }
+            }
+            catch (Exception ex)
+            {
+                // Any failure clears all state, so the next Delete press starts from scratch.
+                Reset();
+                DebugLogger.Error("Save deletion could not complete safely.", ex);
+                ScreenReader.Say(Loc.Get("delete_save_failed"), true);
+            }
+        }
+
+        internal static void ObserveChoice(Controller controller, string action)
+        {
+            // Only yes/no button actions are considered, and only while this handler's own
+            // question is on screen.
+            if (action != "ynbtn_yes" && action != "ynbtn_no")
+            {
+                return;
+            }
+            if (!IsOwnQuestion(controller.GetInput()))
+            {
+                return;
+            }
+            // A later "no" overwrites an earlier "yes".
+            _yesAccepted = action == "ynbtn_yes";
+            DebugLogger.Log(LogCategory.Handler, "SaveDelete",
+                $"native choice={action};slot={_pending.Snapshot.Slot}");
+        }
+
+        private static bool Send(Controller controller, string file, string label, string type, ScriptDictionary parameters)
+        {
+            // Argument order: label, file, type, an empty string, an empty dictionary, true, an
+            // empty string.
+            ScriptArray args = new ScriptArray();
+            args.Add(ScriptData.Create(label).Cast<IScriptValue>());
+            args.Add(ScriptData.Create(file).Cast<IScriptValue>());
+            args.Add(ScriptData.Create(type).Cast<IScriptValue>());
+            args.Add(ScriptData.Create(string.Empty).Cast<IScriptValue>());
+            args.Add(new ScriptDictionary().Cast<IScriptValue>());
+            args.Add(ScriptData.True.Cast<IScriptValue>());
+            args.Add(ScriptData.Create(string.Empty).Cast<IScriptValue>());
+            Event descriptor = new Event(string.Empty, EventExtensions.CreateEventArgs(args));
+            // The array is parsed back through Event before sending. If the layout does not map to
+            // the same file, label and type, or is disabled, it throws, and Update handles the
+            // failure.
+            if (descriptor.file != file || descriptor.label != label || descriptor.type != type || !descriptor.enable)
+            {
+                throw new InvalidOperationException("Native event descriptor validation failed.");
+            }
+            DebugLogger.Log(LogCategory.Handler, "SaveDelete", $"send={file}:{label};type={type}");
+            return controller.SendEvent(args.Cast<IScriptValue>(), parameters);
+        }
+    }
+
+    // SPC-component: SaveDeleteStringChoicePatch
+    [HarmonyPatch(typeof(Controller), nameof(Controller.SendEvent), new[]
+    {
+        typeof(string),
+        typeof(ScriptDictionary),
+    })]
+    internal static class SaveDeleteStringChoicePatch
+    {
+        [HarmonyPostfix]
+        private static void Postfix(Controller __instance, string name, bool __result)
+        {
+            if (__result)
+            {
+                // Choices can arrive through either SendEvent overload, so both are patched. Only
+                // successful sends count.
+                SaveDeleteHandler.ObserveChoice(__instance, name);
+            }
+        }
+    }
+
+    // SPC-component: SaveDeleteTypedChoicePatch
+    [HarmonyPatch(typeof(Controller), nameof(Controller.SendEvent), new[]
+    {
+        typeof(IScriptValue),
+        typeof(ScriptDictionary),
+    })]
+    internal static class SaveDeleteTypedChoicePatch
+    {
+        [HarmonyPostfix]
+        private static void Postfix(Controller __instance, IScriptValue val, bool __result)
+        {
+            if (__result)
+            {
+                // A value that is not a string becomes null, which ObserveChoice ignores.
+                SaveDeleteHandler.ObserveChoice(
+                    __instance, val?.TryCast<ScriptDataString>()?.AsString());
+            }
+        }
+    }
+
+    // SPC-component: SaveDeleteOpeningPatch
+    [HarmonyPatch(typeof(InputManager), nameof(InputManager.UpdateNavigation))]
+    internal static class SaveDeleteOpeningPatch
+    {
+        /// <summary>
+        /// Returning false skips native navigation on every frame in which IsOpening holds.
+        /// </summary>
+        [HarmonyPrefix]
+        private static bool Prefix(InputManager __instance) =>
+            !SaveDeleteHandler.IsOpening(__instance);
+    }
+
+    // SPC-component: SaveDeletePolicy
+    internal static class SaveDeletePolicy
+    {
+        internal static bool TryGetSlot(string action, int rowIndex, string file,
+            string label, string type, string expression, out int slot)
+        {
+            slot = -1;
+            // The action must be exactly sl_btn0 to sl_btn5, the file "load" or "save", the label
+            // "*slplace" and the type "call".
+            if (action == null || !System.Text.RegularExpressions.Regex.IsMatch(action, @"\Asl_btn[0-5]\z") ||
+                file != "load" && file != "save" || label != "*slplace" || type != "call")
+            {
+                return false;
+            }
+            // \A and \z force a whole-string match with no trailing newline. E.g.
+            // "tf.navSl=2;tf.recentSaveNum=14" with row index 2 yields slot 14.
+            var match = System.Text.RegularExpressions.Regex.Match(
+                expression ?? string.Empty, @"\Atf[.]navSl=(\d+);tf[.]recentSaveNum=(\d+)\z");
+            // Digit runs too large for int fail to parse. On false, slot may still hold a parsed
+            // value, so callers must ignore it.
+            return match.Success && int.TryParse(match.Groups[1].Value, out int actionRow) &&
+                actionRow == rowIndex && int.TryParse(match.Groups[2].Value, out slot) &&
+                slot >= 0 && slot <= 65;
+        }
+    }
+}
