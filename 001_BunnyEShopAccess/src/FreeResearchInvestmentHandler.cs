@@ -1,4 +1,3 @@
-using BunnyEShopAccess.Stores;
 
 namespace BunnyEShopAccess;
 

@@ -4,7 +4,7 @@ using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
 using DebugLogger = BunnyEShopAccess.DebugLogger;
-using Loc = BunnyEShopAccess.Localization;
+using Loc = BunnyEShopAccess.Loc;
 
 namespace BunnyEShopAccess;
 

@@ -10,7 +10,9 @@ internal sealed class SubtitleSpeechPolicy
         Busy,
         Idle,
         Unsupported,
-        Failed
+        Failed,
+        Completed,
+        Superseded
     }
 
     private long _output;

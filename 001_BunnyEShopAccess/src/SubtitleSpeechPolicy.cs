@@ -2,14 +2,6 @@ using System;
 
 namespace BunnyEShopAccess
 {
-    interface INvdaController
-    {
-        int GetProcessId(out uint processId);
-        int CancelSpeech();
-        int BrailleMessage(string text);
-        int SpeakSsml(string ssml);
-    }
-
     /// <summary>
     /// Speaks one subtitle at a time on a worker thread. Each start gets a ticket, and ReadState
     /// reports Superseded for any older ticket.

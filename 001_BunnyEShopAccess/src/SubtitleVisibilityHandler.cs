@@ -22,7 +22,7 @@ internal static class SubtitleVisibilityHandler
     internal static void Update(InputManager input)
     {
         Controller controller = input._controller;
-        List<Context>? contexts = controller?._executor?._contexts?.contexts;
+        Il2CppSystem.Collections.Generic.List<Context>? contexts = controller?._executor?._contexts?.contexts;
         // Without contexts or a modal list there is no pair to follow, so tracking is cleared.
         if (contexts == null || contexts.Count == 0 || input._modals == null)
         {
@@ -64,7 +64,7 @@ internal static class SubtitleVisibilityHandler
         Announce(true);
     }
 
-    private static bool Contains(List<Context> contexts, Context target)
+    private static bool Contains(Il2CppSystem.Collections.Generic.List<Context> contexts, Context target)
     {
         if (target == null) return false;
         var enumerator = contexts.GetEnumerator();

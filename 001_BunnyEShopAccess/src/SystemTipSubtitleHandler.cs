@@ -26,7 +26,7 @@ internal sealed class SystemTipSubtitleHandler
         // Succeeds only when the navigation scope is empty or holds just this body. Any other
         // control means the tip is not alone.
         if (!TryGetVisibleBody(input, out body)) return false;
-        List<SerializableControl> controls = input.GetTopControls();
+        Il2CppSystem.Collections.Generic.List<SerializableControl> controls = input.GetTopControls();
         if (controls == null)
         {
             DebugLogger.Warning("Native navigation scope unavailable during system tip review.");
