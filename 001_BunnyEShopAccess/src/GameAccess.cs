@@ -80,6 +80,13 @@ public sealed partial class GameAccess
         return string.Join("/", names);
     }
 
+    /// <summary>
+    /// A destroyed Unity object keeps its managed wrapper, so the wrapper is tested as well as the
+    /// Unity object itself.
+    /// </summary>
+    private static bool IsAlive(LoadingManager? manager) =>
+        manager is not null && !manager.WasCollected && manager;
+
     private T? FindFirst<T>() where T : UnityEngine.Object
     {
         foreach (T item in FindAll<T>())
