@@ -1,5 +1,9 @@
-// Stand-in for MelonLoader: the mod base class and the loader's console log.
+// Stand-in for MelonLoader: the mod base class, the mod's registration attribute, the loader's console log,
+// and the loader's part in running a mod (create it, apply its Harmony patches, drive its lifecycle).
 using System;
+using System.Linq;
+using System.Reflection;
+using HarmonyLib;
 
 namespace MelonLoader
 {
@@ -17,10 +21,65 @@ namespace MelonLoader
         public virtual void OnLateUpdate() { }
     }
 
+    /// <summary>Names the assembly's mod class; the loader loads only an assembly that carries it.</summary>
+    [AttributeUsage(AttributeTargets.Assembly)]
+    public sealed class MelonInfoAttribute : Attribute
+    {
+        public MelonInfoAttribute(Type type, string name, string version, string author, string downloadLink = null)
+        {
+            SystemType = type; Name = name; Version = version; Author = author; DownloadLink = downloadLink;
+        }
+        public Type SystemType { get; }
+        public string Name { get; }
+        public string Version { get; }
+        public string Author { get; }
+        public string DownloadLink { get; }
+    }
+
     public static class MelonLogger
     {
         public static void Msg(string txt) => Console.Out.WriteLine("[MelonLoader] " + txt);
         public static void Warning(string txt) => Console.Out.WriteLine("[MelonLoader] [Warning] " + txt);
         public static void Error(string txt) => Console.Out.WriteLine("[MelonLoader] [Error] " + txt);
+    }
+
+    /// <summary>
+    /// The loader's part: creates the mod that MelonInfo names, applies every [HarmonyPatch] class of its
+    /// assembly, initializes it, then calls it on each scene load and, each frame, OnUpdate in the Update
+    /// phase and OnLateUpdate after it; Quit ends it.
+    /// </summary>
+    public sealed class MelonHost
+    {
+        private readonly Harmony _harmony;
+
+        private MelonHost(MelonMod mod, Harmony harmony) { Mod = mod; _harmony = harmony; }
+
+        public MelonMod Mod { get; }
+
+        public static MelonHost Load(Assembly assembly)
+        {
+            var info = assembly.GetCustomAttribute<MelonInfoAttribute>()
+                ?? throw new BadImageFormatException(assembly.GetName().Name + " carries no MelonInfo attribute.");
+            var mod = (MelonMod)Activator.CreateInstance(info.SystemType);
+            MelonLogger.Msg(info.Name + " v" + info.Version + " by " + info.Author);
+            var harmony = new Harmony(assembly.GetName().Name);
+            harmony.PatchAll(assembly);
+            var host = new MelonHost(mod, harmony);
+            mod.OnInitializeMelon();
+            UnityEngine.SceneManagement.SceneManager.sceneLoaded += mod.OnSceneWasLoaded;
+            UnityEngine.PlayerLoop.Updating += mod.OnUpdate;
+            UnityEngine.PlayerLoop.LateUpdating += mod.OnLateUpdate;
+            return host;
+        }
+
+        public void Quit()
+        {
+            UnityEngine.SceneManagement.SceneManager.sceneLoaded -= Mod.OnSceneWasLoaded;
+            UnityEngine.PlayerLoop.Updating -= Mod.OnUpdate;
+            UnityEngine.PlayerLoop.LateUpdating -= Mod.OnLateUpdate;
+            Mod.OnApplicationQuit();
+            Mod.OnDeinitializeMelon();
+            _harmony.UnpatchAll(_harmony.Id);
+        }
     }
 }
