@@ -45,8 +45,12 @@ namespace Il2CppNVLMaker
         public string SaveRoot { get; set; } = Path.Combine(Path.GetTempPath(), "nvlmaker-save");
         public bool AutoMode { get; private set; }
 
-        /// <summary>The game's side: creates a control at an index, on top of the screen or inside a parent.</summary>
-        public T Create<T>(int index, SerializableControl parent = null) where T : SerializableControl, new()
+        /// <summary>
+        /// The game's side: creates a control at an index, on top of the screen or inside a parent. A sprite
+        /// takes its index in the screen's sprite table (GetSprite), replacing the one there; a detached part
+        /// of its parent (an image or text of a button, a row's cells) is found only through the parent.
+        /// </summary>
+        public T Create<T>(int index, SerializableControl parent = null, bool detached = false) where T : SerializableControl, new()
         {
             var gameObject = new UnityEngine.GameObject(typeof(T).Name + index);
             if (parent) gameObject.transform.SetParent(parent.transform);
@@ -57,7 +61,7 @@ namespace Il2CppNVLMaker
             control.ParentControl = parent ? parent : null;
             _uids[control.UID] = control;
             if (parent) parent.Detached.Add(control);
-            else
+            if (!detached)
             {
                 if (_sprites.TryGetValue(index, out var old) && old) Remove(old);
                 _sprites[index] = control;
