@@ -37,6 +37,45 @@ internal sealed class FocusContextHandler
 		SerializableControl? focus=text._controller.GetInput()?._focus;
 		if(focus!=null&&HasActionHint(focus))_hintFocus=GameAccess.PointerOf(focus);
 	}
+	/// <summary>
+	/// True while a focused hint control still waits for its hint text 2401 to be applied.
+	/// </summary>
+	internal static bool IsActionHintPending(SerializableControl? focus)
+		=>focus!=null&&HasActionHint(focus)&&_hintFocus!=GameAccess.PointerOf(focus);
+	/// <summary>
+	/// The context of a control: the applied hint of a hint control (with the research level from the
+	/// HUD, or only the fee when it can be read), or the question a yes/no choice answers. Empty when
+	/// there is none.
+	/// </summary>
+	internal string Read(InputManager input,SerializableControl? control)
+	{
+		if(control==null)return string.Empty;
+		Controller controller=input._controller;
+		if(HasActionHint(control))
+		{
+			TextSpriteControl? hint=controller.GetSprite(2401)?.TryCast<TextSpriteControl>();
+			if(_hintFocus!=GameAccess.PointerOf(control)||hint==null||!hint||!hint.Visible)return string.Empty;
+			string action=control.TryCast<ClickableControl>()!.OnEnter!.AsString();
+			string text=TextSanitizer.Clean(hint._text);
+			int level=ResearchStatusFormatter.LevelIndex(action);
+			if(level!=0)
+				return ResearchStatusFormatter.Format(EducationStatusHandler.ReadHud(controller,controller.GetSprite(2000),level),text);
+			return AdvertisingPriceFormatter.TryRead(action,hint._text,out string price)?price:text;
+		}
+		if(!IsConfirmation(control)||input._modals==null||input._modals.Count==0)return string.Empty;
+		// The question is every visible label of the topmost modal outside its buttons, in index order.
+		int top=input._modals[input._modals.Count-1];
+		SerializableControl? root=control;
+		while(root!=null&&root.UID!=top)root=root.ParentControl;
+		if(root==null)return string.Empty;
+		List<TextSpriteControl> labels=[];
+		foreach(TextSpriteControl label in _access.FindAll<TextSpriteControl>())
+			if(label.Visible&&label.gameObject.activeInHierarchy&&TitlePageNavigationHandler.BelongsTo(label,root)
+				&&!InsideButton(label,root)&&TextSanitizer.Clean(label._text).Length!=0)
+				labels.Add(label);
+		labels.Sort((a,b)=>a.Index.CompareTo(b.Index));
+		return string.Join("。",labels.Select(label=>TextSanitizer.Clean(label._text)));
+	}
 	internal static bool InsideButton(SerializableControl text,SerializableControl root)
 	{
 		// Walks ancestors and stops below root, or at the top if root is not an ancestor.

@@ -59,6 +59,37 @@ internal static partial class GameplayNoticeNavigationHandler
         return text;
     }
 
+    /// <summary>
+    /// Enters focus once on each new notice body. When the notice ends, main focus is restored once
+    /// the script is stable. Up and Down review the body through ManualSubtitleHandler, so
+    /// reviewKeys adds nothing here.
+    /// </summary>
+    internal static void Update(InputManager input, bool reviewKeys)
+    {
+        SerializableControl? body = FindBody(input);
+        if (body is null)
+        {
+            if (_body is not null)
+            {
+                _body = null;
+                _restoreMainFocus = true;
+            }
+            RestoreMainFocus(input);
+            return;
+        }
+        if (IsBody(body)) return;
+        _restoreMainFocus = false;
+        // The body is recorded after entering, because the focus patch refuses a recorded body.
+        bool entered = input.EnterNav(body);
+        _body = body;
+        DebugLogger.Log(LogCategory.Handler, "GameplayNotice", $"enter={entered};body={body.Index}");
+        if (!entered)
+        {
+            DebugLogger.Warning("Native gameplay notice could not receive focus.");
+            ScreenReader.Say(Loc.Get("modal_focus_failed"), interrupt: true);
+        }
+    }
+
     internal static string Read(SerializableControl body)
     {
         TextWindowExControl? text = body.TryCast<TextWindowExControl>();

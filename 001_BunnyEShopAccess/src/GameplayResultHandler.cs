@@ -18,6 +18,39 @@ namespace BunnyEShopAccess
         private string _lastResult = string.Empty, _lastCapacity = string.Empty, _lastExtra = string.Empty;
         private IntPtr _action;
 
+        private static readonly TimeSpan PollInterval = TimeSpan.FromMilliseconds(100);
+
+        /// <summary>
+        /// Announces the operation result (texts 2200, 2201 and optional 2202 under root 2300) once
+        /// per held result wait, and again if its text changes. True while that result is current
+        /// and announced, so the late continue hint is queued after it.
+        /// </summary>
+        internal bool Update(GameAccess access, InputManager input)
+        {
+            if (DateTime.UtcNow < _nextPoll) return _action != IntPtr.Zero;
+            _nextPoll = DateTime.UtcNow.Add(PollInterval);
+            if (!OperationResultWaitHandler.IsCurrent(input))
+            {
+                _action = IntPtr.Zero;
+                _lastResult = _lastCapacity = _lastExtra = string.Empty;
+                return false;
+            }
+            Controller controller = input._controller;
+            SerializableControl root = controller.GetSprite(2300);
+            string result = ReadText(controller, 2200, root), capacity = ReadText(controller, 2201, root),
+                extra = ReadText(controller, 2202, root);
+            // The held wait identifies the result, so a repeated operation with the same text is
+            // announced again.
+            IntPtr action = GameAccess.PointerOf(controller._waiter._waiting);
+            if (action == _action && result == _lastResult && capacity == _lastCapacity && extra == _lastExtra)
+                return true;
+            _action = action;
+            _lastResult = result; _lastCapacity = capacity; _lastExtra = extra;
+            ScreenReader.Say(Loc.Get("dialog_text",
+                string.Join("。", new[] { result, capacity, extra }.Where(text => text.Length > 0))), true);
+            return true;
+        }
+
         /// <summary>
         /// True only while page 3000 is shown with the "edu_result_frame" artwork under it, and
         /// body 3015 belongs to that page, is a valid nav target and yields a non-empty report. On

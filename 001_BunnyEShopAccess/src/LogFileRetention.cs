@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
+using MelonLoader.Utils;
 
 namespace BunnyEShopAccess;
 
@@ -142,6 +143,32 @@ internal static class LogMaintenanceHandler
 
     [DllImport("user32.dll")]
     private static extern bool ShowWindow(nint window, int command);
+
+    /// <summary>
+    /// Starts the cleanup clock for the loader's base directory. The loader's own console window is
+    /// hidden and kept hidden through UserData/Loader.cfg; a failure is only reported.
+    /// </summary>
+    internal static void Initialize()
+    {
+        _baseDirectory = MelonEnvironment.MelonBaseDirectory;
+        try
+        {
+            // A console shared with other processes belongs to the terminal that started the game,
+            // so only a console of this process alone is hidden.
+            nint window = GetConsoleWindow();
+            if (window != 0 && GetConsoleProcessList(new uint[2], 2) == 1)
+            {
+                if (IsWindowVisible(window))
+                    ShowWindow(window, SwHide);
+                LoaderConsoleSettings.Persist(_baseDirectory);
+            }
+        }
+        catch (Exception error)
+        {
+            Report("Loader console could not be hidden", error);
+        }
+        Clock.Start();
+    }
 
     internal static void Update()
     {

@@ -141,6 +141,7 @@ public sealed class Main : MelonMod
         MainPageNavigationHandler.Update(input);
         MainMenuShortcutHandler.Update(input);
         GameplayNoticeNavigationHandler.Update(input, true);
+        ResearchNoticeWaitHandler.Update(input);
         _productNavigationHandler.Update(_gameAccess, input);
         ProductFilterHandler.Update(input);
         ShopInformationHandler.Update(_gameAccess, input);

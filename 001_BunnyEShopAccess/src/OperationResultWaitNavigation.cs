@@ -47,6 +47,22 @@ namespace BunnyEShopAccess
             return false;
         }
 
+        /// <summary>
+        /// A timed wait created while the result page is up is held by clearing its click flag,
+        /// until Confirm releases it.
+        /// </summary>
+        internal static void ObserveWait(WaitManager waiter, Controller controller, string cmd)
+        {
+            WaitTimeRequest request = waiter._waiting?.TryCast<WaitTimeRequest>();
+            InputManager input = controller.GetInput();
+            if (request == null || GameAccess.PointerOf(request) == GameAccess.PointerOf(_waiting)
+                || input == null || !TryGetPage(input, out SerializableControl root, requireForeground: false))
+                return;
+            _root = root; _waiting = request; request.onclick = false;
+            _confirmed = false; _hintSpoken = false;
+            DebugLogger.Log(LogCategory.Handler, "OperationResult", $"Holding native wait; cmd={cmd}.");
+        }
+
         internal static bool IsHeld(WaitTimeRequest request)
         {
             return !_confirmed && _waiting != null && _root != null && _root

@@ -51,6 +51,33 @@ namespace BunnyEShopAccess
             return false;
         }
 
+        /// <summary>
+        /// Holds a new timed wait of a research message shown as a system tip by clearing its click
+        /// flag. A further wait of a message already confirmed is released at the next Update.
+        /// </summary>
+        internal static void ObserveWait(WaitManager waiter, Controller controller, string cmd)
+        {
+            var request = waiter._waiting?.TryCast<WaitTimeRequest>();
+            if (request == null || GameAccess.PointerOf(request) == GameAccess.PointerOf(_waiting) ||
+                !IsResearch(controller))
+                return;
+            var input = controller.GetInput();
+            if (input == null || !SystemTipSubtitleHandler.TryGetDisplayedBody(input, out var body))
+                return;
+            var context = controller._executor._contexts.Top();
+            bool confirmed = _confirmed &&
+                GameAccess.PointerOf(context) == GameAccess.PointerOf(_messageContext);
+            _body = body;
+            _messageContext = context;
+            _waiting = request;
+            _originalClick = request.onclick;
+            request.onclick = false;
+            _confirmed = confirmed;
+            _finishPendingClick = confirmed;
+            DebugLogger.Log(LogCategory.Handler, "ResearchNotice",
+                $"Holding native message wait; cmd={cmd}; confirmed={confirmed}.");
+        }
+
         internal static bool IsHeld(WaitTimeRequest request)
         {
             return _body is not null && _body &&

@@ -146,6 +146,32 @@ internal static class SubtitleAdvanceHandler
     }
 
     /// <summary>
+    /// In auto mode, holds a text or voice wait while the reader is still on the tracked subtitle
+    /// or the voice captured for the visible line still plays. A newly seen wait polls the dialogue
+    /// at once, so its line is spoken and tracked before the wait can run out.
+    /// </summary>
+    internal static bool IsHeld(WaitRequest wait, Controller controller)
+    {
+        if (!controller.IsAutoMode() || controller._flagSkipMode ||
+            (wait.TryCast<WaitTextTimeRequest>() == null && wait.TryCast<WaitSoundStopRequest>() == null))
+            return false;
+        if (GameAccess.PointerOf(_observedWait) != GameAccess.PointerOf(wait))
+        {
+            _observedWait = wait;
+            InputManager? input = controller.GetInput();
+            if (_dialog != null && input != null) _dialog.Update(input, true);
+        }
+        // The captured voice counts only while its line is still on screen.
+        if (_voice != null && (_voice.IsStopped || !SameText(_voiceWindow, _voiceText)))
+        {
+            _voice = null;
+            _voiceWindow = null;
+        }
+        // Reading runs first so a finished subtitle clears its tracking even while voice plays.
+        return Reading(controller) || _voice != null;
+    }
+
+    /// <summary>
     /// Returns the first visible, active, non-empty text window among the wait's indices. Returns
     /// null if the modal list is missing, any modal is open or a popup is showing.
     /// </summary>

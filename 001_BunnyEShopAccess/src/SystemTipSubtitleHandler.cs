@@ -21,6 +21,27 @@ internal sealed class SystemTipSubtitleHandler
         _lastText = text;
     }
 
+    /// <summary>
+    /// Returns the text of a newly shown system tip, or "" when no tip is shown or it was already
+    /// observed or read manually. Without includeExisting the tip is only recorded.
+    /// </summary>
+    internal string Observe(InputManager input, bool includeExisting)
+    {
+        if (!TryGetDisplayedBody(input, out TextSpriteControl? body))
+        {
+            // A tip that is gone counts as new when it shows again.
+            _observedBody = null;
+            _lastText = string.Empty;
+            return string.Empty;
+        }
+        string text = Read(body!);
+        if (text.Length == 0 || GameAccess.PointerOf(body) == GameAccess.PointerOf(_observedBody) && text == _lastText)
+            return string.Empty;
+        _observedBody = body;
+        _lastText = text;
+        return includeExisting ? text : string.Empty;
+    }
+
     internal static bool TryGetBody(InputManager input, out TextSpriteControl? body)
     {
         // Succeeds only when the navigation scope is empty or holds just this body. Any other

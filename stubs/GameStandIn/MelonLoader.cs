@@ -83,3 +83,15 @@ namespace MelonLoader
         }
     }
 }
+
+namespace MelonLoader.Utils
+{
+    /// <summary>
+    /// The loader's folders. MelonBaseDirectory holds MelonLoader/, Mods/ and UserData/; it is the game's
+    /// folder, here the folder of the running program unless a host sets another.
+    /// </summary>
+    public static class MelonEnvironment
+    {
+        public static string MelonBaseDirectory { get; set; } = AppContext.BaseDirectory;
+    }
+}
