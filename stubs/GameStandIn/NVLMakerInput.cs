@@ -17,22 +17,13 @@ namespace Il2CppNVLMaker
         public Il2CppSystem.Collections.Generic.List<SerializableControl> _navs { get; } = new();
         public bool EnableNavigation { get; set; } = true;
 
-        /// <summary>Focus enters (focus true) or leaves (false) a control.</summary>
+        /// <summary>Shows focus entering (focus true) or leaving (false) a control: its enter and leave events.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Focus(SerializableControl sc, bool focus = true)
         {
-            if (focus)
-            {
-                if (_focus == sc) return;
-                _focus?.TryCast<ClickableControl>()?.SendLeave();
-                _focus = sc;
-                sc?.TryCast<ClickableControl>()?.SendEnter();
-            }
-            else if (_focus == sc)
-            {
-                _focus = null;
-                sc?.TryCast<ClickableControl>()?.SendLeave();
-            }
+            var clickable = sc?.TryCast<ClickableControl>();
+            if (focus) clickable?.SendEnter();
+            else clickable?.SendLeave();
         }
 
         /// <summary>The game's per-frame input: cancel, confirm, then the direction keys.</summary>
@@ -53,6 +44,9 @@ namespace Il2CppNVLMaker
         public bool EnterNav(SerializableControl target)
         {
             if (!IsValidNav(target)) return false;
+            var previous = _focus;
+            _focus = target;
+            if (previous && previous != target) Focus(previous, false);
             Focus(target, true);
             return true;
         }
@@ -133,7 +127,12 @@ namespace Il2CppNVLMaker
         public bool CancelKeyPressed() => Input.GetKeyDown(KeyCode.Escape);
 
         /// <summary>Drops the focus.</summary>
-        public void CancelNav() { if (_focus) Focus(_focus, false); else _focus = null; }
+        public void CancelNav()
+        {
+            var previous = _focus;
+            _focus = null;
+            if (previous) Focus(previous, false);
+        }
 
         /// <summary>The focused control's UID, or -1.</summary>
         public int GetNav() => _focus ? _focus.UID : -1;
