@@ -59,6 +59,23 @@ namespace BunnyEShopAccess
         private static readonly List<int> Steps = new();
         internal static long FocusRevision { get; private set; }
 
+        /// <summary>
+        /// Native button names, compared without case: btn_add{step} and btn_sub{step} change the
+        /// count by a step, and the single actions are btn_max, btn_clear, btn_ok and btn_close.
+        /// Rank orders the actions; those below 5 change the count.
+        /// </summary>
+        private static readonly System.Text.RegularExpressions.Regex StepButton = new(
+            @"\Abtn_(add|sub)([0-9]+)\z",
+            System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.CultureInvariant);
+        private static readonly Dictionary<string, (string Key, int Rank)> SingleButtons =
+            new(StringComparer.OrdinalIgnoreCase)
+            {
+                ["btn_max"] = ("market_max", 3),
+                ["btn_clear"] = ("market_clear", 4),
+                ["btn_ok"] = ("market_purchase", 5),
+                ["btn_close"] = ("event_back", 6)
+            };
+
         private static bool TryGetPage(InputManager input, out PrefabControl body)
         {
             body = null;
@@ -203,6 +220,79 @@ namespace BunnyEShopAccess
                 $"invoke={action.Key};step={action.Step};before={_window.PurchaseCount}");
             action.Button.onClick.Invoke();
             return true;
+        }
+
+        /// <summary>
+        /// Captures the quantity window when its page is first seen, builds the action grid from
+        /// the window's buttons and focuses the body. While another modal covers the page the
+        /// dialog is suspended, and focus returns to the body when it shows again.
+        /// </summary>
+        internal static void Update(InputManager input)
+        {
+            if (!TryGetPage(input, out var body))
+            {
+                // A window that is only covered keeps its state; one that is gone drops it.
+                if (_window != null && _window && _body != null && _body) _suspended = true;
+                else if (_window is not null || _body is not null) Reset();
+                return;
+            }
+            if (GameAccess.PointerOf(body) == GameAccess.PointerOf(_body))
+            {
+                if (!_suspended || _failureReported || _window == null || !_window) return;
+                _suspended = false;
+                Select(input);
+                return;
+            }
+            var window = body.GetComponentInChildren<ItemCountWindow>();
+            if (window == null || !window) return;
+            Reset();
+            _body = body;
+            _window = window;
+            Bind(window.transform);
+            Steps.Sort();
+            DebugLogger.Log(LogCategory.Handler, "MarketPurchase",
+                $"actions={Actions.Count};steps={string.Join(",", Steps)}");
+            // An unsupported layout is reported once and leaves the native dialog alone.
+            if (!ValidateGridBindings())
+            {
+                ReportFailure();
+                return;
+            }
+            Select(input);
+        }
+
+        /// <summary>
+        /// Adds every button under node, inactive ones too, whose name is a known binding.
+        /// </summary>
+        private static void Bind(Transform node)
+        {
+            var button = node.gameObject.GetComponent<Button>();
+            string name = node.gameObject.name ?? string.Empty;
+            var match = StepButton.Match(name);
+            if (button != null && match.Success &&
+                int.TryParse(match.Groups[2].Value, System.Globalization.NumberStyles.None,
+                    System.Globalization.CultureInfo.InvariantCulture, out int step) && step > 0)
+            {
+                bool increase = string.Equals(match.Groups[1].Value, "add", StringComparison.OrdinalIgnoreCase);
+                Actions.Add(new ActionRow(button, increase ? "market_increase" : "market_decrease", step,
+                    increase ? 1 : 2));
+                if (!Steps.Contains(step)) Steps.Add(step);
+            }
+            else if (button != null && SingleButtons.TryGetValue(name, out var single))
+            {
+                Actions.Add(new ActionRow(button, single.Key, 0, single.Rank));
+            }
+            for (int i = 0; i < node.childCount; i++) Bind(node.GetChild(i));
+        }
+
+        /// <summary>
+        /// The native window is closing, so its captured body must not stay current.
+        /// </summary>
+        internal static void Closing(ItemCountWindow window)
+        {
+            if (_window is null || GameAccess.PointerOf(window) != GameAccess.PointerOf(_window)) return;
+            DebugLogger.Log(LogCategory.Handler, "MarketPurchase", "closing");
+            Reset();
         }
 
         private static void ReportFailure()

@@ -254,6 +254,121 @@ internal static partial class MarketChartNavigationHandler
         if (input != null && IsBody(input._focus)) input.CancelNav();
     }
 
+    private static bool Same(SerializableControl left, SerializableControl right)
+        => left != null && right != null && GameAccess.PointerOf(left) == GameAccess.PointerOf(right);
+
+    /// <summary>
+    /// The chart page is the shown page 7000 whose navigable back button 7009 and at least one
+    /// navigable category button belong to it.
+    /// </summary>
+    internal static bool TryGetPage(InputManager input, out SerializableControl page)
+    {
+        page = null;
+        if (input?._controller == null) return false;
+        var candidate = input._controller.GetSprite(7000);
+        var back = input._controller.GetSprite(7009);
+        if (!Shown(candidate) || back == null || !input.IsValidNav(back)
+            || !TitlePageNavigationHandler.BelongsTo(back, candidate)
+            || !Categories(input).Exists(row => TitlePageNavigationHandler.BelongsTo(row, candidate)))
+            return false;
+        page = candidate;
+        return true;
+    }
+
+    internal static bool IsBody(SerializableControl row) => Same(row, _body);
+
+    /// <summary>
+    /// A focused category waits until the native chart has been switched to it, so the index of
+    /// the previous category is never read under its name.
+    /// </summary>
+    internal static bool IsPending(InputManager input, SerializableControl focus) =>
+        IsCategory(focus) && TryGetPage(input, out _)
+            && (_pendingCategory != null || !Same(focus, _appliedCategory));
+
+    /// <summary>
+    /// The chart titles this category and has points to read.
+    /// </summary>
+    private static bool Shows(ButtonControl category) => _view != null && _view && Points().Count > 0
+        && TextSanitizer.Clean(_view._title?.Text).StartsWith(CategoryName(category) + " ", StringComparison.Ordinal);
+
+    /// <summary>
+    /// The body is the shown prefab on the page that holds the native MarketChartPrefab. It is
+    /// searched again only once the current one is gone.
+    /// </summary>
+    private static void FindBody(InputManager input, SerializableControl page)
+    {
+        if (Shown(_body) && _view != null && _view) return;
+        _body = null;
+        _view = null;
+        foreach (var control in input._navs)
+            if (control?.TryCast<PrefabControl>() is { } prefab && Shown(prefab)
+                && TitlePageNavigationHandler.BelongsTo(prefab, page)
+                && prefab.GetComponentInChildren<MarketChartPrefab>() is { } view && view)
+            {
+                _body = prefab;
+                _view = view;
+                return;
+            }
+    }
+
+    /// <summary>
+    /// Follows the page, its chart and the focused category. The native chart shows the category
+    /// last clicked, so a focused category it does not show yet is clicked; the change counts as
+    /// applied once the chart titles that category, from a rebuilt prefab or after the click ran.
+    /// </summary>
+    internal static void Update(InputManager input)
+    {
+        if (!TryGetPage(input, out var page))
+        {
+            if (_page != null) Reset();
+            return;
+        }
+        bool entered = !Same(page, _page);
+        if (entered)
+        {
+            Reset();
+            _page = page;
+        }
+        FindBody(input, page);
+        if (_pendingCategory != null)
+        {
+            // The old prefab still counts until the click has run, in case it is redrawn in place.
+            if (!Shows(_pendingCategory) || Same(_body, _beforeChange)
+                && !input._controller._executor.IsStable()) return;
+            _appliedCategory = _pendingCategory;
+            _pendingCategory = null;
+            _beforeChange = null;
+            FocusRevision++;
+        }
+        // Focus starts on the first category when the page opens elsewhere.
+        if (entered && !IsCategory(input._focus))
+        {
+            var rows = Categories(input);
+            if (rows.Count > 0) Select(input, rows[0]);
+        }
+        if (!IsCategory(input._focus)) return;
+        var category = input._focus.TryCast<ButtonControl>();
+        _category = category;
+        if (Same(category, _appliedCategory)) return;
+        if (Shows(category))
+        {
+            _appliedCategory = category;
+            return;
+        }
+        if (!input._controller.IsEventSendable(category.OnClick)) return;
+        _beforeChange = _body;
+        bool sent = input._controller.SendEvent(category.OnClick, new ScriptDictionary());
+        DebugLogger.Log(LogCategory.Handler, "MarketChart", $"category={category.Index};sent={sent}");
+        if (sent) _pendingCategory = category;
+        else
+        {
+            // The category then reads its name only, instead of waiting for a chart that never
+            // comes.
+            _appliedCategory = category;
+            Fail();
+        }
+    }
+
     private static void Fail()
     {
         DebugLogger.Warning("The native market chart could not provide accessible navigation.");

@@ -99,6 +99,23 @@ namespace BunnyEShopAccess
             return label.Length > 0;
         }
 
+        /// <summary>
+        /// A product row keeps its tab-separated columns (category, name, market stock, purchase
+        /// price, held stock) in the text of detached child 10002. Text without tab stops is not
+        /// read.
+        /// </summary>
+        private static bool TryReadColumns(SerializableControl control, out List<string> columns)
+        {
+            columns = null;
+            var text = control.GetDetachedByIndex(10002)?.TryCast<TextSpriteControl>();
+            if (text == null || !text || text._text == null || !text._text.Contains("<tab="))
+            {
+                return false;
+            }
+            columns = ProductRowFormatter.ReadColumns(text._text);
+            return true;
+        }
+
         internal static bool TryReadCategory(SerializableControl control, out string category)
         {
             category = string.Empty;
@@ -142,6 +159,74 @@ namespace BunnyEShopAccess
             string action = control.TryCast<ButtonControl>()?.OnClick?.AsString();
             // Unknown buttons rank 1, which puts them between the products and Manage.
             return action == "market_item" ? 2 : action == "market_return" ? 5 : 1;
+        }
+
+        /// <summary>
+        /// Remembers the last focused control of the page. When the page is first seen, or shows
+        /// again after another modal covered it, focus that is not on the page goes back to the
+        /// remembered control, or to the first control of the ordered list.
+        /// </summary>
+        internal static void Update(InputManager input)
+        {
+            if (!TryGetPage(input, out var page))
+            {
+                // A page that is still shown is only covered; a page that is gone is forgotten.
+                var shown = input._controller?.GetSprite(7000);
+                if (_page != null && (shown == null || !shown.Visible ||
+                    GameAccess.PointerOf(shown) != GameAccess.PointerOf(_page)))
+                {
+                    Reset();
+                }
+                else if (_page != null)
+                {
+                    _suspended = true;
+                }
+                return;
+            }
+            bool entered = GameAccess.PointerOf(page) != GameAccess.PointerOf(_page);
+            if (entered)
+            {
+                _page = page;
+                _lastFocus = null;
+            }
+            var focus = input._focus;
+            if (focus != null && focus && input.IsValidNav(focus) &&
+                TitlePageNavigationHandler.BelongsTo(focus, page))
+            {
+                _lastFocus = focus;
+                _suspended = false;
+                return;
+            }
+            if (!entered && !_suspended)
+            {
+                return;
+            }
+            _suspended = false;
+            var target = _lastFocus != null && _lastFocus && input.IsValidNav(_lastFocus) ? _lastFocus : null;
+            if (target == null)
+            {
+                var controls = input.GetTopControls();
+                if (controls != null && controls.Count > 0)
+                {
+                    target = controls[0];
+                }
+                if (controls != null)
+                {
+                    ListPool<SerializableControl>.Release(controls);
+                }
+            }
+            bool restored = target != null && input.EnterNav(target);
+            DebugLogger.Log(LogCategory.Handler, "Market",
+                $"entered={entered};target={target?.Index};restored={restored}");
+            if (restored)
+            {
+                _lastFocus = target;
+            }
+            else
+            {
+                DebugLogger.Warning("The native market page could not receive focus.");
+                ScreenReader.Say(Loc.Get("market_read_failed"), true);
+            }
         }
 
         internal static void Reset()

@@ -34,6 +34,12 @@ namespace BunnyEShopAccess
         private static bool Same(SerializableControl left, SerializableControl right)
             => GameAccess.PointerOf(left) == GameAccess.PointerOf(right);
 
+        /// <summary>
+        /// A row is any control SelectScope recorded in KnownRows and Destroying has not removed.
+        /// </summary>
+        private static bool IsRow(SerializableControl row)
+            => row != null && KnownRows.ContainsKey(GameAccess.PointerOf(row));
+
         private static bool TryGetPage(InputManager input, out SpriteControl frame, out SpriteControl root)
         {
             frame = null;
