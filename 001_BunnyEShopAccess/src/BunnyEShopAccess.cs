@@ -24,6 +24,11 @@ namespace BunnyEShopAccess
         private static SerializableControl _page, _retainedRow;
         private static ProductFilterMode _mode = ProductFilterMode.All;
         private static bool _outOfStockOnly;
+        /// <summary>
+        /// Native pointer identity: two wrappers of one object are the same, and null on either side
+        /// never is.
+        /// </summary>
+        private static bool Same(SerializableControl a, SerializableControl b) => a != null && b != null && GameAccess.PointerOf(a) == GameAccess.PointerOf(b);
 
         internal static void Update(InputManager input)
         {

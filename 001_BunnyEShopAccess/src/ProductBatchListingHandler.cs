@@ -95,6 +95,40 @@ internal static class ProductBatchListingHandler
     }
 
     /// <summary>
+    /// Queues the next row once the previous one has completed; a row the listing handler does not
+    /// take yet is offered again at the next boundary. When every row is done, the changed and
+    /// restricted counts are spoken and the batch ends. A batch that lost its request ends silently.
+    /// </summary>
+    internal static void UpdateAtEventBoundary(Il2CppNVLMaker.Executor executor)
+    {
+        if (_page is null || _waiting) return;
+        var controller = _page._controller;
+        if (controller is null
+            || GameAccess.PointerOf(controller._executor) != GameAccess.PointerOf(executor)) return;
+        var input = controller.GetInput();
+        if (!OwnsRequest(input))
+        {
+            Reset();
+            return;
+        }
+        if (_next < Rows.Count)
+        {
+            if (ProductListingHandler.QueueBatch(input, Rows[_next], _list, CompleteItem))
+            {
+                _waiting = true;
+                _next++;
+            }
+            return;
+        }
+        string summary = Loc.Get(_list ? "product_batch_listed" : "product_batch_unlisted", _changed);
+        if (_unavailable > 0) summary += Loc.Get("product_batch_restricted", _unavailable);
+        DebugLogger.Log(LogCategory.Handler, "ProductBatch",
+            $"done;changed={_changed};unavailable={_unavailable}");
+        Reset();
+        ScreenReader.Say(summary, interrupt: true);
+    }
+
+    /// <summary>
     /// Unavailable items are counted and the batch goes on. A cancel or failure clears the whole
     /// batch, and only a failure is announced.
     /// </summary>
@@ -102,7 +136,7 @@ internal static class ProductBatchListingHandler
     {
         _waiting = false;
         DebugLogger.Log(LogCategory.Handler, "ProductBatch", $"item={_next};outcome={outcome}");
-        if (outcome == ProductListingOutcome.Succeeded) _changed++;
+        if (outcome == ProductListingOutcome.Changed) _changed++;
         else if (outcome == ProductListingOutcome.Unavailable) _unavailable++;
         else if (outcome is ProductListingOutcome.Cancelled or ProductListingOutcome.Failed)
         {

@@ -112,6 +112,19 @@ namespace BunnyEShopAccess
             ReturnToProducts(input, true);
         }
 
+        /// <summary>
+        /// Sends a pending command once, on the executor of the tracked page's controller. The type
+        /// button is remembered first, so LateUpdate can tell when the refresh rebuilt it. A rejected
+        /// command is dropped, and focus stays where it is.
+        /// </summary>
+        internal static void SubmitAtEventBoundary(Executor executor) {
+            if (_pendingKey == null || _submitted || _page == null || !_page) return;
+            var input = _page._controller?.GetInput();
+            if (input == null || GameAccess.PointerOf(input._controller._executor) != GameAccess.PointerOf(executor) || !Prepare(input) || _pendingKey == null) return;
+            _previousTypeButton = input._controller.GetSprite(7705);
+            if (ProductFilterHandler.Submit(input, _pendingKey)) _submitted = true; else { _pendingKey = null; _returnToCheckboxes = false; _previousTypeButton = null; }
+        }
+
         internal static void SelectScope(InputManager input, List<SerializableControl> controls) {
             if (!Prepare(input) || ProductInformationHandler.OwnsGroup(input)) return;
             // While the pane is open, navigation holds only the anchor.

@@ -17,6 +17,55 @@ internal static partial class ProductInformationHandler {
 
     internal static void NotifyBrowse(InputManager input) { if (CanReview(input)) FocusRevision++; }
 
+    /// <summary>
+    /// The pane lives on the product listing page 7000; its activity frame is the 7800 header,
+    /// which holds the activity rows 7801 to 7803.
+    /// </summary>
+    static bool TryGetPage(InputManager input, out SerializableControl page, out SerializableControl activity) {
+        page = activity = null;
+        if (!ProductListingHandler.IsPage(input)) return false;
+        page = input._controller.GetSprite(7000);
+        activity = input._controller.GetSprite(7800);
+        return true;
+    }
+
+    /// <summary>
+    /// Right arrow opens the pane: the current focus is kept as the return action, the rows are
+    /// read, and focus enters the first row after the heading. An open pane or the product details
+    /// message keeps the key.
+    /// </summary>
+    internal static void Update(InputManager input) {
+        if (!Application.isFocused || MenuBoundaryNavigationHandler.HasModifier() || !Input.GetKeyDown(KeyCode.RightArrow) ||
+            OwnsGroup(input) || ProductDetailsMessageHandler.IsCurrent(input) || !TryGetPage(input, out var page, out var activity)) return;
+        _returnAction = FindReturnAction(input);
+        CaptureVisibleRows(input, activity);
+        _page = page;
+        _active = true;
+        FocusRevision++;
+        var entered = input.EnterNav(Rows[1].Control);
+        DebugLogger.Log(LogCategory.Handler, "ProductInformation", $"open;rows={Rows.Count};entered={entered}");
+        if (entered) return;
+        Reset();
+        ReportFailure();
+    }
+
+    /// <summary>
+    /// While the pane is open, navigation holds only its rows, heading first and Back last.
+    /// </summary>
+    internal static void SelectGroup(InputManager input, List<SerializableControl> controls) {
+        if (!OwnsGroup(input)) return;
+        controls.Clear();
+        foreach (var row in Rows) controls.Add(row.Control);
+    }
+
+    internal static bool TryGetLabel(SerializableControl control, out string label) {
+        label = string.Empty;
+        if (control is null || !control || control._controller is null || !OwnsGroup(control._controller.GetInput())) return false;
+        var pointer = GameAccess.PointerOf(control);
+        foreach (var row in Rows) if (GameAccess.PointerOf(row.Control) == pointer) { label = row.Text; return true; }
+        return false;
+    }
+
     internal static void RefreshLive(InputManager input) {
         if (!OwnsGroup(input) || !TryGetPage(input, out _, out var activity)) return;
         // This is read before the rows are rebuilt, because IsInformation tests membership in

@@ -63,6 +63,16 @@ internal static partial class ProductListingHandler {
     /// </summary>
     static bool IsRequestCurrent(InputManager input, SpriteControl row) => IsPage(input) && Shown(row) && !row.Disabled && input.IsValidNav(row) && TitlePageNavigationHandler.BelongsTo(row, input._controller.GetSprite(7000)) && GameAccess.PointerOf(input._focus) == GameAccess.PointerOf(_requestFocus) && (_completed is null ? IsFocusedProduct(input, row) : ProductBatchListingHandler.OwnsRequest(input));
 
+    /// <summary>
+    /// Runs a pending request before the executor runs its queued events. The executor must be the
+    /// one of the requested row's controller.
+    /// </summary>
+    internal static void UpdateAtEventBoundary(Executor executor) {
+        var controller = _pendingRow?._controller;
+        if (controller is null || GameAccess.PointerOf(controller._executor) != GameAccess.PointerOf(executor)) return;
+        Update(controller.GetInput());
+    }
+
     static void Update(InputManager input) {
         var row = _pendingRow;
         if (row is null) return;
@@ -85,7 +95,7 @@ internal static partial class ProductListingHandler {
         // A single request toggles: an off-shelf product is listed and an on-shelf one unlisted.
         var list = _requestedList ?? currentState == "下架";
         // Only batch requests reach here, because single requests reset when the action is sent.
-        if (_actionSubmitted) { Finish(currentState == (list ? "上架" : "下架") ? ProductListingOutcome.Listed : ProductListingOutcome.Unlisted); return; }
+        if (_actionSubmitted) { Finish(currentState == (list ? "上架" : "下架") ? ProductListingOutcome.Changed : ProductListingOutcome.Unchanged); return; }
         // A batch item already in the requested state ends as Unchanged without sending any event.
         if (_requestedList is not null && currentState == (list ? "上架" : "下架")) { Finish(ProductListingOutcome.Unchanged); return; }
         var button = input._controller.GetSprite(list ? 7204 : 7205)?.TryCast<ButtonControl>();

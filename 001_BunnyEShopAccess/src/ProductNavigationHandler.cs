@@ -92,6 +92,55 @@ internal sealed class ProductNavigationHandler {
     // With announce false, the pending selection is cleared.
     _pendingSelection = announce ? row : null;
   }
+
+  /// <summary>
+  /// Adds the rows of the last Refresh that the native list lacks, after the native controls and
+  /// in Index order.
+  /// </summary>
+  internal static void AppendRows(
+      InputManager input, List<SerializableControl> controls) {
+    foreach(var row in Rows)
+      if(IsProductRow(row) && !controls.Exists(control =>
+          GameAccess.PointerOf(control) == GameAccess.PointerOf(row)))
+        controls.Add(row);
+  }
+
+  /// <summary>
+  /// Speaks the selected product's details once the executor is stable. A product row waits until
+  /// name 7603 and a rebuilt description 7604 show, then opens the details message. A catalog row
+  /// is read at once from its name, its category icon and the description shown, if any.
+  /// </summary>
+  internal static void AnnounceSelection(InputManager input) {
+    var row = _pendingSelection;
+    if(row == null) return;
+    // A row that left the product page ends the selection without speech.
+    if(!IsProductRow(row)) {
+      _pendingSelection = null;
+      _previousDescription = null;
+      return;
+    }
+    if(!input._controller._executor.IsStable()) return;
+    var name = input._controller.GetSprite(7603)?.TryCast<TextSpriteControl>();
+    var description =
+      input._controller.GetSprite(7604)?.TryCast<TextSpriteControl>();
+    var shown = description != null && description.Visible &&
+      description.gameObject.activeInHierarchy;
+    if(IsCatalogRow(row)) {
+      _pendingSelection = null;
+      var text = shown ? TextSanitizer.Clean(description._text) : string.Empty;
+      ScreenReader.Say(Loc.Get("catalog_details",
+        ReferenceSlotNavigationHandler.ReadCurrentName(row),
+        ProductCategoryHandler.Read(row),
+        text.Length > 0 ? text : Loc.Get("catalog_no_description")), true);
+      return;
+    }
+    if(!shown || name == null || GameAccess.PointerOf(description) ==
+        GameAccess.PointerOf(_previousDescription))
+      return;
+    _pendingSelection = null;
+    _previousDescription = null;
+    ProductDetailsMessageHandler.Open(input, row, name, description);
+  }
 }
 
 [HarmonyLib.HarmonyPatch(typeof(InputManager), "Focus")]
@@ -280,6 +329,56 @@ internal static class ProductSupplementHandler {
   private static bool Shown(SerializableControl control) =>
     control != null && control && control.Visible && control.Alpha > 0 &&
     control.gameObject.activeInHierarchy;
+
+  /// <summary>
+  /// Appends the restock days shown by the row's restock icon.
+  /// </summary>
+  internal static string DecorateRow(SerializableControl row, string label) =>
+    label + ReadRestock(row);
+
+  /// <summary>
+  /// Appends the category and restock days shown by the icons of the details panel, the body's
+  /// parent.
+  /// </summary>
+  internal static string DecorateDetails(TextSpriteControl body, string label) {
+    var category = ProductCategoryHandler.Read(body.ParentControl);
+    if(!string.IsNullOrEmpty(category))
+      label += Loc.Get("product_row_category", category);
+    return label + ReadRestock(body.ParentControl);
+  }
+
+  /// <summary>
+  /// No shown restock icon adds nothing. A shown icon that cannot be read adds the unreadable
+  /// text, and is logged once per icon.
+  /// </summary>
+  private static string ReadRestock(SerializableControl control) {
+    var icon = FindIcon(control, "item_onsaleday");
+    if(icon == null) return string.Empty;
+    if(ProductRestockFormatter.TryFormat(
+        icon._file, icon._frame, icon._playing, out var restock))
+      return restock;
+    if(UnreadableIcons.Add(GameAccess.PointerOf(icon)))
+      DebugLogger.Warning("Product restock icon has no readable still frame; frame=" +
+        icon._frame + ";playing=" + icon._playing);
+    return Loc.Get("product_restock_unreadable");
+  }
+
+  /// <summary>
+  /// The first shown sprite of this sheet inside the control, in child order. Product rows inside
+  /// it are not searched, so a panel never reads a row's icon.
+  /// </summary>
+  internal static SpriteControl FindIcon(SerializableControl control, string file) {
+    if(control == null) return null;
+    for(var position = 0; control.GetDetached(position) is { } child; position++) {
+      var sprite = child.TryCast<SpriteControl>();
+      if(sprite?._file == file && Shown(sprite)) return sprite;
+      if(ProductNavigationHandler.IsProductRow(child)) continue;
+      var nested = FindIcon(child, file);
+      if(nested != null) return nested;
+    }
+    return null;
+  }
+
   internal static void Reset() {
     UnreadableIcons.Clear();
   }

@@ -58,6 +58,9 @@ namespace Il2CppNVLMaker
     public class SpriteControl : ClickableControl
     {
         public string _file { get; set; } = "";
+        /// <summary>The frame of the sprite sheet that shows, and whether the sheet plays as an animation.</summary>
+        public int _frame { get; set; }
+        public bool _playing { get; set; }
     }
 
     public class ButtonControl : ClickableControl
