@@ -62,6 +62,29 @@ internal static partial class EndingSummaryNavigationHandler
 		return true;
 	}
 
+	internal static bool IsRow(SerializableControl? row)=>row!=null&&KnownRows.ContainsKey(GameAccess.PointerOf(row));
+
+	/// <summary>
+	/// Award rows of the free ending are the navigable controls directly under container 3100, in
+	/// index order, each read from name 10001 and value 10002. False when the container or any
+	/// award text is missing; rows, when given, receive the awards.
+	/// </summary>
+	private static bool ReadFreeRows(InputManager input,SerializableControl root,List<SerializableControl>? rows)
+	{
+		SerializableControl? container=input._controller.GetSprite(3100);
+		if(!Shown(container,root))return false;
+		List<SerializableControl> awards=new();
+		foreach(SerializableControl control in input._navs)
+			if(control!=null&&GameAccess.PointerOf(control.ParentControl)==GameAccess.PointerOf(container)&&
+				Shown(control,root)&&input.IsValidNav(control))awards.Add(control);
+		awards.Sort((left,right)=>left.Index.CompareTo(right.Index));
+		foreach(SerializableControl award in awards)
+			if(ReadText(award.GetDetachedByIndex(10001)?.TryCast<TextSpriteExControl>(),root).Length==0||
+				ReadText(award.GetDetachedByIndex(10002)?.TryCast<TextSpriteExControl>(),root).Length==0)return false;
+		rows?.AddRange(awards);
+		return true;
+	}
+
 	private static string Read(Controller c,int index,SerializableControl root)
 		=>ReadText(c.GetSprite(index)?.TryCast<TextSpriteExControl>(),root);
 

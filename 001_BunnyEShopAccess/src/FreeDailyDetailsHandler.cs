@@ -86,6 +86,53 @@ internal static class FreeDailyDetailsHandler
 		}
 	}
 
+	/// <summary>
+	/// Follows the sales-details layer 7000 that Open started. Once the layer is gone and the report
+	/// is current again, the captured events are put back and focus returns to the anchor.
+	/// </summary>
+	internal static void Update(InputManager input)
+	{
+		if(!_pending)return;
+		// Without the report there is nothing to return to.
+		if(_report==null||!_report){ClearPending();return;}
+		SerializableControl? layer=input._controller.GetSprite(7000);
+		// A destroyed Unity object compares equal to null, so only a layer never seen is awaited here.
+		if(_details is null)
+		{
+			if(layer!=null&&layer)_details=layer;
+			return;
+		}
+		if((_details&&GameAccess.PointerOf(layer)==GameAccess.PointerOf(_details))||
+			!FreeDailyReportNavigationHandler.IsCurrent(input))return;
+		Controller controller=input._controller;
+		bool restored=true;
+		foreach(KeyValuePair<string,ScriptDictionary?> saved in LocalEvents)
+			restored&=Restore(controller,saved.Key,saved.Value);
+		foreach(var saved in _systemEvents!)
+			restored&=Restore(controller,saved.Key,saved.Value?.TryCast<ScriptDictionary>());
+		bool entered=_anchor!=null&&input.EnterNav(_anchor);
+		DebugLogger.Log(LogCategory.Handler,"FreeDailyDetails",
+			$"Closed native report_detail;restored={restored};entered={entered}");
+		ClearPending();
+		if(restored&&entered)return;
+		DebugLogger.Warning("The free daily report could not be fully restored after its sales details.");
+		ScreenReader.Say(Loc.Get("free_daily_details_failed"),interrupt:true);
+	}
+
+	/// <summary>
+	/// Writes a captured descriptor back into the live event. An event that was absent is disabled
+	/// if it has appeared since; one that has disappeared cannot be restored.
+	/// </summary>
+	private static bool Restore(Controller controller,string name,ScriptDictionary? saved)
+	{
+		ScriptDictionary? current=controller.GetEvent(name)?.TryCast<ScriptDictionary>();
+		if(current==null)return saved==null;
+		if(saved==null){current["enable"]=ScriptData.False.Cast<IScriptValue>();return true;}
+		if(GameAccess.PointerOf(current)==GameAccess.PointerOf(saved))return true;
+		foreach(var entry in saved)current[entry.Key]=entry.Value;
+		return true;
+	}
+
 	internal static void Destroying(SerializableControl row)
 	{
 		if(!IsAnchor(row))return;

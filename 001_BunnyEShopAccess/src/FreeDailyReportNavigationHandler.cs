@@ -295,6 +295,9 @@ internal static partial class FreeDailyReportNavigationHandler
         return true;
     }
 
+    internal static bool IsInformation(Il2CppNVLMaker.SerializableControl row) =>
+        row is not null && Information.ContainsKey(GameAccess.PointerOf(row));
+
     internal static bool OwnsInformation(Il2CppNVLMaker.InputManager input) =>
         IsInformation(input._focus) &&
         TryGetPage(input, out _, out _);

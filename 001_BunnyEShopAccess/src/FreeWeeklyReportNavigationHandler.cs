@@ -183,6 +183,9 @@ internal static partial class FreeWeeklyReportNavigationHandler
         return false;
     }
 
+    internal static bool IsInformation(SerializableControl? row) =>
+        row is not null && Information.ContainsKey(GameAccess.PointerOf(row));
+
     internal static bool OwnsInformation(InputManager input) =>
         IsInformation(input._focus) && TryGetPage(input, out _, out _);
 

@@ -15,6 +15,7 @@ namespace BunnyEShopAccess
         private static SpriteControl _heading;
         private static IntPtr _activePage;
         private static DateTime _nextRefresh;
+        private static readonly TimeSpan RefreshInterval = TimeSpan.FromMilliseconds(100);
         /// <summary>
         /// The Unity liveness check and Alpha &gt; 0 make destroyed or faded controls count as
         /// absent.
@@ -55,6 +56,56 @@ namespace BunnyEShopAccess
         private static bool IsCurrent(InputManager input) =>
             TryGetPage(input, out SerializableControl page, out _, out _, out _) && GameAccess.PointerOf(page) == GameAccess.PointerOf(_page);
 
+        /// <summary>
+        /// Polls the page at most every 100 ms, collects the item buttons under list 7102 in index
+        /// order and enters the heading once per page.
+        /// </summary>
+        internal static void Update(GameAccess access, InputManager input)
+        {
+            if (DateTime.UtcNow < _nextRefresh) return;
+            _nextRefresh = DateTime.UtcNow.Add(RefreshInterval);
+            if (!TryGetPage(input, out SerializableControl page, out _, out SerializableControl list, out SpriteControl heading))
+            {
+                // _activePage is kept, so a page that was only covered is not entered again.
+                Rows.Clear(); _page = null; _heading = null;
+                return;
+            }
+            _page = page; _heading = heading;
+            Rows.Clear();
+            foreach (SerializableControl control in input._navs)
+            {
+                ButtonControl row = control?.TryCast<ButtonControl>();
+                if (Shown(row) && input.IsValidNav(row) && GameAccess.PointerOf(row) != GameAccess.PointerOf(list) &&
+                    TitlePageNavigationHandler.BelongsTo(row, list)) Rows.Add(row);
+            }
+            Rows.Sort((left, right) => left.Index.CompareTo(right.Index));
+            if (GameAccess.PointerOf(page) == _activePage) return;
+            _activePage = GameAccess.PointerOf(page);
+            bool entered = input.EnterNav(_heading);
+            DebugLogger.Log(LogCategory.Handler, "HarvestReport", $"Initial heading;root={page.UID};rows={Rows.Count};entered={entered}");
+            if (!entered)
+            {
+                DebugLogger.Warning("The native harvest heading could not receive focus.");
+                ScreenReader.Say(Loc.Get("harvest_focus_failed"), true);
+            }
+        }
+
+        /// <summary>
+        /// The heading first, then the item rows in index order, and the return button last.
+        /// </summary>
+        internal static void SelectScope(InputManager input, List<SerializableControl> controls)
+        {
+            if (!TryGetPage(input, out SerializableControl page, out ButtonControl back, out _, out _) ||
+                GameAccess.PointerOf(page) != GameAccess.PointerOf(_page)) return;
+            controls.Clear();
+            controls.Add(_heading);
+            foreach (ButtonControl row in Rows) if (row && input.IsValidNav(row)) controls.Add(row);
+            controls.Add(back);
+        }
+
+        internal static bool IsHeading(SerializableControl control) =>
+            control is not null && _heading is not null && GameAccess.PointerOf(control) == GameAccess.PointerOf(_heading);
+
         internal static bool IsInformation(SerializableControl control)
         {
             IntPtr pointer = GameAccess.PointerOf(control);
@@ -91,6 +142,18 @@ namespace BunnyEShopAccess
             UnreadableRows.Remove(pointer);
             label = Loc.Get("harvest_row", itemName, itemQuantity);
             return true;
+        }
+
+        /// <summary>
+        /// Focus leaves a destroyed heading or row, which is then forgotten.
+        /// </summary>
+        internal static void Destroying(SerializableControl control)
+        {
+            if (!IsInformation(control)) return;
+            InputManager input = control._controller?.GetInput();
+            if (input is not null && GameAccess.PointerOf(input._focus) == GameAccess.PointerOf(control)) input.CancelNav();
+            if (IsHeading(control)) _heading = null;
+            Rows.RemoveAll(row => GameAccess.PointerOf(row) == GameAccess.PointerOf(control));
         }
 
         internal static void Reset()

@@ -72,6 +72,52 @@ namespace BunnyEShopAccess
                 GameAccess.PointerOf(page) == GameAccess.PointerOf(_page);
         }
 
+        internal static bool IsBody(SerializableControl control) =>
+            control is not null && _body is not null &&
+            GameAccess.PointerOf(control) == GameAccess.PointerOf(_body);
+
+        /// <summary>
+        /// Takes a newly opened page once and selects its first row. While another modal covers
+        /// the page it is suspended, and on its return the same position is selected again.
+        /// </summary>
+        internal static void Update(InputManager input)
+        {
+            // A destroyed page leaves nothing to follow.
+            if (_initialized && !_page)
+            {
+                Reset();
+                return;
+            }
+            if (!TryGetPage(input, out var page, out var body, out var back))
+            {
+                if (_initialized)
+                    _suspended = true;
+                return;
+            }
+            if (_initialized && GameAccess.PointerOf(page) == GameAccess.PointerOf(_page))
+            {
+                if (_suspended)
+                {
+                    _suspended = false;
+                    Select(input, _returnSelected ? ContentCount : _row);
+                }
+                return;
+            }
+            var view = body.GetComponentInChildren<SalesReportDetailPrefab>();
+            if (view is null || !view || view.scroll_setting?.scroller is null)
+            {
+                ReportFailure();
+                return;
+            }
+            _page = page;
+            _body = body;
+            _view = view;
+            _back = back;
+            _initialized = true;
+            _suspended = false;
+            Select(input, 0);
+        }
+
         /// <summary>
         /// At least 1, so an empty report still has one body row. For example, 5 cells give rows 0
         /// to 4 and the return position 5; 0 cells give row 0 and return position 1.

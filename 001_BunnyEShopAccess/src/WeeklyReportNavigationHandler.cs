@@ -142,6 +142,9 @@ internal static partial class WeeklyReportNavigationHandler
     private static void Remember(SerializableControl row) =>
         KnownRows[GameAccess.PointerOf(row)] = row;
 
+    internal static bool IsInformation(SerializableControl? control) =>
+        control is not null && KnownRows.ContainsKey(GameAccess.PointerOf(control));
+
     internal static bool OwnsInput(InputManager input) =>
         TryGetPage(input, out _, out _);
 

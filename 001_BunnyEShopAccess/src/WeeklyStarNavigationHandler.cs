@@ -46,6 +46,76 @@ internal static partial class WeeklyStarNavigationHandler
         row is not null && row && row.Visible && row.Alpha >= 1f &&
         row.gameObject.activeInHierarchy;
 
+    /// <summary>
+    /// The star panel 2501, quest or result artwork, inside the topmost modal, whether or not its
+    /// rows are ready yet.
+    /// </summary>
+    internal static bool TryGetSurface(InputManager input, out SpriteControl page)
+    {
+        page = null;
+        if (input._controller is null || input._modals is null || input._modals.Count == 0 ||
+            NativeExitPopupHandler.BlocksGameplay(input)) return false;
+        var panel = input._controller.GetSprite(2501)?.TryCast<SpriteControl>();
+        if (panel is null || !panel ||
+            panel._file?.StartsWith("dlc_weekly_star_panel", StringComparison.Ordinal) != true) return false;
+        // The panel or one of its parents must be the topmost modal.
+        for (SerializableControl layer = panel; layer is not null && layer; layer = layer.ParentControl)
+        {
+            if (layer.UID != input._modals[^1]) continue;
+            page = panel;
+            return true;
+        }
+        return false;
+    }
+
+    /// <summary>
+    /// The surface once the script is idle and every row its labels read is shown with text, the
+    /// result page with state sprites 2522 to 2524, and a confirm button: next page 2503, or else
+    /// 2502.
+    /// </summary>
+    internal static bool TryGetPage(InputManager input, out SpriteControl page, out ButtonControl confirm)
+    {
+        page = null;
+        confirm = null;
+        if (!TryGetSurface(input, out var panel) || !input.EnableNavigation || input._navs is null)
+            return false;
+        var controller = input._controller;
+        if (controller._executor is null || !controller._executor.IsStable() ||
+            controller._waiter?._waiting is not null || !Shown(panel)) return false;
+        var result = panel._file == "dlc_weekly_star_panel_result";
+        foreach (var index in result ? ProgressOrder : QuestOrder)
+        {
+            var row = controller.GetSprite(index);
+            if (!Shown(row) || !input.IsValidNav(row) || !TitlePageNavigationHandler.BelongsTo(row, panel))
+                return false;
+            // The panel is the quest heading and has no text of its own.
+            if (index == 2501) continue;
+            // A goal spans index to index + 2; a progress row spans index and index + 1.
+            var span = result ? (index is 2514 or 2516 or 2518 ? 2 : 1) : (index == 2512 ? 1 : 3);
+            for (var offset = 0; offset < span; offset++)
+            {
+                var text = controller.GetSprite(index + offset)?.TryCast<TextSpriteExControl>();
+                if (!Shown(text) || !TitlePageNavigationHandler.BelongsTo(text, panel) ||
+                    SystemTipSubtitleHandler.Read(text).Length == 0) return false;
+            }
+            if (span == 2 && !Shown(controller.GetSprite(2522 + (index - 2514) / 2)?.TryCast<SpriteControl>()))
+                return false;
+        }
+        foreach (var index in new[] { 2503, 2502 })
+        {
+            var button = controller.GetSprite(index)?.TryCast<ButtonControl>();
+            if (!Shown(button) || !input.IsValidNav(button) || !TitlePageNavigationHandler.BelongsTo(button, panel))
+                continue;
+            page = panel;
+            confirm = button;
+            return true;
+        }
+        return false;
+    }
+
+    internal static bool IsInformation(SerializableControl row) =>
+        row is not null && Information.ContainsKey(GameAccess.PointerOf(row));
+
     internal static void Update(InputManager input)
     {
         // A destroyed Unity object tests false, so the stale page is dropped and can be entered
