@@ -18,6 +18,49 @@ internal static class FreeResearchInvestmentHandler
             out var save,
             out var confirm) && !confirm;
 
+    /// <summary>
+    /// Left or Right on the 2314 row goes to the screen's native key event, which the game uses to
+    /// change the investment; the mod's navigation no longer passes these keys on. A missing or
+    /// refused event is announced.
+    /// </summary>
+    internal static void HandleHorizontal(Il2CppNVLMaker.InputManager input)
+    {
+        if (!UnityEngine.Application.isFocused ||
+            MenuBoundaryNavigationHandler.HasModifier() || !OwnsInput(input)) return;
+        var left = UnityEngine.Input.GetKeyDown(UnityEngine.KeyCode.LeftArrow);
+        var right = UnityEngine.Input.GetKeyDown(UnityEngine.KeyCode.RightArrow);
+        if (left == right || UnityEngine.Input.GetKey(UnityEngine.KeyCode.UpArrow) ||
+            UnityEngine.Input.GetKey(UnityEngine.KeyCode.DownArrow)) return;
+        var param = new Il2CppNVLMaker.ScriptDictionary();
+        param["key"] = Il2CppNVLMaker.ScriptData.Create(left ? "Left" : "Right");
+        var controller = input._controller;
+        var sent = controller.GetEvent("joykeydown") != null &&
+            controller.SendEvent("joykeydown", param);
+        DebugLogger.Log(LogCategory.Handler, "FreeResearch",
+            $"investment key={(left ? "Left" : "Right")};sent={sent}");
+        if (sent) return;
+        DebugLogger.Warning("The native research investment could not be adjusted.");
+        ScreenReader.Say(Loc.Get("free_research_adjust_failed"), true);
+    }
+
+    /// <summary>
+    /// Speaks the new 2315 amount once the page is ready again. The change is dropped when
+    /// focus has left the 2314 row.
+    /// </summary>
+    internal static void Update(Il2CppNVLMaker.InputManager input)
+    {
+        if (_changed == null) return;
+        if (input._focus?.Index != 2314)
+        {
+            _changed = null;
+            return;
+        }
+        if (!OwnsInput(input)) return;
+        var text = _changed;
+        _changed = null;
+        ScreenReader.Say(SystemTipSubtitleHandler.Read(text), true);
+    }
+
     internal static void TextApplied(
         Il2CppNVLMaker.TextSpriteExControl text)
     {

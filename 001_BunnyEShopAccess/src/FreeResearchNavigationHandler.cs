@@ -82,6 +82,48 @@ internal static partial class FreeResearchNavigationHandler
     }
 
     /// <summary>
+    /// Finds the research frame on the topmost page before it is ready: the project frame 2501
+    /// under page 2500, or the research submenu frame 2301 under page 2300, both only with the
+    /// free mode HUD present. TryGetPage adds the readiness checks.
+    /// </summary>
+    internal static bool TryGetSurface(InputManager input,
+        out SpriteControl surface, out bool projects)
+    {
+        surface = null;
+        projects = false;
+        Controller controller = input._controller;
+        if (controller == null || input._modals == null ||
+            input._modals.Count == 0 ||
+            NativeExitPopupHandler.BlocksGameplay(input) ||
+            !HasFreeModeHud(controller))
+        {
+            return false;
+        }
+        int top = input._modals[input._modals.Count - 1];
+        SerializableControl page = controller.GetSprite(2500);
+        bool onProjects = page != null && page.UID == top;
+        if (!onProjects) page = controller.GetSprite(2300);
+        SpriteControl frame = controller.GetSprite(onProjects ? 2501 : 2301)
+            ?.TryCast<SpriteControl>();
+        // The shared submenu frame counts only with the research title, so other submenus keep
+        // native handling.
+        if (page == null || page.UID != top || frame == null ||
+            GameAccess.PointerOf(frame.ParentControl) != GameAccess.PointerOf(page) ||
+            frame._file != (onProjects ? "dlc_research_project_frame" : "edu_submenu_frame") ||
+            (!onProjects && frame.GetDetachedByIndex(20001)?.TryCast<SpriteControl>()?._file !=
+                "edu_submenu_title_research"))
+        {
+            return false;
+        }
+        surface = frame;
+        projects = onProjects;
+        return true;
+    }
+
+    internal static bool IsInformation(SerializableControl row) =>
+        row != null && Information.ContainsKey(GameAccess.PointerOf(row));
+
+    /// <summary>
     /// Succeeds only when every expected control and action is present. Any other screen that
     /// reuses these indices is left to native navigation.
     /// </summary>

@@ -69,6 +69,29 @@ namespace BunnyEShopAccess
         }
 
         /// <summary>
+        /// The city frame 7001 under page 7000, the topmost modal, with its selplace_return button
+        /// 7009. It does not check whether the page is ready for input.
+        /// </summary>
+        private static bool Surface(InputManager input, out SpriteControl surface)
+        {
+            surface = null;
+            var controller = input._controller;
+            if (controller is null || input._modals is null || input._modals.Count == 0
+                || NativeExitPopupHandler.BlocksGameplay(input))
+                return false;
+            var page = controller.GetSprite(7000);
+            var frame = controller.GetSprite(7001)?.TryCast<SpriteControl>();
+            var back = controller.GetSprite(7009)?.TryCast<ButtonControl>();
+            if (page is null || !page || input._modals[input._modals.Count - 1] != page.UID
+                || frame is null || !frame || GameAccess.PointerOf(frame.ParentControl) != GameAccess.PointerOf(page)
+                || back is null || !back || GameAccess.PointerOf(back.ParentControl) != GameAccess.PointerOf(frame)
+                || back.OnClick?.AsString() != "selplace_return")
+                return false;
+            surface = frame;
+            return true;
+        }
+
+        /// <summary>
         /// Every condition must hold in the same frame: select_place on top, a stable executor,
         /// nothing waiting, no popup, and all native rows and actions in place. Frame stays null
         /// unless all pass.

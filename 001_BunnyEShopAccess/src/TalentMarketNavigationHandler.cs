@@ -63,6 +63,49 @@ internal static partial class TalentMarketNavigationHandler
         return ActionKey(row);
     }
 
+    /// <summary>
+    /// The talent-market root: frame 2001 under owner 2000, the topmost modal, in a place_sanhe
+    /// scene whose cards 2002, 2003 and 2011 carry the market artwork. Readiness is left to Page.
+    /// </summary>
+    private static bool Surface(InputManager input, out SerializableControl? root)
+    {
+        root = null;
+        if (input._controller is null || input._modals is null || input._modals.Count == 0 ||
+            NativeExitPopupHandler.BlocksGameplay(input) || !HasContext(input, "place_sanhe")) return false;
+        var owner = input._controller.GetSprite(2000);
+        var frame = input._controller.GetSprite(2001);
+        if (owner is null || !owner || owner.UID != input._modals[^1] || frame is null || !frame ||
+            GameAccess.PointerOf(frame.ParentControl) != GameAccess.PointerOf(owner)) return false;
+        foreach (var index in new[] { 2002, 2003, 2011 })
+            if (TalentMarketLabelPolicy.ArtworkKey(input._controller.GetSprite(index)
+                ?.GetDetachedByIndex(10001)?.TryCast<SpriteControl>()?._file!) is null) return false;
+        root = frame;
+        return true;
+    }
+
+    /// <summary>
+    /// The root is ready: a stable executor with no wait or popup, the root shown and navigable,
+    /// and each card shown inside it with a recognised action or sold-out artwork.
+    /// </summary>
+    private static bool Page(InputManager input, out SerializableControl? root)
+    {
+        if (!Surface(input, out root) || !input.EnableNavigation || input._navs is null ||
+            !input._controller._executor.IsStable() || input._controller._waiter?._waiting is not null ||
+            input._controller._popupMgr?.IsShowing() == true || !Shown(root) || !input.IsValidNav(root!))
+            return false;
+        foreach (var index in new[] { 2002, 2003, 2011 })
+        {
+            var card = input._controller.GetSprite(index);
+            if (!Shown(card) || !TitlePageNavigationHandler.BelongsTo(card, root) || CardKey(card) is null)
+                return false;
+        }
+        return true;
+    }
+
+    /// <summary>True for a row cached as read-only information; destroyed rows never match.</summary>
+    internal static bool IsInformation(SerializableControl? row) =>
+        row is not null && row && _information.ContainsKey(GameAccess.PointerOf(row));
+
     /// <summary>Identifies the turn-in outcome this handler must not fall back to.</summary>
     internal static bool IsResult(InputManager input) =>
         Surface(input, out _) &&

@@ -55,6 +55,76 @@ internal static partial class WeekendNavigationHandler
     private static bool Shown(SerializableControl? row) =>
         row is not null && (bool)row && row.Visible && row.Alpha >= 1 && row.gameObject.activeInHierarchy;
 
+    // Card artwork: a locked card's own image, otherwise the button's image 10001.
+    private static string? Image(SerializableControl row) =>
+        row.TryCast<ButtonControl>() is { } button
+            ? button.GetDetachedByIndex(10001)?.TryCast<SpriteControl>()?._file
+            : row.TryCast<SpriteControl>()?._file;
+
+    // Page 2000 must be the topmost modal and hold heading 2022 and the five Sunday cards.
+    private static bool Surface(InputManager input, out SerializableControl? page)
+    {
+        page = null;
+        var controller = input._controller;
+        if (controller is null || input._modals is null || input._modals.Count == 0 ||
+            NativeExitPopupHandler.BlocksGameplay(input)) return false;
+        var root = controller.GetSprite(2000);
+        if (root is null || !root || input._modals[^1] != root.UID) return false;
+        foreach (var uid in new[] { 2022, 2002, 2003, 2004, 2005, 2006 })
+        {
+            var row = controller.GetSprite(uid);
+            if (row is null || !TitlePageNavigationHandler.BelongsTo(row, root) ||
+                (uid != 2022 && !WeekendLabelPolicy.TryGetCard(Image(row), out _, out _))) return false;
+        }
+        page = root;
+        return true;
+    }
+
+    // Ready once the executor is idle, nothing waits, no popup shows and every row is fully shown.
+    private static bool Page(InputManager input, out SerializableControl? page)
+    {
+        if (!Surface(input, out page) || !input.EnableNavigation || input._navs is null ||
+            !input._controller._executor.IsStable() || input._controller._waiter?._waiting is not null ||
+            input._controller._popupMgr?.IsShowing() == true) return false;
+        foreach (var uid in new[] { 2022, 2002, 2003, 2004, 2005, 2006 })
+            if (!Shown(input._controller.GetSprite(uid))) return false;
+        return true;
+    }
+
+    internal static bool IsInformation(SerializableControl? row) =>
+        row is not null && (bool)row && _information.ContainsKey(GameAccess.PointerOf(row));
+
+    /// <summary>
+    /// Heading, locked cards and action cards of the live page. An action card reads its activity
+    /// only when its click sets f.sunday_action to the card and its hover hint names it; otherwise
+    /// the activity is reported as unreadable.
+    /// </summary>
+    internal static bool TryGetLabel(SerializableControl row, out string label)
+    {
+        label = string.Empty;
+        if (!row || row._controller is null || !Page(row._controller.GetInput(), out var page) ||
+            !TitlePageNavigationHandler.BelongsTo(row, page) || !Shown(row)) return false;
+        if (row.Index == 2022)
+        {
+            label = Loc.Get("weekend_heading");
+            return true;
+        }
+        var image = Image(row);
+        if (!WeekendLabelPolicy.TryGetCard(image, out var name, out var activity)) return false;
+        if (Locked(row))
+        {
+            label = Loc.Get("weekend_locked", name);
+            return true;
+        }
+        if (row.TryCast<ButtonControl>() is not { } button) return false;
+        var action = button.OnClick?.TryCast<ScriptArray>();
+        label = action is { Count: >= 4 } && WeekendLabelPolicy.IsAction(image,
+            action[0]?.AsString(), action[1]?.AsString(), action[2]?.AsString(),
+            action[3]?.AsString(), button.OnEnter?.AsString())
+            ? activity : Loc.Get("weekend_hint_unavailable", name);
+        return true;
+    }
+
     // Only Sunday's live page may be waiting for its one-time heading entry.
     internal static bool IsPending(InputManager input) =>
         Surface(input, out var page) && !Page(input, out page);
