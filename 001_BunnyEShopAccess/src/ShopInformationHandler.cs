@@ -99,6 +99,97 @@ namespace BunnyEShopAccess
         }
 
         /// <summary>
+        /// Rows are rebuilt every frame while the main page is shown. Right arrow opens the view:
+        /// the focused native action becomes the return row and focus enters the first row. Leaving
+        /// the main page, or a rebuilt one, drops the view.
+        /// </summary>
+        internal static void Update(GameAccess access, InputManager input)
+        {
+            _access = access;
+            if (!TryGetMainPage(input, out var page))
+            {
+                if (_page is not null) Reset();
+                return;
+            }
+            if (GameAccess.PointerOf(page) != GameAccess.PointerOf(_page)) Reset();
+            _page = page;
+            if (_informationActive || !Application.isFocused || MenuBoundaryNavigationHandler.HasModifier() ||
+                !Input.GetKeyDown(KeyCode.RightArrow) || IsInformation(input._focus))
+            {
+                RefreshRows(input);
+                return;
+            }
+            _returnAction = input._focus;
+            _informationActive = true;
+            RefreshRows(input);
+            var entered = Rows.Count > 0 && input.EnterNav(Rows[0].Control);
+            DebugLogger.Log(LogCategory.Handler, "ShopInformation",
+                $"open={entered};navigation={input.GetNav()}");
+            // The view stays open, so Home still reaches its first row.
+            if (!entered) ReportFailure();
+        }
+
+        /// <summary>
+        /// While the view is open on the main page, navigation holds only its rows, in reading
+        /// order.
+        /// </summary>
+        internal static void SelectGroup(InputManager input, List<SerializableControl> controls)
+        {
+            if (!_informationActive || !TryGetMainPage(input, out _)) return;
+            controls.Clear();
+            foreach (var row in Rows) controls.Add(row.Control);
+        }
+
+        /// <summary>
+        /// The heading and the return row read their label alone; every other row reads "label,
+        /// value" through shop_value.
+        /// </summary>
+        internal static bool TryGetLabel(SerializableControl control, out string label)
+        {
+            label = string.Empty;
+            var pointer = GameAccess.PointerOf(control);
+            if (pointer == IntPtr.Zero) return false;
+            foreach (var row in Rows)
+            {
+                if (GameAccess.PointerOf(row.Control) != pointer ||
+                    (row.Kind == InfoKind.Return && !_informationActive)) continue;
+                label = row.Kind switch
+                {
+                    InfoKind.Heading or InfoKind.Return => Loc.Get(row.Label),
+                    InfoKind.WeeklyIncome => Loc.Get("shop_value", Loc.Get(row.Label),
+                        ShopWeeklyIncomeHandler.Read(row.Control)),
+                    _ => Loc.Get("shop_value", Loc.Get(row.Label), ReadValue(row))
+                };
+                return true;
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// A digit row reads the images drawn inside its control; any other row reads its HUD
+        /// text. An unreadable digit row warns once until it reads again.
+        /// </summary>
+        private static string ReadValue(InfoRow row)
+        {
+            if (row.DigitPrefix == null)
+                return EducationStatusHandler.ReadHud(row.Control._controller, _page, row.Control.Index);
+            var pointer = GameAccess.PointerOf(row.Control);
+            var glyphs = new List<(float X, string File)>();
+            foreach (var sprite in _access.FindAll<SpriteControl>())
+                if (GameAccess.PointerOf(sprite) != pointer && sprite.Visible && sprite.Alpha > 0 &&
+                    sprite.gameObject.activeInHierarchy && TitlePageNavigationHandler.BelongsTo(sprite, row.Control))
+                    glyphs.Add((sprite.transform.position.x, sprite._file));
+            if (HudDigitFormatter.TryRead(glyphs, row.DigitPrefix, out var digits))
+            {
+                UnreadableDigits.Remove(pointer);
+                return digits;
+            }
+            if (UnreadableDigits.Add(pointer))
+                DebugLogger.Warning($"The shop information digits are unreadable: index={row.Control.Index}.");
+            return Loc.Get("shop_unreadable_value");
+        }
+
+        /// <summary>
         /// Compares native pointers so different managed wrappers of one control still match. A
         /// null control gives pointer zero and never matches.
         /// </summary>
@@ -134,6 +225,16 @@ namespace BunnyEShopAccess
                 !Application.isFocused || MenuBoundaryNavigationHandler.HasModifier()) return;
             if (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter))
                 RestoreAction(input);
+        }
+
+        /// <summary>
+        /// Escape closes only an open view on the main page, and the press is consumed then.
+        /// </summary>
+        internal static bool CancelPane(InputManager input)
+        {
+            if (!_informationActive || !TryGetMainPage(input, out _)) return false;
+            RestoreAction(input);
+            return true;
         }
 
         /// <summary>

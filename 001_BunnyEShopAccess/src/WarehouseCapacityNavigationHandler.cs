@@ -86,7 +86,7 @@ internal static partial class WarehouseCapacityNavigationHandler
         {
             _lastFocus = null;
         }
-        else if (input.IsInformation(input._focus))
+        else if (IsInformation(input._focus))
         {
             _lastFocus = input._focus;
         }
@@ -96,7 +96,7 @@ internal static partial class WarehouseCapacityNavigationHandler
         {
             // Focus is restored only when it has left the information row, and only once per
             // entry.
-            if (!input.IsInformation(input._focus) && !_restoreAttempted)
+            if (!IsInformation(input._focus) && !_restoreAttempted)
             {
                 _restoreAttempted = true;
                 RestoreFocus(input);
@@ -108,6 +108,40 @@ internal static partial class WarehouseCapacityNavigationHandler
         _lastFocus = null;
         _restoreAttempted = false;
         input.EnterNav(input._controller.GetSprite(2301));
+    }
+    /// <summary>
+    /// Runs in the late phase, after the game's own navigation, so a live page is entered once
+    /// through its capacity frame.
+    /// </summary>
+    internal static void Update(InputManager input) => EnsureEntered(input);
+    /// <summary>
+    /// Only a frame that Prepend stored counts; a null or dead control has pointer zero and never
+    /// does.
+    /// </summary>
+    internal static bool IsInformation(SerializableControl? control) =>
+        KnownRows.ContainsKey(GameAccess.PointerOf(control));
+    /// <summary>
+    /// The capacity is read only while focus rests on a remembered frame.
+    /// </summary>
+    internal static bool TryGetLabel(SerializableControl control, out string label)
+    {
+        label = string.Empty;
+        var input = control._controller?.GetInput();
+        if (input is null || !IsInformation(control) || !OwnsRemembered(input)) return false;
+        label = WarehouseCapacityStatusHandler.Read(input);
+        return true;
+    }
+    internal static void Destroying(SerializableControl row)
+    {
+        // Forgetting the destroyed page lets a rebuilt page be entered again, even at a reused
+        // pointer.
+        if (GameAccess.PointerOf(row) == GameAccess.PointerOf(_enteredFrame)) _enteredFrame = null;
+        if (!IsInformation(row)) return;
+        var input = row._controller?.GetInput();
+        // Native focus is dropped before the focused frame is destroyed.
+        if (input is not null && GameAccess.PointerOf(input._focus) == GameAccess.PointerOf(row))
+            input.CancelNav();
+        KnownRows.Remove(GameAccess.PointerOf(row));
     }
     internal static void RestoreFocus(InputManager input)
     {
