@@ -33,6 +33,46 @@ internal static partial class CustomShopNavigationHandler
         row != null && row && row.Visible && row.Alpha > 0 && row.gameObject.activeInHierarchy;
 
     /// <summary>
+    /// The custom-shop frame 7001 sits directly under page 7000, which must be the topmost modal.
+    /// Readiness is not checked here.
+    /// </summary>
+    private static bool TryGetSurface(InputManager input, out SpriteControl frame)
+    {
+        frame = null;
+        if (input._controller == null || input._modals == null || input._modals.Count == 0) return false;
+        var page = input._controller.GetSprite(7000);
+        var candidate = input._controller.GetSprite(7001)?.TryCast<SpriteControl>();
+        if (page == null || !page || candidate == null || !candidate || candidate._file != "dlc_shoptype_self_frame" ||
+            GameAccess.PointerOf(candidate.ParentControl) != GameAccess.PointerOf(page) ||
+            input._modals[input._modals.Count - 1] != page.UID) return false;
+        frame = candidate;
+        return true;
+    }
+
+    /// <summary>
+    /// The frame is the page root once it is fully shown and navigable, the executor is idle,
+    /// nothing waits, and the three footer buttons are navigable under it.
+    /// </summary>
+    private static bool TryGetPage(InputManager input, out SerializableControl root)
+    {
+        root = null;
+        if (!TryGetSurface(input, out var frame) || !input.EnableNavigation || input._navs == null ||
+            !Shown(frame) || frame.Alpha < 1f || !input.IsValidNav(frame) || !input._controller._executor.IsStable() ||
+            input._controller._waiter?._waiting != null) return false;
+        foreach (var index in new[] { 7502, 7503, 7504 })
+        {
+            var button = input._controller.GetSprite(index);
+            if (!Shown(button) || ActionKey(button) == null || !input.IsValidNav(button) ||
+                !TitlePageNavigationHandler.BelongsTo(button, frame)) return false;
+        }
+        root = frame;
+        return true;
+    }
+
+    internal static bool IsInformation(SerializableControl row) =>
+        row != null && Information.ContainsKey(GameAccess.PointerOf(row));
+
+    /// <summary>
     /// Pending covers the gap where the surface exists but its page does not yet. The
     /// UpdateNavigation patch suppresses native navigation during that gap.
     /// </summary>

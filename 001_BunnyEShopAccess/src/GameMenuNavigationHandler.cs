@@ -130,6 +130,141 @@ internal static class GameMenuNavigationHandler
         return false;
     }
 
+    /// <summary>
+    /// The virtual save row is carried by the menu's button container 7100, which is not a menu
+    /// button itself. It exists only while the container can take focus.
+    /// </summary>
+    private static bool TryGetVirtualRow(InputManager input, out SerializableControl? root,
+        out ButtonControl? load)
+    {
+        _virtualSave = TryGetMenu(input, out root, out load, out _) &&
+            load!.ParentControl is { } container && input.IsValidNav(container) ? container : null;
+        return _virtualSave is not null;
+    }
+
+    private static bool EnterVirtualRow(InputManager input)
+    {
+        if (_virtualSave is null || !_virtualSave || !input.EnterNav(_virtualSave))
+            return false;
+        SetVirtualSaveActive(true);
+        return true;
+    }
+
+    /// <summary>
+    /// Puts the virtual save row first and load right after it; the other rows keep their order.
+    /// Outside the menu the list is returned unchanged.
+    /// </summary>
+    internal static List<SerializableControl> SaveLoadFirst(InputManager input,
+        List<SerializableControl> ordered)
+    {
+        if (!TryGetVirtualRow(input, out _, out ButtonControl? load) ||
+            !ContainsPointer(ordered, load!))
+            return ordered;
+        List<SerializableControl> result = [_virtualSave!, load!];
+        foreach (SerializableControl item in ordered)
+            if (GameAccess.PointerOf(item) != GameAccess.PointerOf(_virtualSave) &&
+                GameAccess.PointerOf(item) != GameAccess.PointerOf(load))
+                result.Add(item);
+        return result;
+    }
+
+    /// <summary>
+    /// Takes an Up or Down move only when it lands on the virtual save row; every other move is
+    /// left to the generic list walk, which clears the row when it enters another control.
+    /// </summary>
+    internal static bool MoveVirtualRow(InputManager input, int offset)
+    {
+        if (!TryGetVirtualRow(input, out _, out _)) return false;
+        Il2CppSystem.Collections.Generic.List<SerializableControl> controls = input.GetTopControls();
+        try
+        {
+            if (controls is null) return false;
+            int current = -1;
+            for (int i = 0; i < controls.Count && current < 0; i++)
+                if (GameAccess.PointerOf(controls[i]) == GameAccess.PointerOf(input._focus))
+                    current = i;
+            // Same start rule as the list walk: without a focus in the list, Down starts at the
+            // first row and Up at the last.
+            int target = current < 0 ? (offset > 0 ? 0 : controls.Count - 1) : current + offset;
+            if (target < 0 || target >= controls.Count ||
+                GameAccess.PointerOf(controls[target]) != GameAccess.PointerOf(_virtualSave))
+                return false;
+            bool entered = EnterVirtualRow(input);
+            DebugLogger.Log(LogCategory.Handler, "GameMenuNavigation",
+                $"virtual save row;offset={offset};entered={entered}");
+            return true;
+        }
+        finally
+        {
+            if (controls is not null) ListPool<SerializableControl>.Release(controls);
+        }
+    }
+
+    /// <summary>
+    /// Home on the menu goes to the virtual save row, which is always the first row.
+    /// </summary>
+    internal static bool HomeVirtualRow(InputManager input)
+    {
+        if (!TryGetVirtualRow(input, out _, out _)) return false;
+        if (!IsVirtualSaveFocus(input))
+        {
+            bool entered = EnterVirtualRow(input);
+            DebugLogger.Log(LogCategory.Handler, "GameMenuNavigation",
+                $"virtual save row;key=Home;entered={entered}");
+        }
+        return true;
+    }
+
+    /// <summary>
+    /// Once per menu: a load requested from the main page opens the native load action; otherwise
+    /// focus enters the first row, or the row whose page was just left.
+    /// </summary>
+    internal static void Update(InputManager input)
+    {
+        if (!TryGetMenu(input, out SerializableControl? root, out ButtonControl? load, out _) ||
+            (_enteredFirst is not null && _enteredFirst &&
+                GameAccess.PointerOf(_enteredFirst) == GameAccess.PointerOf(root)))
+            return;
+        if (_pendingLoadFromMain)
+        {
+            // Waits until the menu's own script has settled and the load action can be sent.
+            if (!input._controller.IsEventSendable(load!.OnClick)) return;
+            _pendingLoadFromMain = false;
+            _enteredFirst = root;
+            _openingLoad = true;
+            load.SendClick();
+            DebugLogger.Log(LogCategory.Handler, "GameMenuNavigation",
+                "Submitted native menu_load event for the main-page shortcut.");
+            return;
+        }
+        Il2CppSystem.Collections.Generic.List<SerializableControl> controls = input.GetTopControls();
+        try
+        {
+            if (controls is null || controls.Count == 0) return;
+            // A menu shown again after its load page returns to Load. Otherwise the first row is
+            // entered, which is the virtual save row whenever it exists, also after a save.
+            bool returnToLoad = _openingLoad && ContainsPointer(controls, load!);
+            bool virtualRow = !returnToLoad && _virtualSave is not null &&
+                GameAccess.PointerOf(controls[0]) == GameAccess.PointerOf(_virtualSave);
+            _enteredFirst = root;
+            _openingLoad = false;
+            _openingSave = false;
+            bool entered = virtualRow ? EnterVirtualRow(input) : input.EnterNav(returnToLoad ? load! : controls[0]);
+            if (entered && !virtualRow) LeavingVirtualRow();
+            DebugLogger.Log(LogCategory.Handler, "GameMenuNavigation",
+                $"initial focus;menu={root!.UID};load={returnToLoad};virtual={virtualRow};entered={entered}");
+            if (!entered)
+            {
+                DebugLogger.Warning("The in-game menu's first row could not receive focus.");
+                ScreenReader.Say(Loc.Get("game_menu_focus_failed"), interrupt: true);
+            }
+        }
+        finally
+        {
+            if (controls is not null) ListPool<SerializableControl>.Release(controls);
+        }
+    }
+
     internal static void Reset()
     {
         _enteredFirst = null;

@@ -53,6 +53,40 @@ namespace BunnyEShopAccess
         private static bool IsCurrent(InputManager input) =>
             TryGetPage(input, out SerializableControl page, out _, out _) && GameAccess.PointerOf(page) == GameAccess.PointerOf(_page);
 
+        /// <summary>The layer stands for every history row, so only the layer itself is the body.</summary>
+        internal static bool IsBody(SerializableControl control) =>
+            control is not null && _layer is not null && GameAccess.PointerOf(control) == GameAccess.PointerOf(_layer);
+
+        /// <summary>
+        /// Takes a newly opened page once and selects its newest readable line. While another modal
+        /// covers the page it is suspended; on its return the selection is entered again unless focus
+        /// is still on the layer or Back.
+        /// </summary>
+        internal static void Update(InputManager input)
+        {
+            // A destroyed page is forgotten, so a new page is entered even at a reused pointer.
+            if (_page is not null && !_page)
+            {
+                _page = null;
+                _entryAttempted = false;
+            }
+            if (!TryGetPage(input, out SerializableControl page, out HistoryLayerControl layer, out ButtonControl back))
+            {
+                if (_page is not null) _suspended = true;
+                return;
+            }
+            if (GameAccess.PointerOf(page) != GameAccess.PointerOf(_page)) _entryAttempted = false;
+            _page = page; _layer = layer; _back = back;
+            if (_entryAttempted && !_suspended) return;
+            bool resumed = _entryAttempted;
+            // Set before Select, so a failed entry is reported once rather than retried every frame.
+            _entryAttempted = true;
+            _suspended = false;
+            if (!resumed) Select(input, FindReadable(input, 0, 1));
+            else if (!IsBody(input._focus) && GameAccess.PointerOf(input._focus) != GameAccess.PointerOf(_back))
+                Select(input, _returnSelected ? ContentCount(input) : _row);
+        }
+
         internal static bool OwnsDirection(InputManager input, string eventName, string key)
         {
             if (!(eventName == "joykeydown" || eventName == "joykeyrepeat") || !input.EnableNavigation || !IsCurrent(input)) return false;

@@ -71,6 +71,74 @@ namespace BunnyEShopAccess
                 action[2]?.AsString(), action[3]?.AsString());
         }
 
+        /// <summary>
+        /// The page is the topmost modal that holds the first row 7012, shown and navigable, with
+        /// its Confirm and Back buttons among the navigable controls under it.
+        /// </summary>
+        private static bool TryGetPage(InputManager input, out SpriteControl page, out ButtonControl confirm,
+            out ButtonControl back)
+        {
+            page = null; confirm = null; back = null;
+            if (input._controller is null || input._navs is null || input._modals is null || input._modals.Count == 0 ||
+                !input.EnableNavigation) return false;
+            int top = input._modals[input._modals.Count - 1];
+            SerializableControl owner = input._controller.GetSprite(7012);
+            while (owner is not null && owner.UID != top) owner = owner.ParentControl;
+            SpriteControl candidate = owner?.TryCast<SpriteControl>();
+            if (!Shown(candidate) || ReadableRow(input, candidate, 7012) is null) return false;
+            foreach (SerializableControl control in input._navs)
+            {
+                ButtonControl button = control?.TryCast<ButtonControl>();
+                if (!Shown(button) || !input.IsValidNav(button) || !TitlePageNavigationHandler.BelongsTo(button, candidate))
+                    continue;
+                string key = ActionKey(button);
+                if (key == "initial_shop_confirm") confirm ??= button;
+                else if (key == "event_back") back ??= button;
+            }
+            if (confirm is null || back is null)
+            {
+                confirm = null; back = null;
+                return false;
+            }
+            page = candidate;
+            return true;
+        }
+
+        /// <summary>
+        /// Null unless the row at index is a shown, navigable text of the page with laid-out text.
+        /// </summary>
+        private static TextSpriteExControl ReadableRow(InputManager input, SpriteControl page, int index)
+        {
+            TextSpriteExControl row = input._controller.GetSprite(index)?.TryCast<TextSpriteExControl>();
+            return Shown(row) && row._innertxt is not null && row._innertxt && row._innertxt.Count > 0 &&
+                input.IsValidNav(row) && TitlePageNavigationHandler.BelongsTo(row, page) ? row : null;
+        }
+
+        internal static bool IsInformation(SerializableControl control) =>
+            control is not null && Information.ContainsKey(GameAccess.PointerOf(control));
+
+        /// <summary>
+        /// Information rows read their own text; Confirm and Back read their action.
+        /// </summary>
+        internal static bool TryGetLabel(SerializableControl control, out string label)
+        {
+            label = string.Empty;
+            if (control is null || !control || control._controller is null ||
+                !TryGetPage(control._controller.GetInput(), out SpriteControl page, out ButtonControl confirm,
+                    out ButtonControl back)) return false;
+            if (IsInformation(control))
+            {
+                TextSpriteExControl row = ReadableRow(control._controller.GetInput(), page, control.Index);
+                if (row is null || GameAccess.PointerOf(row) != GameAccess.PointerOf(control)) return false;
+                label = Loc.Get("dialog_text", SystemTipSubtitleHandler.Read(row));
+                return true;
+            }
+            if (GameAccess.PointerOf(control) != GameAccess.PointerOf(confirm) &&
+                GameAccess.PointerOf(control) != GameAccess.PointerOf(back)) return false;
+            label = Loc.Get(ActionKey(control.Cast<ButtonControl>()));
+            return true;
+        }
+
         internal static void Update(InputManager input)
         {
             // Unity's liveness check drops a destroyed page, so a new page can be entered even if

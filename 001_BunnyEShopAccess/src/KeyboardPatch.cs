@@ -70,6 +70,44 @@ namespace BunnyEShopAccess
                 $"native slot written;page={page.UID}");
         }
 
+        /// <summary>
+        /// Leaves the save page through its native Return once the game has finished saving. A save
+        /// page that is still current but cannot be left is announced; any other page ends the
+        /// request quietly.
+        /// </summary>
+        internal static void Update(InputManager input)
+        {
+            if (_page == IntPtr.Zero)
+            {
+                return;
+            }
+            Controller controller = input._controller;
+            SerializableControl page = controller.GetSprite(7000);
+            if (GameAccess.PointerOf(controller) != _controller || page == null || !page ||
+                GameAccess.PointerOf(page) != _page)
+            {
+                Reset();
+                return;
+            }
+            // The save script may still run after the slot write, or a notice may cover the page, so
+            // the return waits for both.
+            if (!controller._executor.IsStable() || controller._waiter?._waiting != null ||
+                !SaveLoadPageHandler.IsCurrentPage(input))
+            {
+                return;
+            }
+            Reset();
+            ButtonControl ret = controller.GetSprite(7009)?.TryCast<ButtonControl>();
+            if (!input.IsValidNav(ret) || !controller.IsEventSendable(ret.OnClick))
+            {
+                DebugLogger.Warning("The native save page could not be left after saving.");
+                ScreenReader.Say(Loc.Get("save_return_unavailable"), true);
+                return;
+            }
+            ret.SendClick();
+            DebugLogger.Log(LogCategory.Handler, "SaveCompletion", $"native return;page={page.UID}");
+        }
+
         internal static void Reset()
         {
             _controller = IntPtr.Zero;
@@ -245,6 +283,131 @@ namespace BunnyEShopAccess
             _yesAccepted = action == "ynbtn_yes";
             DebugLogger.Log(LogCategory.Handler, "SaveDelete",
                 $"native choice={action};slot={_pending.Snapshot.Slot}");
+        }
+
+        /// <summary>
+        /// Runs every update while a request is pending; a throw reaches the failure path in Update.
+        /// The question root is recorded when it appears. Once it has closed and the game is idle, a
+        /// yes deletes the slot's files and redraws the list page, and anything else ends the request.
+        /// </summary>
+        private static void Complete(InputManager input)
+        {
+            Controller controller = input._controller;
+            // "is null" keeps a recorded root recorded after the game destroys the question.
+            if (_questionRoot is null)
+            {
+                if (IsOwnQuestion(input))
+                {
+                    _questionRoot = TopModal(input, controller.GetSprite(9002));
+                    DebugLogger.Log(LogCategory.Handler, "SaveDelete", $"question shown;root={_questionRoot.UID}");
+                }
+                // Back on the idle list without the question means the prompt never opened.
+                else if (SaveLoadPageHandler.IsCurrentPage(input) && controller._executor.IsStable())
+                {
+                    throw new InvalidOperationException("The native confirmation did not open.");
+                }
+                return;
+            }
+            if (IsOwnQuestion(input) || !controller._executor.IsStable())
+            {
+                return;
+            }
+            Request request = _pending;
+            if (!_yesAccepted)
+            {
+                DebugLogger.Log(LogCategory.Handler, "SaveDelete", $"declined;slot={request.Snapshot.Slot}");
+                Reset();
+                return;
+            }
+            // Only the list the question was opened from may lose the slot.
+            if (!SaveLoadPageHandler.IsCurrentPage(input) ||
+                GameAccess.PointerOf(TitlePageNavigationHandler.GetPageRoot(input)) != GameAccess.PointerOf(request.Page) ||
+                GameAccess.PointerOf(controller.GetSprite(7099)) != GameAccess.PointerOf(request.Content) ||
+                controller._executor?._contexts?.Top()?.GetFile() != request.File)
+            {
+                throw new InvalidOperationException("The native save list changed while the question was open.");
+            }
+            SaveSlotFileStore.Delete(request.Snapshot);
+            _pending = null;
+            _questionRoot = null;
+            _yesAccepted = false;
+            _completed = request;
+            DebugLogger.Log(LogCategory.Handler, "SaveDelete", $"deleted slot={request.Snapshot.Slot}");
+            // The list page holding the slot is requested again, so the game draws a new list
+            // without the deleted save. Slots 0-5 are page 0, and every later page holds six slots.
+            ButtonControl pageButton = null;
+            foreach (SerializableControl control in input._navs)
+            {
+                if (SaveLoadPageHandler.TryGetPageNumber(control, out int page) && page == request.Snapshot.Slot / 6 &&
+                    TitlePageNavigationHandler.BelongsTo(control, request.Page) && input.IsValidNav(control))
+                {
+                    pageButton = control.TryCast<ButtonControl>();
+                    break;
+                }
+            }
+            // The old list is recorded first, so the title page waits for the new one before it
+            // moves the focus.
+            SaveLoadPageHandler.ObserveRefresh(controller);
+            if (pageButton == null || !controller.SendEvent(pageButton.OnClick, new ScriptDictionary()))
+            {
+                throw new InvalidOperationException("The native save list could not be redrawn.");
+            }
+        }
+
+        /// <summary>
+        /// The yes/no text 9002 in its "yesno_frame" must show the pending request's question inside
+        /// the top modal, and once recorded that modal must be the same question root.
+        /// </summary>
+        private static bool IsOwnQuestion(InputManager input)
+        {
+            if (_pending == null || input == null)
+            {
+                return false;
+            }
+            TextSpriteControl text = input._controller.GetSprite(9002)?.TryCast<TextSpriteControl>();
+            if (text == null || !text || text.ParentControl?.TryCast<SpriteControl>()?._file != "yesno_frame" ||
+                TextSanitizer.Clean(text._text) != TextSanitizer.Clean(_pending.Question))
+            {
+                return false;
+            }
+            SerializableControl root = TopModal(input, text);
+            return root != null &&
+                (_questionRoot is null || GameAccess.PointerOf(root) == GameAccess.PointerOf(_questionRoot));
+        }
+
+        /// <summary>
+        /// The ancestor of control that is the top modal, or null when control is outside it.
+        /// </summary>
+        private static SerializableControl TopModal(InputManager input, SerializableControl control)
+        {
+            if (input._modals == null || input._modals.Count == 0)
+            {
+                return null;
+            }
+            int top = input._modals[input._modals.Count - 1];
+            while (control != null && control.UID != top)
+            {
+                control = control.ParentControl;
+            }
+            return control;
+        }
+
+        /// <summary>
+        /// The first focus announcement on the save page after a deletion is prefixed once with the
+        /// deletion notice. Elsewhere the finished request is dropped without a notice.
+        /// </summary>
+        internal static string CompleteAnnouncement(InputManager input, string announcement)
+        {
+            Request completed = _completed;
+            if (completed == null)
+            {
+                return announcement;
+            }
+            _completed = null;
+            return SaveLoadPageHandler.IsCurrentPage(input) &&
+                GameAccess.PointerOf(TitlePageNavigationHandler.GetPageRoot(input)) == GameAccess.PointerOf(completed.Page)
+                ? Loc.Get("delete_save_done_focus", announcement)
+                : announcement;
         }
 
         private static bool Send(Controller controller, string file, string label, string type, ScriptDictionary parameters)

@@ -86,6 +86,41 @@ internal static partial class ManualNavigationHandler
         return TryGetPage(input, out SerializableControl _, out SpriteControl _);
     }
 
+    internal static bool IsBody(SerializableControl? control)
+    {
+        return control is not null && _body is not null &&
+            GameAccess.PointerOf(control) == GameAccess.PointerOf(_body);
+    }
+
+    /// <summary>
+    /// Selects row 0 once for every new manual body. While another modal covers the page it is
+    /// suspended; on its return the selection is entered again unless focus is still on the page.
+    /// </summary>
+    internal static void Update(InputManager input)
+    {
+        if (!TryGetPage(input, out SerializableControl page, out SpriteControl body))
+        {
+            if (_body is not null)
+                _suspended = true;
+            return;
+        }
+        // A destroyed body is never the current one, even at a reused pointer.
+        bool known = _body is not null && _body &&
+            GameAccess.PointerOf(body) == GameAccess.PointerOf(_body);
+        _page = page;
+        if (known && !_suspended)
+            return;
+        _suspended = false;
+        List<SerializableControl> actions = GetActions(input);
+        if (!known)
+        {
+            _body = body;
+            Select(input, 0, actions);
+        }
+        else if (CurrentIndex(input, actions) < 0)
+            Select(input, _selection, actions);
+    }
+
     private static List<SerializableControl> GetActions(InputManager input)
     {
         var result = new List<SerializableControl>();

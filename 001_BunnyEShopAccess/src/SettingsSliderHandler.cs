@@ -11,6 +11,9 @@ namespace BunnyEShopAccess
         private static float _nextRepeat;
         private static int _direction;
         private static IntPtr _focus;
+        /// <summary>Seconds a held key waits before its first repeat, then between repeats.</summary>
+        private const float RepeatDelay = 0.4f;
+        private const float RepeatInterval = 0.08f;
 
         internal static string Describe(SliderControl slider)
         {
@@ -33,6 +36,43 @@ namespace BunnyEShopAccess
 
         private static bool IsHeld(InputManager.KeyStatus status) =>
             status is InputManager.KeyStatus.Press or InputManager.KeyStatus.Hold;
+
+        /// <summary>
+        /// Null unless the control is a live slider with a change event, which Describe reads.
+        /// </summary>
+        internal static SliderControl? GetSlider(SerializableControl control)
+        {
+            var slider = control?.TryCast<SliderControl>();
+            return slider != null && slider && slider._onchanged != null ? slider : null;
+        }
+
+        /// <summary>
+        /// Left or Right on a focused slider steps it once at once, and again while the key is held
+        /// after the repeat delay. Releasing the key or moving the focus starts over.
+        /// </summary>
+        internal static void Update(InputManager input)
+        {
+            var slider = input.EnableNavigation && Application.isFocused &&
+                !MenuBoundaryNavigationHandler.HasModifier() ? GetSlider(input._focus) : null;
+            bool left = IsHeld(input.GetJoyKeyStatus(InputManager.JoyKey.Left));
+            bool right = IsHeld(input.GetJoyKeyStatus(InputManager.JoyKey.Right));
+            // Both arrows together count as neither.
+            int direction = slider == null || left == right ? 0 : left ? -1 : 1;
+            var focus = GameAccess.PointerOf(slider);
+            float now = Time.unscaledTime;
+            if (direction == 0)
+            {
+                _direction = 0;
+                _focus = IntPtr.Zero;
+                return;
+            }
+            bool repeat = direction == _direction && focus == _focus;
+            if (repeat && now < _nextRepeat) return;
+            _nextRepeat = now + (repeat ? RepeatInterval : RepeatDelay);
+            _direction = direction;
+            _focus = focus;
+            Adjust(slider, direction);
+        }
     }
 
     // Sliders have no submit action of their own; replace the submit path

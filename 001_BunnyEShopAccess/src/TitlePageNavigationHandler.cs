@@ -50,6 +50,84 @@ internal sealed class TitlePageNavigationHandler
         return false;
     }
 
+    /// <summary>
+    /// Enters the first control once per page and entry signature, restores the last focus when the
+    /// page is on top again without a valid focus, and re-enters the save/load list once the game
+    /// has drawn a new one.
+    /// </summary>
+    internal void Update(InputManager input)
+    {
+        var root = GetPageRoot(input);
+        if (root is null)
+        {
+            // Leaving the sub-pages forgets them, so the next opening is entered again.
+            if (_hadPage) Reset();
+            return;
+        }
+        _hadPage = true;
+        // While another modal covers the page, everything recorded is kept for its return.
+        if (!input.EnableNavigation || input._modals is null || input._modals.Count == 0 ||
+            input._modals[input._modals.Count - 1] != root.UID) return;
+        var saveLoad = SaveLoadPageHandler.IsCurrentPage(input);
+        var content = saveLoad ? input._controller.GetSprite(7099) : null;
+        // After a page request the old list stays on screen until the new one is drawn.
+        if (saveLoad && SaveLoadPageHandler.IsAwaitingPageContent(content!)) return;
+
+        var back = input._controller.GetSprite(7009)?.TryCast<ButtonControl>();
+        var signature = back?.OnClick?.AsString() + "|" + GameAccess.PointerOf(input._controller.GetSprite(7001));
+        var focus = input._focus;
+        var focused = focus is not null && focus && BelongsTo(focus, root) && input.IsValidNav(focus);
+        SerializableControl? target;
+        if (GameAccess.PointerOf(root) != _pagePointer || signature != _entrySignature)
+        {
+            _pagePointer = GameAccess.PointerOf(root);
+            _entrySignature = signature;
+            _saveLoadContent = content;
+            _lastFocus = null;
+            // A focus the game or a page handler already placed on the page is kept.
+            target = focused ? null : First(input, null);
+        }
+        else if (saveLoad && GameAccess.PointerOf(content) != GameAccess.PointerOf(_saveLoadContent))
+        {
+            _saveLoadContent = content;
+            // A row destroyed with the old list is found again by its index; otherwise the new list
+            // is entered at its start.
+            target = First(input, _lastFocus is not null && !_lastFocus ? _lastFocus : null);
+        }
+        else
+            target = focused ? null : First(input, _lastFocus);
+
+        if (target is null)
+        {
+            if (focused) _lastFocus = focus;
+            return;
+        }
+        _lastFocus = target;
+        var entered = input.EnterNav(target);
+        DebugLogger.Log(LogCategory.Handler, "TitlePage",
+            $"entry;page={root.UID};signature={signature};target={target.Index};entered={entered}");
+    }
+
+    /// <summary>
+    /// The top control with the index of previous, or the first top control.
+    /// </summary>
+    private static SerializableControl? First(InputManager input, SerializableControl? previous)
+    {
+        var top = input.GetTopControls();
+        try
+        {
+            if (top is null || top.Count == 0) return null;
+            if (previous is not null)
+                foreach (var control in top)
+                    if (control.Index == previous.Index) return control;
+            return top[0];
+        }
+        finally
+        {
+            if (top is not null) ListPool<SerializableControl>.Release(top);
+        }
+    }
+
     internal void Reset()
     {
         _lastFocus = null;

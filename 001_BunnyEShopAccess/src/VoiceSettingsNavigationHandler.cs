@@ -90,6 +90,48 @@ internal static partial class VoiceSettingsNavigationHandler
         return true;
     }
 
+    /// <summary>
+    /// One row per navigable chara card under the settings root, in card Index order, each with
+    /// its preview button and then its voice switch. row is the row holding the focus (the card or
+    /// one of its columns), or -1. A new settings page starts again at the first column.
+    /// </summary>
+    private static List<List<SerializableControl>> ReadRows(InputManager input, out int row)
+    {
+        row = -1;
+        var rows = new List<List<SerializableControl>>();
+        if (!IsSettingsPage(input, out var root)) return rows;
+        if (GameAccess.PointerOf(root) != _page)
+        {
+            _page = GameAccess.PointerOf(root);
+            _column = 0;
+        }
+        var cards = new List<ButtonControl>();
+        foreach (var control in input._navs)
+            if (VoiceSettingsHandler.TryGetRow(control, out var card, out _) && card &&
+                TitlePageNavigationHandler.BelongsTo(card, root) && input.IsValidNav(card))
+                cards.Add(card);
+        cards.Sort((left, right) => left.Index.CompareTo(right.Index));
+        var focus = GameAccess.PointerOf(input._focus);
+        foreach (var card in cards)
+        {
+            var columns = new List<SerializableControl>();
+            foreach (var native in new[] { 10002, 10005 })
+            {
+                var action = card.GetDetachedByIndex(native);
+                if (action is not null && VoiceSettingsHandler.TryGetAction(action, out var owner, out _, out _) &&
+                    GameAccess.PointerOf(owner) == GameAccess.PointerOf(card) && input.IsValidNav(action))
+                    columns.Add(action);
+            }
+            // A card without a usable column offers nothing to select.
+            if (columns.Count == 0) continue;
+            if (focus != IntPtr.Zero && (focus == GameAccess.PointerOf(card) ||
+                columns.Exists(column => GameAccess.PointerOf(column) == focus)))
+                row = rows.Count;
+            rows.Add(columns);
+        }
+        return rows;
+    }
+
     private static void Select(InputManager input, List<SerializableControl> row, int column)
     {
         // For example, column 2 on a two-button row selects index 1.

@@ -139,7 +139,10 @@ namespace Il2CppNVLMaker
     {
         public Il2CppSystem.Collections.Generic.List<LineSprite> _sprites { get; } = new();
 
-        /// <summary>Draws the history from this line on: one history line into each line sprite.</summary>
+        /// <summary>
+        /// Draws the history from this line on, newest first (line 0 is the latest history line): one history
+        /// line into each line sprite.
+        /// </summary>
         public void DrawHistory(int line)
         {
             var history = _controller.GetHistory();
@@ -147,7 +150,7 @@ namespace Il2CppNVLMaker
             {
                 var text = _sprites[i].sprite?.TryCast<TextSpriteControl>();
                 if (text == null) continue;
-                text._text = line + i < history.Count ? history.GetDataAtLine(line + i).GetContent() : "";
+                text._text = line + i < history.Count ? history.GetDataAtLine(history.Count - 1 - line - i).GetContent() : "";
                 text.TryCast<TextSpriteExControl>()?.ApplyText();
             }
         }

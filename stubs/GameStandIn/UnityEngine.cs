@@ -184,6 +184,8 @@ namespace UnityEngine
     {
         public static int frameCount { get; internal set; }
         public static float deltaTime { get; set; } = 1f / 60f;
+        /// <summary>Seconds since start-up, advanced by deltaTime every frame.</summary>
+        public static float unscaledTime { get; internal set; }
     }
 
     /// <summary>
@@ -198,6 +200,7 @@ namespace UnityEngine
         public static void RunFrame()
         {
             Time.frameCount++;
+            Time.unscaledTime += Time.deltaTime;
             Input.BeginFrame();
             foreach (var behaviour in Object.All().OfType<MonoBehaviour>())
                 if (behaviour && behaviour.enabled && behaviour.gameObject.activeInHierarchy)
