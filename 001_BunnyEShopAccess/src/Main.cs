@@ -1,6 +1,8 @@
 using Il2CppNVLMaker;
 using MelonLoader;
 
+[assembly: MelonInfo(typeof(BunnyEShopAccess.Main), "Bunny eShop accessibility", "1.0.5", "quanolor")]
+
 namespace BunnyEShopAccess;
 
 /// <summary>
@@ -139,6 +141,7 @@ public sealed class Main : MelonMod
         SalesDetailsNavigationHandler.Update(input);
         ManualNavigationHandler.Update(input);
         MainPageNavigationHandler.Update(input);
+        DetachedMainNavigationHandler.Update(input);
         MainMenuShortcutHandler.Update(input);
         GameplayNoticeNavigationHandler.Update(input, true);
         ResearchNoticeWaitHandler.Update(input);

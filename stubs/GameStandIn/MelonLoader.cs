@@ -1,7 +1,7 @@
 // Stand-in for MelonLoader: the mod base class, the mod's registration attribute, the loader's console log,
 // and the loader's part in running a mod (create it, apply its Harmony patches, drive its lifecycle).
 using System;
-using System.Linq;
+using System.IO;
 using System.Reflection;
 using HarmonyLib;
 
@@ -60,6 +60,9 @@ namespace MelonLoader
         {
             var info = assembly.GetCustomAttribute<MelonInfoAttribute>()
                 ?? throw new BadImageFormatException(assembly.GetName().Name + " carries no MelonInfo attribute.");
+            // The loader's own folders in the game folder.
+            Directory.CreateDirectory(Path.Combine(Utils.MelonEnvironment.MelonBaseDirectory, "UserData"));
+            Directory.CreateDirectory(Path.Combine(Utils.MelonEnvironment.MelonBaseDirectory, "MelonLoader", "Logs"));
             var mod = (MelonMod)Activator.CreateInstance(info.SystemType);
             MelonLogger.Msg(info.Name + " v" + info.Version + " by " + info.Author);
             var harmony = new Harmony(assembly.GetName().Name);

@@ -140,8 +140,8 @@ namespace Il2CppNVLMaker
         public Il2CppSystem.Collections.Generic.List<LineSprite> _sprites { get; } = new();
 
         /// <summary>
-        /// Draws the history from this line on, newest first (line 0 is the latest history line): one history
-        /// line into each line sprite.
+        /// Draws the history from this row on, one row into each line sprite. Rows run oldest first, while
+        /// history line 0 is the latest, so row r shows line Count - 1 - r.
         /// </summary>
         public void DrawHistory(int line)
         {

@@ -30,7 +30,8 @@ namespace Il2CppNVLMaker
         public SaveManager _saveMgr { get; }
         public Il2CppSystem.Collections.Generic.Dictionary<int, SerializableControl> _uids { get; } = new();
         public bool _flagSkipMode { get; set; }
-        public Il2CppSystem.Object _monitors { get; set; }
+        /// <summary>The engine's variable monitors.</summary>
+        public Il2CppSystem.Object _monitors { get; set; } = new Il2CppSystem.Collections.Generic.List<Il2CppSystem.Object>();
 
         /// <summary>The game's event table: event name to descriptor (label, file, type, exp, ...).</summary>
         public Dictionary<string, ScriptDictionary> Events { get; } = new();
@@ -321,8 +322,8 @@ namespace Il2CppNVLMaker
         public int Count => _lines.Count;
         public Line GetDataAtLine(int line) => line >= 0 && line < _lines.Count ? _lines[line] : null;
 
-        /// <summary>The game's side: records a shown line.</summary>
-        public void Add(string content, string voice = "") => _lines.Add(new Line(content, voice));
+        /// <summary>The game's side: records a shown line. Line 0 is always the latest.</summary>
+        public void Add(string content, string voice = "") => _lines.Insert(0, new Line(content, voice));
 
         public class Line : Il2CppSystem.Object
         {
