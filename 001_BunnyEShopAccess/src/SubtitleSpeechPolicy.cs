@@ -59,7 +59,8 @@ namespace BunnyEShopAccess
 
         internal SubtitleSpeechPolicy.State ReadState(long ticket)
         {
-            lock (_gate) return ticket == _ticket ? _state : SubtitleSpeechPolicy.State.Superseded;
+            // With no subtitle tracked, the Unsupported set by Invalidate lets the caller ask Tolk.
+            lock (_gate) return ticket == _ticket || _ticket == 0 ? _state : SubtitleSpeechPolicy.State.Superseded;
         }
 
         internal void Invalidate()
