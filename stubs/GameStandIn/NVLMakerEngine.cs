@@ -80,9 +80,13 @@ namespace Il2CppNVLMaker
             UnityEngine.Object.Destroy(control.gameObject);
         }
 
-        /// <summary>The game's frame: input, waits, then the events queued this frame.</summary>
+        /// <summary>
+        /// The game's frame: input (while a popup shows, the confirm key goes to the confirm override
+        /// first), waits, then the events queued this frame.
+        /// </summary>
         public void Update()
         {
+            if (_popupMgr.IsShowing() && _inputMgr.ConfirmKeyPressed()) OnConfirmKeyOverride();
             _inputMgr.UpdateNavigation();
             _waiter.NVLMaker_ITickableControl_Tick(this);
             _executor.ExecuteEvents();
