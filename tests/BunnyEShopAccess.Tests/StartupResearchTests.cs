@@ -70,14 +70,17 @@ public class StartupResearchTests
     public void NvdaSubtitleRunsOnAWorkerAndCompletes()
     {
         ScreenReader.Initialize();
-        Assert.True(ScreenReader.SaySubtitleTracked("你好") > 0);
-        State state = ScreenReader.ReadSpeechState();
-        for (int tries = 0; state == State.Busy && tries < 100; tries++)
+        WithReader("NVDA", () =>
         {
-            Thread.Sleep(10);
-            state = ScreenReader.ReadSpeechState();
-        }
-        Assert.Equal(State.Completed, state);
+            Assert.True(ScreenReader.SaySubtitleTracked("你好") > 0);
+            State state = ScreenReader.ReadSpeechState();
+            for (int tries = 0; state == State.Busy && tries < 100; tries++)
+            {
+                Thread.Sleep(10);
+                state = ScreenReader.ReadSpeechState();
+            }
+            Assert.Equal(State.Completed, state);
+        });
     }
 
     [Theory]
@@ -134,6 +137,15 @@ public class StartupResearchTests
             Directory.Delete(logs);
             Directory.Move(logs + ".real", logs);
         }
+    }
+
+    [Fact]
+    public void CleanupRunsAtOnceThenAtMostHourly()
+    {
+        var schedule = new LogCleanupSchedule();
+        Assert.True(schedule.TryBegin(TimeSpan.Zero));
+        Assert.False(schedule.TryBegin(TimeSpan.FromMinutes(59)));
+        Assert.True(schedule.TryBegin(TimeSpan.FromMinutes(60)));
     }
 
     [Fact]
