@@ -79,7 +79,7 @@ internal static partial class WarehouseCapacityNavigationHandler
     // Re-enter once so the normal page entrance can replay through native controls.
     internal static void EnsureEntered(InputManager input)
     {
-        if (!TryGetPage(input, out _, out var page)) { Reset(); return; }
+        if (!TryGetPage(input, out var frame, out var page)) { Reset(); return; }
         // A different page makes the remembered focus stale. On the same page, the latest
         // informational focus is kept.
         if (_enteredFrame == null || GameAccess.PointerOf(_enteredFrame) != GameAccess.PointerOf(page))
@@ -104,7 +104,7 @@ internal static partial class WarehouseCapacityNavigationHandler
             return;
         }
         // A fresh entry resets the restore state and enters through frame sprite 2301.
-        _enteredFrame = page;
+        _enteredFrame = frame;
         _lastFocus = null;
         _restoreAttempted = false;
         input.EnterNav(input._controller.GetSprite(2301));
@@ -133,7 +133,7 @@ internal static partial class WarehouseCapacityNavigationHandler
     }
     internal static void Destroying(SerializableControl row)
     {
-        // Forgetting the destroyed page lets a rebuilt page be entered again, even at a reused
+        // Forgetting the destroyed frame lets a rebuilt page be entered again, even at a reused
         // pointer.
         if (GameAccess.PointerOf(row) == GameAccess.PointerOf(_enteredFrame)) _enteredFrame = null;
         if (!IsInformation(row)) return;

@@ -55,12 +55,16 @@ namespace Il2CppNVLMaker
         public bool ConfirmKeyPressed() =>
             Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter) || Input.GetKeyDown(KeyCode.Space);
 
-        /// <summary>A pooled list of the navigable controls of the top layer; give it back with ListPool.Release.</summary>
+        /// <summary>
+        /// A pooled list of the navigable controls of the top layer, less those taken out of keyboard
+        /// navigation (IsNavDisabled); give it back with ListPool.Release.
+        /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public Il2CppSystem.Collections.Generic.List<SerializableControl> GetTopControls()
         {
             var list = ListPool<SerializableControl>.Get();
-            foreach (var control in _navs.Items.Where(IsValidNav)) list.Add(control);
+            foreach (var control in _navs.Items.Where(IsValidNav))
+                if (control.TryCast<ClickableControl>()?.IsNavDisabled != true) list.Add(control);
             return list;
         }
 
@@ -70,7 +74,7 @@ namespace Il2CppNVLMaker
         {
             if (!sc || !sc.Visible || sc.Disabled || !sc.gameObject.activeInHierarchy || !IsRegistered(sc)) return false;
             var clickable = sc.TryCast<ClickableControl>();
-            if (clickable != null && (clickable.IsNavDisabled || (clickable.TryCast<SpriteControl>() != null && clickable.OnClick == null))) return false;
+            if (clickable != null && clickable.TryCast<SpriteControl>() != null && clickable.OnClick == null) return false;
             if (_modals.Count == 0) return true;
             int top = _modals[_modals.Count - 1];
             for (var layer = sc; layer; layer = layer.ParentControl)
