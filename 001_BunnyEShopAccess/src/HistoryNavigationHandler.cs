@@ -82,7 +82,7 @@ namespace BunnyEShopAccess
             // Set before Select, so a failed entry is reported once rather than retried every frame.
             _entryAttempted = true;
             _suspended = false;
-            if (!resumed) Select(input, FindReadable(input, 0, 1));
+            if (!resumed) Select(input, FindReadable(input, input._controller.GetHistory().Count - 1, -1));
             else if (!IsBody(input._focus) && GameAccess.PointerOf(input._focus) != GameAccess.PointerOf(_back))
                 Select(input, _returnSelected ? ContentCount(input) : _row);
         }

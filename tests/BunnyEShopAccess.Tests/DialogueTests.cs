@@ -205,11 +205,12 @@ public class DialogueTests
     }
 
     [Fact]
-    public void TheBacklogStepsOverBlankLinesToBackWhichReturns()
+    public void TheBacklogOpensOnTheNewestLineAndStepsOverBlankLinesToBack()
     {
         var game = new Game(c => Backlog(c, "第一句", "", "第三句"));
         Assert.Equal(8011, game.Input._focus.Index);
-        Assert.Equal(Said("第一句"), Game.Spoken.Last());
+        Assert.Equal(Said("第三句"), Game.Spoken.Last());
+        Assert.Equal([Said("第一句")], game.Frame(KeyCode.UpArrow));
         Assert.Equal([Said("第三句")], game.Frame(KeyCode.DownArrow));
         Assert.Equal([Loc.Get("history_return")], game.Frame(KeyCode.DownArrow));
         Assert.Equal([Said("第一句")], game.Frame(KeyCode.Home));
