@@ -161,21 +161,27 @@ public class NavigationTests
         Assert.Contains(game.Controller.Received, sent => sent.Event.AsString() == "swapleft");
     }
 
+    /// <summary>The story replay page, as far as its heading goes: modal 7000, frame 7001 and its close button 7009.</summary>
+    private static ButtonControl Replay(Controller c, float alpha)
+    {
+        var surface = c.Create<SpriteControl>(7000);
+        c._inputMgr.RegisterModal(surface.UID);
+        var frame = c.Create<SpriteControl>(7001, surface);
+        frame._file = "dlc_eventreplay_frame";
+        frame.OnClick = ScriptData.Null;
+        frame.Alpha = alpha;
+        var close = c.Create<ButtonControl>(7009, frame);
+        close.OnClick = ScriptData.Create("replay_return");
+        close.OnLeave = ScriptData.Create("replay_leave");
+        c.Events["rightclick"] = new ScriptDictionary();
+        return close;
+    }
+
     [Fact]
     public void FocusLeavesARowBeforeTheGameDestroysIt()
     {
         ButtonControl close = null!;
-        var game = new Game(c =>
-        {
-            var surface = c.Create<SpriteControl>(7000);
-            c._inputMgr.RegisterModal(surface.UID);
-            var frame = c.Create<SpriteControl>(7001, surface);
-            frame._file = "dlc_eventreplay_frame";
-            frame.OnClick = ScriptData.Null;
-            close = c.Create<ButtonControl>(7009, frame);
-            close.OnClick = ScriptData.Create("replay_return");
-            close.OnLeave = ScriptData.Create("replay_leave");
-        }, "free_event_replay");
+        var game = new Game(c => close = Replay(c, 1f), "free_event_replay");
         game.Frame(KeyCode.DownArrow);
         Assert.Equal(close, game.Input._focus);
         game.Controller.Remove(close);
@@ -214,20 +220,15 @@ public class NavigationTests
     [Fact]
     public void AHalfBuiltPageTakesNoInputButCancel()
     {
-        ButtonControl confirm = null!;
-        var game = new Game(c =>
-        {
-            var panel = c.Create<SpriteControl>(2501);
-            panel._file = "dlc_weekly_star_panel";
-            c._inputMgr.RegisterModal(panel.UID);
-            confirm = c.Create<ButtonControl>(2502, panel);
-            confirm.OnClick = ScriptData.Create("star_confirm");
-            c.Events["rightclick"] = new ScriptDictionary();
-        });
+        ButtonControl close = null!;
+        var game = new Game(c => close = Replay(c, 0.5f), "free_event_replay");
         Assert.Empty(game.Frame(KeyCode.DownArrow));
-        Assert.False(game.Input.EnterNav(confirm));
+        Assert.False(game.Input.EnterNav(close));
         Assert.Null((object?)game.Input._focus);
         game.Frame(KeyCode.Escape);
         Assert.Contains(game.Controller.Received, sent => sent.Event.AsString() == "rightclick");
+        close.ParentControl.Alpha = 1f;
+        game.Frame();
+        Assert.Equal(7001, game.Input._focus.Index);
     }
 }
