@@ -138,8 +138,8 @@ namespace Il2CppNVLMaker
             if (previous) Focus(previous, false);
         }
 
-        /// <summary>The focused control's UID, or -1.</summary>
-        public int GetNav() => _focus ? _focus.UID : -1;
+        /// <summary>The focused control's navigation id (its sprite index), or -1.</summary>
+        public int GetNav() => _focus ? _focus.Index : -1;
 
         public bool IsRegistered(SerializableControl sc) => sc is not null && _navs.Contains(sc);
 
