@@ -16,8 +16,8 @@ SceneManager.LoadScene(0, "Title", () =>
     var menu = controller.Create<SpriteControl>(1001, logo);
     foreach (var (index, action, image) in new[]
     {
-        (1011, "t_start", "titlebtn_a_5"), (1012, "t_load", "titlebtn_a_4"), (1013, "t_option", "titlebtn_a_3"),
-        (1014, "t_extra", "titlebtn_a_2"), (1015, "t_exit", "titlebtn_a_1"),
+        (1011, "t_start", "titlebtn_a_5"), (1012, "t_load", "titlebtn_a_4"), (1013, "t_exit", "titlebtn_a_1"),
+        (1014, "t_option", "titlebtn_a_3"), (1015, "t_extra", "titlebtn_a_2"),
     })
     {
         var button = controller.Create<ButtonControl>(index, menu);

@@ -13,7 +13,7 @@ public class TitleTests
         var menu = controller.Create<SpriteControl>(1001, logo);
         foreach (var (index, action, image) in new[]
         {
-            (1011, "t_start", "titlebtn_a_5"), (1012, "t_load", "titlebtn_a_4"), (1013, "t_option", "titlebtn_a_3"),
+            (1011, "t_start", "titlebtn_a_5"), (1012, "t_load", "titlebtn_a_4"), (1014, "t_option", "titlebtn_a_3"),
         })
         {
             var button = controller.Create<ButtonControl>(index, menu);
