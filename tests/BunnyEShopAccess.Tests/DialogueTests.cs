@@ -1,4 +1,3 @@
-using System.Runtime.InteropServices;
 using Il2CppNVLMaker;
 using UnityEngine;
 using Xunit;
@@ -127,23 +126,15 @@ public class DialogueTests
         Assert.Null(game.Controller._waiter._waiting);
     }
 
-    [DllImport("libc.so.6")]
-    private static extern int setenv(string name, string value, int overwrite);
-
     [Fact]
-    public void AReaderThatCannotReportTheEndOfALineIsNamedAndTheLineAdvancesNatively()
+    public void AReaderThatCannotReportTheEndOfALineIsNamedAndTheLineAdvancesNatively() => Game.WithReader("JAWS", () =>
     {
-        setenv("BUNNY_SCREEN_READER", "JAWS", 1);
-        try
-        {
-            var (game, _) = SpokenLine();
-            Assert.Equal([Loc.Get("auto_dialogue_enabled"), Loc.Get("auto_dialogue_completion_unsupported")],
-                game.Frame(KeyCode.F10));
-            game.Frame();
-            Assert.Null(game.Controller._waiter._waiting);
-        }
-        finally { setenv("BUNNY_SCREEN_READER", "", 1); }
-    }
+        var (game, _) = SpokenLine();
+        Assert.Equal([Loc.Get("auto_dialogue_enabled"), Loc.Get("auto_dialogue_completion_unsupported")],
+            game.Frame(KeyCode.F10));
+        game.Frame();
+        Assert.Null(game.Controller._waiter._waiting);
+    });
 
     [Fact]
     public void UpReadsTheCurrentSubtitleAgainWithItsSpeaker()

@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using Il2CppNVLMaker;
 using MelonLoader;
 using MelonLoader.Utils;
@@ -61,6 +62,28 @@ internal sealed class Game
         for (var end = DateTime.UtcNow.AddMilliseconds(milliseconds); DateTime.UtcNow < end; Thread.Sleep(20))
             spoken.AddRange(Frame());
         return spoken;
+    }
+
+    /// <summary>A text sprite with its text laid out; nav makes it navigable as the game's scripts do.</summary>
+    internal static TextSpriteExControl Text(Controller c, int index, SerializableControl parent, string text, bool nav = false)
+    {
+        var control = c.Create<TextSpriteExControl>(index, parent);
+        control._text = text;
+        control.ApplyText();
+        if (nav) c._inputMgr.Register(control);
+        return control;
+    }
+
+    [DllImport("libc.so.6")]
+    private static extern int setenv(string name, string value, int overwrite);
+
+    /// <summary>The stand-in readers read BUNNY_SCREEN_READER at each call: runs the action with that reader.</summary>
+    internal static void WithReader(string reader, Action action)
+    {
+        string? before = Environment.GetEnvironmentVariable("BUNNY_SCREEN_READER");
+        setenv("BUNNY_SCREEN_READER", reader, 1);
+        try { action(); }
+        finally { setenv("BUNNY_SCREEN_READER", before ?? "", 1); }
     }
 
     private static IEnumerable<string> Lines(int start) =>

@@ -11,16 +11,6 @@ public class ReportTests
 {
     private const KeyCode Down = KeyCode.DownArrow, Up = KeyCode.UpArrow, Enter = KeyCode.Return;
 
-    /// <summary>A text sprite with its text laid out; nav makes it navigable as the report scripts do.</summary>
-    private static TextSpriteExControl Text(Controller c, int index, SerializableControl parent, string text, bool nav = false)
-    {
-        var control = c.Create<TextSpriteExControl>(index, parent);
-        control._text = text;
-        control.ApplyText();
-        if (nav) c._inputMgr.Register(control);
-        return control;
-    }
-
     /// <summary>An artwork sprite; one with a click action is navigable.</summary>
     private static SpriteControl Sprite(Controller c, int index, SerializableControl? parent, string file, string? click = null)
     {
@@ -47,14 +37,14 @@ public class ReportTests
         var frame = Sprite(c, 3001, root, "edu_weekly_report_frame");
         foreach (var (anchor, value) in new[] { (3012, 3032), (3013, 3033), (3014, 3034), (3020, 0), (3015, 3035) })
         {
-            Text(c, anchor, frame, "项目" + anchor, true);
-            if (value != 0) Text(c, value, frame, "1" + value);
+            Game.Text(c, anchor, frame, "项目" + anchor, true);
+            if (value != 0) Game.Text(c, value, frame, "1" + value);
         }
         for (int anchor = 3016; anchor <= 3019; anchor++)
         {
-            Text(c, anchor, frame, "商品" + anchor, true);
-            Text(c, 3037 + (anchor - 3016) * 2, frame, "12");
-            Text(c, 3038 + (anchor - 3016) * 2, frame, "+5%");
+            Game.Text(c, anchor, frame, "商品" + anchor, true);
+            Game.Text(c, 3037 + (anchor - 3016) * 2, frame, "12");
+            Game.Text(c, 3038 + (anchor - 3016) * 2, frame, "+5%");
         }
         Sprite(c, 3022, frame, rank, "rank");
         Button(c, 3003, root, "result_ok", "edu_btn_result_ok_a");
@@ -99,14 +89,14 @@ public class ReportTests
         var (left, right) = Columns(c, "dlc_daily_report_frame", 3211);
         for (int i = 3112; i <= 3118; i++)
         {
-            Text(c, i, left, "项目" + i, true);
-            Text(c, i + 20, left, (i - 3100).ToString());
+            Game.Text(c, i, left, "项目" + i, true);
+            Game.Text(c, i + 20, left, (i - 3100).ToString());
         }
-        foreach (var i in new[] { 3212, 3214, 3215 }) Text(c, i, right, "项目" + i, true);
-        Text(c, 3213, right, "8");
-        Text(c, 3216, right, "9");
-        Text(c, 3218, right, "研究进度", true);
-        Text(c, 3219, right, "1,200->1,500");
+        foreach (var i in new[] { 3212, 3214, 3215 }) Game.Text(c, i, right, "项目" + i, true);
+        Game.Text(c, 3213, right, "8");
+        Game.Text(c, 3216, right, "9");
+        Game.Text(c, 3218, right, "研究进度", true);
+        Game.Text(c, 3219, right, "1,200->1,500");
         var tf = new ScriptDictionary();
         if (settled) tf["SalesReportDetailToday"] = new ScriptArray();
         c._executor._contexts.global.variables["tf"] = tf;
@@ -220,9 +210,9 @@ public class ReportTests
             })
             {
                 var column = title < 3200 ? left : right;
-                Text(c, title, column, "项目" + title, true);
-                Text(c, value, column, title == 3216 ? "b" : "7");
-                if (change != 0) Text(c, change, column, "+1%");
+                Game.Text(c, title, column, "项目" + title, true);
+                Game.Text(c, value, column, title == 3216 ? "b" : "7");
+                if (change != 0) Game.Text(c, change, column, "+1%");
             }
         }, "free_weekly_report");
         Assert.Equal(game.Controller.GetSprite(3000).UID, game.Input._modals[^1]);
@@ -276,11 +266,11 @@ public class ReportTests
             Sprite(c, 3023, root, "endshoprank_s+", "rank");
             for (int i = 3012; i <= 3021; i++)
             {
-                Text(c, i, root, "统计" + i, true);
-                Text(c, i + 22, root, "100");
+                Game.Text(c, i, root, "统计" + i, true);
+                Game.Text(c, i + 22, root, "100");
             }
-            Text(c, 3032, root, "总评", true);
-            Text(c, 3033, root, "优秀");
+            Game.Text(c, 3032, root, "总评", true);
+            Game.Text(c, 3033, root, "优秀");
             var award = Sprite(c, 3101, Sprite(c, 3100, root, ""), "", "award");
             foreach (var (index, text) in new[] { (10001, "最佳店铺"), (10002, "x 3") })
             {
@@ -305,7 +295,7 @@ public class ReportTests
         c._inputMgr.RegisterModal(panel.UID);
         int[] rows = result ? [2512, 2514, 2516, 2518, 2513, 2532, 2533, 2534, 2535, 2536, 2537] : [2512, 2513, 2516, 2519];
         for (int i = 2512; i <= 2537; i++)
-            if (i is < 2522 or > 2524) Text(c, i, panel, i == 2521 ? lastGoal : "文" + i, rows.Contains(i));
+            if (i is < 2522 or > 2524) Game.Text(c, i, panel, i == 2521 ? lastGoal : "文" + i, rows.Contains(i));
         for (int i = 0; i < 3; i++)
             Sprite(c, 2522 + i, panel, i == 0 ? "dlc_weekly_star_complete" : "dlc_weekly_star_incomplete");
         Button(c, result ? 2502 : 2503, panel, "star_ok");

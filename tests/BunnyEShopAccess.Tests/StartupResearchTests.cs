@@ -1,5 +1,4 @@
 using System.Reflection;
-using System.Runtime.InteropServices;
 using Il2CppNVLMaker;
 using MelonLoader.Utils;
 using UnityEngine;
@@ -11,18 +10,6 @@ namespace BunnyEShopAccess.Tests;
 
 public class StartupResearchTests
 {
-    [DllImport("libc.so.6")]
-    private static extern int setenv(string name, string value, int overwrite);
-
-    /// <summary>The stand-in readers read BUNNY_SCREEN_READER at each call: runs the action with that reader.</summary>
-    private static void WithReader(string reader, Action action)
-    {
-        string? before = Environment.GetEnvironmentVariable("BUNNY_SCREEN_READER");
-        setenv("BUNNY_SCREEN_READER", reader, 1);
-        try { action(); }
-        finally { setenv("BUNNY_SCREEN_READER", before ?? "", 1); }
-    }
-
     [Fact]
     public void LocalisationLooksUpFormatsAndFallsBack()
     {
@@ -49,7 +36,7 @@ public class StartupResearchTests
         Assert.Equal(token, ScreenReader.LastOutput);
         try
         {
-            WithReader("none", () =>
+            Game.WithReader("none", () =>
             {
                 ScreenReader.Shutdown();
                 ScreenReader.Initialize();
@@ -70,7 +57,7 @@ public class StartupResearchTests
     public void NvdaSubtitleRunsOnAWorkerAndCompletes()
     {
         ScreenReader.Initialize();
-        WithReader("NVDA", () =>
+        Game.WithReader("NVDA", () =>
         {
             Assert.True(ScreenReader.SaySubtitleTracked("你好") > 0);
             State state = ScreenReader.ReadSpeechState();
@@ -89,7 +76,7 @@ public class StartupResearchTests
     public void OtherReadersAnswerThroughZdsrOrAreUnsupported(string reader, string expected)
     {
         ScreenReader.Initialize();
-        WithReader(reader, () =>
+        Game.WithReader(reader, () =>
         {
             Assert.True(ScreenReader.SaySubtitleTracked("你好") > 0);
             Assert.Equal(expected, ScreenReader.ReadSpeechState().ToString());
@@ -233,15 +220,6 @@ public class StartupResearchTests
         return command;
     }
 
-    private static TextSpriteExControl Text(Controller c, int index, SerializableControl frame, string text, bool row = false)
-    {
-        var control = c.Create<TextSpriteExControl>(index, frame);
-        control._text = text;
-        control.ApplyText();
-        if (row) c._inputMgr.Register(control);
-        return control;
-    }
-
     /// <summary>
     /// The free mode HUD (2000 with 2051) and the research overview 2300/2301 as the game lays them out; 2302
     /// opens the project page, whose 2511 closes it again.
@@ -261,7 +239,7 @@ public class StartupResearchTests
             (2312, "当前研究项目：直播技巧 Lv2"), (2313, "当前研究进度：--/--"), (2314, "研究投入："), (2315, "1,000"),
             (2316, "研究经费消耗：100/天"),
         })
-            Text(c, index, frame, text, index != 2315);
+            Game.Text(c, index, frame, text, index != 2315);
         var change = c.Create<ButtonControl>(2302, frame);
         change.OnClick = Act("*projects", "jump");
         change.OnEnter = ScriptData.Create("edusub_research_change_hint");
@@ -292,9 +270,9 @@ public class StartupResearchTests
             button.Disabled = project == 4;
             button.transform.position = new Vector3(100 * project, 0);
             c.Create<SpriteControl>(10001, button, detached: true)._file = "dlc_research_project_" + ProjectNames[project];
-            Text(c, 2512 + project, frame, ProjectNames[project], true);
-            Text(c, 2517 + project, frame, "当前等级 Lv" + (project + 1));
-            Text(c, 2537 + project, frame, "进度 30/100");
+            Game.Text(c, 2512 + project, frame, ProjectNames[project], true);
+            Game.Text(c, 2517 + project, frame, "当前等级 Lv" + (project + 1));
+            Game.Text(c, 2537 + project, frame, "进度 30/100");
         }
         var marker = c.Create<SpriteControl>(2522, frame);
         marker._file = "dlc_research_project_current";
