@@ -47,7 +47,6 @@ namespace Il2CppEnhancedUI.EnhancedScroller
         {
             FirstVisible = System.Math.Max(0, System.Math.Min(dataIndex, Cells.Count - VisibleCount));
             Refresh();
-            jumpComplete?.Invoke();
         }
 
         /// <summary>The game's side: shows the rows of the visible window.</summary>

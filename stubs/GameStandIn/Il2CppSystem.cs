@@ -16,11 +16,9 @@ namespace Il2CppSystem
         public string Name => ManagedType.Name;
     }
 
+    /// <summary>Only as the parameter type of EnhancedScroller.JumpToDataIndex.</summary>
     public class Action : Object
     {
-        private readonly System.Action _action;
-        public Action(System.Action action) { _action = action; }
-        public void Invoke() => _action();
     }
 }
 

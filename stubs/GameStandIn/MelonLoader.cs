@@ -25,15 +25,14 @@ namespace MelonLoader
     [AttributeUsage(AttributeTargets.Assembly)]
     public sealed class MelonInfoAttribute : Attribute
     {
-        public MelonInfoAttribute(Type type, string name, string version, string author, string downloadLink = null)
+        public MelonInfoAttribute(Type type, string name, string version, string author)
         {
-            SystemType = type; Name = name; Version = version; Author = author; DownloadLink = downloadLink;
+            SystemType = type; Name = name; Version = version; Author = author;
         }
         public Type SystemType { get; }
         public string Name { get; }
         public string Version { get; }
         public string Author { get; }
-        public string DownloadLink { get; }
     }
 
     public static class MelonLogger
