@@ -16,7 +16,7 @@ internal static class EducationStatusHandler
         var frame = controller.GetSprite(2051)?.TryCast<SpriteControl>();
         var value = controller.GetSprite(index)?.TryCast<TextSpriteControl>();
         // The value must belong to the visible status frame 2051, which must belong to the page.
-        if (frame != null && frame && frame._file == "edu_status_frame" &&
+        if (frame != null && frame && (frame._file == "edu_status_frame" || frame._file == "dlc_status_frame") &&
             frame.Visible && frame.gameObject.activeInHierarchy && frame.Alpha > 0 &&
             TitlePageNavigationHandler.BelongsTo(frame, page) &&
             value != null && value && value.Visible && value.gameObject.activeInHierarchy && value.Alpha > 0 &&

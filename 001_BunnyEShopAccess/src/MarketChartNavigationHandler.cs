@@ -314,7 +314,7 @@ internal static partial class MarketChartNavigationHandler
     /// <summary>
     /// Follows the page, its chart and the focused category. The native chart shows the category
     /// last clicked, so a focused category it does not show yet is clicked; the change counts as
-    /// applied once the chart titles that category, from a rebuilt prefab or after the click ran.
+    /// applied once the chart titles that category from a rebuilt prefab, or once the click has run.
     /// </summary>
     internal static void Update(InputManager input)
     {
@@ -333,8 +333,10 @@ internal static partial class MarketChartNavigationHandler
         if (_pendingCategory != null)
         {
             // The old prefab still counts until the click has run, in case it is redrawn in place.
-            if (!Shows(_pendingCategory) || Same(_body, _beforeChange)
-                && !input._controller._executor.IsStable()) return;
+            // Once it has run, a chart that still does not show the category ends the wait, and the
+            // category reads its name only.
+            if (!input._controller._executor.IsStable()
+                && (!Shows(_pendingCategory) || Same(_body, _beforeChange))) return;
             _appliedCategory = _pendingCategory;
             _pendingCategory = null;
             _beforeChange = null;

@@ -124,8 +124,9 @@ internal sealed class ModalContentNavigationHandler
 		foreach (ContentRow row in Rows.Values)
 			if (row.Body && row.Root && input.IsValidNav(row.Body))
 			{
-				// Only the first valid body is inserted at the top; if several exist, dictionary
-				// order decides.
+				// Only the first valid body is moved to the top; if several exist, dictionary
+				// order decides. Removing first prevents duplicates.
+				controls.RemoveAll(control => GameAccess.PointerOf(control) == GameAccess.PointerOf(row.Body));
 				controls.Insert(0, row.Body);
 				return;
 			}

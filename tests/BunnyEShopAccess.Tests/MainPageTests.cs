@@ -172,6 +172,22 @@ public class MainPageTests
     }
 
     [Fact]
+    public void ShopInformationReadsItsTextRowsUnderTheFreeModeFrameToo()
+    {
+        var game = new Game(c =>
+        {
+            ShopInformation(c);
+            c.GetSprite(2051).TryCast<SpriteControl>()!._file = "dlc_status_frame";
+        });
+        game.Frame(KeyCode.DownArrow);
+        game.Frame(KeyCode.DownArrow);
+        game.Frame(KeyCode.RightArrow);
+        game.Frame(KeyCode.DownArrow);
+        game.Frame(KeyCode.DownArrow);
+        Assert.Equal(new[] { Loc.Get("shop_value", Loc.Get("shop_fans"), "88") }, game.Frame(KeyCode.DownArrow));
+    }
+
+    [Fact]
     public void J49_TheOperationResultHoldsItsWaitUntilEnterAndReReadsOnArrows()
     {
         var game = new Game(c =>
@@ -199,9 +215,10 @@ public class MainPageTests
             c.Create<SpriteControl>(3001, page)._file = "edu_result_frame";
             foreach (var (index, text) in new[] { (3016, "晴"), (3017, "气温"), (3032, "兔子"), (3033, "3"), (3034, "20度") })
                 Text(c, index, page, text);
+            // The body is registered before its buttons, so the game's own list already holds it.
+            Text(c, 3015, page, "第2天", navigable: true);
             Button(c, 3002, page, "result_detail", image: "edu_btn_result_detail_a");
             Button(c, 3003, page, "result_ok", image: "edu_btn_result_ok_a");
-            Text(c, 3015, page, "第2天", navigable: true);
         });
         Assert.Equal((3015, Loc.Get("daily_report", "第2天", "兔子", "气温", "20度", "晴", "3")), (game.Input._focus.Index, Game.Spoken.Last()));
         Walk(game,

@@ -282,6 +282,28 @@ public class MarketOutingTests
         Assert.Equal(new[] { "1", "2" }, game.Controller.Received.Select(sent => sent.Event.TryCast<ScriptArray>()![4].AsString()));
     }
 
+    [Fact]
+    public void MarketChartThatCannotBeReadForOneCategoryReadsItsNameAndMovesOn()
+    {
+        var game = Open(c =>
+        {
+            Chart(c);
+            var draw = c.Scripts["*choose"];
+            // The game draws category 2's chart without points.
+            c.Scripts["*choose"] = parameters =>
+            {
+                draw(parameters);
+                if (c.Received[^1].Event.TryCast<ScriptArray>()![4].AsString() == "2")
+                    c.GetSprite(7200).GetComponentInChildren<Il2CppChartUtil.ChartData>().series[0].data.Clear();
+            };
+        }, "main", 7301, Loc.Get("market_chart_category", Category(1), "12.5"));
+        game.Frame(Down);
+        Assert.Contains(Loc.Get("dialog_text", Category(2)), game.Wait(200));
+        game.Frame(Down);
+        Assert.Contains(Loc.Get("market_chart_category", Category(3), "32.5"), game.Wait(200));
+        Walk(game, (KeyCode.RightArrow, Category(3) + " 大盘走势"));
+    }
+
     /// <summary>The news chart: phone 1000 > mask 1001 > 1002 > heading 1003 with title/trend rows, waiting for a click.</summary>
     private static void News(Controller c)
     {
