@@ -72,8 +72,8 @@ namespace BunnyEShopAccess
         }
 
         /// <summary>
-        /// The page is the topmost modal that holds the first row 7012, shown and navigable, with
-        /// its Confirm and Back buttons among the navigable controls under it.
+        /// The page is the topmost modal that holds the native question 7012, shown and navigable,
+        /// with its Confirm and Back buttons among the navigable controls under it.
         /// </summary>
         private static bool TryGetPage(InputManager input, out SpriteControl page, out ButtonControl confirm,
             out ButtonControl back)
@@ -209,7 +209,7 @@ namespace BunnyEShopAccess
     {
         /// <summary>The three sales rows, express service, restock, discount, labor, foot traffic, cash and debt in native order.</summary>
         internal static IReadOnlyList<int> InformationOrder { get; } =
-            Array.AsReadOnly(new[] { 7012, 7014, 7013, 7015, 7016, 7017, 7018, 7019, 7020, 7032, 7033 });
+            Array.AsReadOnly(new[] { 7014, 7013, 7015, 7016, 7017, 7018, 7019, 7020, 7032, 7033 });
 
         internal static string ActionKey(string image, string target, string file, string command, string expression) =>
             file == "" && command == "jump" && expression == "" ? (image, target) switch

@@ -44,7 +44,7 @@ internal static class MainMenuShortcutHandler
             return;
         }
         // The load request is recorded before the click is sent.
-        if (load)
+        if (load && !save)
             GameMenuNavigationHandler.RequestLoadFromMain();
         control.SendClick();
         DebugLogger.Log(LogCategory.Handler, "MainMenuShortcut",

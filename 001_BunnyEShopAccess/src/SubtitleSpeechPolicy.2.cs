@@ -11,7 +11,6 @@ internal sealed class SubtitleSpeechPolicy
         Idle,
         Unsupported,
         Failed,
-        Completed,
         Superseded
     }
 

@@ -95,7 +95,7 @@ namespace BunnyEShopAccess
                 // Only the current ticket may record its outcome.
                 lock (_gate)
                     if (_ticket == ticket)
-                        _state = result == 0 ? SubtitleSpeechPolicy.State.Completed
+                        _state = result == 0 ? SubtitleSpeechPolicy.State.Idle
                             : SubtitleSpeechPolicy.State.Failed;
                 if (result != 0)
                     DebugLogger.Warning($"NVDA subtitle speech did not complete: {result}.");

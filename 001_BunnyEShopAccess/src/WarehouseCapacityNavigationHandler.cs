@@ -82,7 +82,7 @@ internal static partial class WarehouseCapacityNavigationHandler
         if (!TryGetPage(input, out var frame, out var page)) { Reset(); return; }
         // A different page makes the remembered focus stale. On the same page, the latest
         // informational focus is kept.
-        if (_enteredFrame == null || GameAccess.PointerOf(_enteredFrame) != GameAccess.PointerOf(page))
+        if (_enteredFrame == null || GameAccess.PointerOf(_enteredFrame) != GameAccess.PointerOf(frame))
         {
             _lastFocus = null;
         }

@@ -147,9 +147,9 @@ namespace BunnyEShopAccess.Setup {
     internal static bool IsInstalled(string root){return File.Exists(SafeFiles.Under(root,@"Mods\BunnyEShopAccess.dll"))||File.Exists(SafeFiles.Under(root,@"UserData\BunnyEShopAccessInstaller\files.txt"));}
     static bool Personal(string path){return SafeFiles.Comparer.Equals(path,@"Mods\BunnyEShopAccess.dll")||path.StartsWith(@"UserData\BunnyEShopAccessInstaller\",StringComparison.OrdinalIgnoreCase);}
     /// <summary>
-    /// Any entry in Mods, Plugins or UserLibs other than this mod's DLL counts as another mod.
+    /// Any entry in Mods, Plugins or UserLibs other than this mod's DLL and the folders' anchor files counts as another mod.
     /// </summary>
-    static bool OtherMods(string root){ foreach(string directory in new[]{"Mods","Plugins","UserLibs"}){ string path=SafeFiles.Under(root,directory); if(Directory.Exists(path) && Directory.GetFileSystemEntries(path).Any(p=>!SafeFiles.Comparer.Equals(p,Path.Combine(root,@"Mods\BunnyEShopAccess.dll"))))return true;} return false; }
+    static bool OtherMods(string root){ foreach(string directory in new[]{"Mods","Plugins","UserLibs"}){ string path=SafeFiles.Under(root,directory); if(Directory.Exists(path) && Directory.GetFileSystemEntries(path).Any(p=>!SafeFiles.Comparer.Equals(p,Path.Combine(root,@"Mods\BunnyEShopAccess.dll")) && Path.GetFileName(p)!=".empty-directory-anchor"))return true;} return false; }
     static string NewTransaction(string root){ string directory=SafeFiles.Under(root,".BunnyEShopAccess-setup-"+Guid.NewGuid().ToString("N")); Directory.CreateDirectory(directory); return directory; }
     sealed class Change { internal string Relative; internal bool OriginalMoved; internal bool Installed; }
     void Execute(string root,string transaction,IEnumerable<string> targets,string stage){ var changes=new List<Change>(); string backupRoot=Path.Combine(transaction,"backup"); string[] selected=targets.ToArray();

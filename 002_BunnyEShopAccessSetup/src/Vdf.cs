@@ -38,13 +38,15 @@ namespace BunnyEShopAccess.Setup
         {
             private readonly string _text;
             private int _position;
+            /// <summary>Whether the last token was quoted, so a quoted "{" or "}" is text, not a brace.</summary>
+            private bool _quoted;
 
             internal VdfParser(string text) { _text = text; }
 
             /// <summary>
             /// Returns null at end of text. Whitespace, a byte-order mark and // comments up to the
-            /// end of the line are skipped first. A brace is always a one-character token, and an
-            /// unquoted token ends at whitespace or a brace.
+            /// end of the line are skipped first. An unquoted brace is always a one-character token,
+            /// and an unquoted token ends at whitespace or a brace.
             /// </summary>
             private string Token()
             {
@@ -64,6 +66,7 @@ namespace BunnyEShopAccess.Setup
                 }
                 if (_position == _text.Length) return null;
                 char ch = _text[_position++];
+                _quoted = ch == '"';
                 if (ch == '{' || ch == '}') return ch.ToString();
                 StringBuilder builder = new StringBuilder();
                 if (ch == '"')
@@ -98,16 +101,17 @@ namespace BunnyEShopAccess.Setup
                 string key;
                 while ((key = Token()) != null)
                 {
-                    if (key == "}")
+                    if (key == "}" && !_quoted)
                     {
                         if (!nested) throw new InvalidDataException("Steam 配置括号不匹配。");
                         return result;
                     }
+                    bool keyQuoted = _quoted;
                     string value = Token();
                     // Every key must be a plain token followed by either a value or an opening
                     // brace.
-                    if (key == "{" || value == null || value == "}") throw new InvalidDataException("Steam 配置格式无效。");
-                    result.Values.Add(new KeyValuePair<string, object>(key, value == "{" ? (object)Read(true, depth + 1) : value));
+                    if (key == "{" && !keyQuoted || value == null || value == "}" && !_quoted) throw new InvalidDataException("Steam 配置格式无效。");
+                    result.Values.Add(new KeyValuePair<string, object>(key, value == "{" && !_quoted ? (object)Read(true, depth + 1) : value));
                 }
                 if (nested) throw new InvalidDataException("Steam 配置括号未闭合。");
                 return result;

@@ -98,6 +98,8 @@ public class DialogueTests
         var channel = new ChannelEntry { FileName = voice };
         controller.Sound._channels.Add(channel);
         game.Wait(250);
+        // The reader speaks on a worker thread, which a busy machine can start late.
+        for (int tries = 0; ScreenReader.ReadSpeechState() == SubtitleSpeechPolicy.State.Busy && tries < 300; tries++) Thread.Sleep(10);
         controller._waiter.RunCmd(controller, "waittext -2");
         return (game, channel);
     }

@@ -66,7 +66,7 @@ public class StartupResearchTests
                 Thread.Sleep(10);
                 state = ScreenReader.ReadSpeechState();
             }
-            Assert.Equal(State.Completed, state);
+            Assert.Equal(State.Idle, state);
         });
     }
 

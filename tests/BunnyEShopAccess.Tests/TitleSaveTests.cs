@@ -199,14 +199,14 @@ public class TitleSaveTests
         var game = new Game(c =>
         {
             var root = Root(c);
-            foreach (var (index, text) in new[] { (7012, "首周销量 30"), (7013, "第三周销量 50"), (7014, "第二周销量 40") })
+            foreach (var (index, text) in new[] { (7012, "就选这家店吗？"), (7013, "第二周销量 40"), (7014, "首周销量 30") })
                 Text(c, index, root, text, navigable: true);
             Button(c, 7040, root, Jump("*ok"), "dlc_shoptype_confirm_a");
             Button(c, 7041, root, Jump("*return"), "dlc_shoptype_back_a");
         });
         Assert.Equal(7012, game.Input._focus.Index);
-        Assert.Equal("首周销量 30", Game.Spoken.Last());
-        Assert.Equal(new[] { "第二周销量 40", "第三周销量 50", Loc.Get("initial_shop_confirm"), Loc.Get("event_back") },
+        Assert.Equal("就选这家店吗？", Game.Spoken.Last());
+        Assert.Equal(new[] { "首周销量 30", "第二周销量 40", Loc.Get("initial_shop_confirm"), Loc.Get("event_back") },
             Walk(game, 4));
         game.Frame(KeyCode.Return);
         Assert.Equal("*return", game.Controller.Received.Last().Event.TryCast<ScriptArray>()![0].AsString());

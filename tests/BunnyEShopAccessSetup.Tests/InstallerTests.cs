@@ -74,10 +74,10 @@ public sealed class InstallerTests : IDisposable
     public void UninstallAloneRemovesTheModItsLogsCachesAndWhatTheReceiptLists()
     {
         Engine().Install(_root);
-        foreach (var file in new[] { @"MelonLoader\Latest.log", @"MelonLoader\Logs\old.log", @"MelonLoader\Il2CppAssemblies\Game.dll", "Listed.dll" }) Write(file);
+        foreach (var file in new[] { @"MelonLoader\Latest.log", @"MelonLoader\Logs\old.log", @"MelonLoader\Il2CppAssemblies\Game.dll", "Listed.dll", @"Plugins\.empty-directory-anchor" }) Write(file);
         File.AppendAllLines(At(ReceiptPath), new[] { "Listed.dll" });
         Assert.Equal(Text.Uninstalled, Engine().Uninstall(_root));
-        Assert.Equal(new[] { "Bunny eShop.exe", "Bunny eShop_Data" }, Entries());
+        Assert.Equal(new[] { "Bunny eShop.exe", "Bunny eShop_Data", "Plugins" }, Entries());
         Assert.Equal(Text.NotInstalled, Engine().Uninstall(_root));
     }
 
