@@ -120,7 +120,7 @@ namespace BunnyEShopAccess.Setup {
   /// "- relative path" for each file only an earlier version carried.
   /// </summary>
   sealed class Payload {
-    const string Manifest = "payload.txt", Receipt = @"UserData\BunnyEShopAccessInstaller\files.txt";
+    internal const string Manifest = "payload.txt", Receipt = @"UserData\BunnyEShopAccessInstaller\files.txt";
     /// <summary>
     /// The game's own files and the old save backups, which only LegacySaveBackups may select.
     /// </summary>

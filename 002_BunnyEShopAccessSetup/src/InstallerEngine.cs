@@ -1,14 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using System.Text;
-using ComTypes = System.Runtime.InteropServices.ComTypes;
 
 namespace BunnyEShopAccess.Setup {
   static class MenuChoiceInput {
@@ -33,9 +30,9 @@ namespace BunnyEShopAccess.Setup {
     internal static string Choose() {
       var dialog = (IFileOpenDialog)new FileOpenDialog();
       try { uint options; dialog.GetOptions(out options); dialog.SetOptions(options | 0x20 | 0x40 | 0x800 | 0x02000000);
-        dialog.SetTitle("请选择小白兔电商的游戏文件夹"); dialog.SetOkButtonLabel("选择此文件夹");
+        dialog.SetTitle(Text.ChooseFolder); dialog.SetOkButtonLabel("选择此文件夹");
         // Cancelling the dialog returns null. Every other failing HRESULT is thrown.
-        var result = dialog.Show(GetConsoleWindow()); if (unchecked((int)result) == unchecked((int)0x800704C7)) return null;
+        var result = dialog.Show(GetConsoleWindow()); if (result == unchecked((int)0x800704C7)) return null;
         Marshal.ThrowExceptionForHR(result); IShellItem item; dialog.GetResult(out item); IntPtr pathPointer;
         // The path string is COM-allocated, so it is freed here, and the shell item is released
         // afterwards.
@@ -53,27 +50,27 @@ namespace BunnyEShopAccess.Setup {
       // An explicit directory takes priority over discovered ones, and a single discovered folder
       // is still validated.
       if(explicitDirectory!=null) return ConfirmOrBrowse(explicitDirectory); if(discovered.Count==1) return ConfirmOrBrowse(discovered[0]);
-      if(discovered.Count>1){ _writeLine("找到多个游戏目录，请输入对应数字并按回车；输入 0 手动选择，输入 q 退出："); for(int i=0;i<discovered.Count;i++)_writeLine((i+1)+"："+discovered[i]);
-        while(true){ var answer=_readLine(); if(answer==null || answer.Trim().Equals("q",System.StringComparison.OrdinalIgnoreCase)) return null; int choice;
+      if(discovered.Count>1){ _writeLine(Text.MultipleGames); for(int i=0;i<discovered.Count;i++)_writeLine((i+1)+"："+discovered[i]);
+        while(true){ var answer=_readLine(); if(answer==null || answer.Trim().Equals("q",StringComparison.OrdinalIgnoreCase)) return null; int choice;
         // 0 opens manual browsing. 1 to Count picks entry choice-1.
-        if(int.TryParse(answer,out choice) && 0<=choice && choice<=discovered.Count) return choice==0 ? Browse("按回车手动浏览文件夹。") : ConfirmOrBrowse(discovered[choice-1]);
-        _writeLine("请输入列表中的数字、0 或 q。"); } } return Browse("未检测到游戏目录，回车后手动浏览。"); }
+        if(int.TryParse(answer,out choice) && 0<=choice && choice<=discovered.Count) return choice==0 ? Browse(Text.BrowsePrompt) : ConfirmOrBrowse(discovered[choice-1]);
+        _writeLine(Text.InvalidDirectoryChoice); } } return Browse(Text.NotFound); }
     internal string Change(string current){
       // A cancelled or invalid choice keeps the current directory.
       string selected=_browse();if(selected==null)return current;string error;string candidate=Validate(selected,out error);if(candidate!=null)return candidate;
-      _writeLine("当前目录不是有效的游戏目录，按回车返回。");_readLine();return current;}
+      _writeLine(Text.ChangeNotGame);_readLine();return current;}
     string ConfirmOrBrowse(string candidate){ string reason; string valid=Validate(candidate,out reason); return valid ?? Browse(reason); }
     /// <summary>
     /// Only a blank Enter opens the dialog. "4" or end of input returns null.
     /// </summary>
-    string Browse(string prompt){ _writeLine(prompt); while(true){ var answer=_readLine(); if(answer==null || answer.Trim()=="4") return null; if(answer.Trim().Length!=0){ _writeLine("请按回车浏览文件夹，或输入 4 退出。"); continue;}
-      string candidate = _browse(); if(candidate==null){ _writeLine("已取消操作。"); _writeLine("按回车手动浏览文件夹。"); continue;} string reason; string valid=Validate(candidate,out reason);
+    string Browse(string prompt){ _writeLine(prompt); while(true){ var answer=_readLine(); if(answer==null || answer.Trim()=="4") return null; if(answer.Trim().Length!=0){ _writeLine(Text.PressEnterToBrowse); continue;}
+      string candidate = _browse(); if(candidate==null){ _writeLine(Text.Cancelled); _writeLine(Text.BrowsePrompt); continue;} string reason; string valid=Validate(candidate,out reason);
       if(valid!=null) return valid; _writeLine(reason); } }
     /// <summary>
     /// Returns the display form of the game root, or null. Any exception message is appended to the
     /// reason.
     /// </summary>
-    static string Validate(string candidate,out string reason){ reason="该目录并非有效的游戏文件夹。回车浏览。"; try { return SafeFiles.IsGame(candidate)?SafeFiles.Display(SafeFiles.Root(candidate)):null; }
+    static string Validate(string candidate,out string reason){ reason=Text.NotGame; try { return SafeFiles.IsGame(candidate)?SafeFiles.Display(SafeFiles.Root(candidate)):null; }
       catch(IOException e){reason=reason+" "+e.Message;} catch(UnauthorizedAccessException e){reason=reason+" "+e.Message;} catch(System.Security.SecurityException e){reason=reason+" "+e.Message;}
       catch(ArgumentException e){reason=reason+" "+e.Message;} return null; }
   }
@@ -92,9 +89,9 @@ namespace BunnyEShopAccess.Setup {
     internal static void EnsureGameExited(string root){
       // Only processes whose folder resolves to this root count. If access is denied or the
       // process vanishes, it is treated as still running.
-      foreach(Process process in Process.GetProcessesByName("Bunny eShop")) using(process) try { if(!process.HasExited && SafeFiles.Comparer.Equals(SafeFiles.Root(Path.GetDirectoryName(process.MainModule.FileName)),root)) throw new IOException("游戏正在运行，或无法确认游戏已经退出。请先退出游戏，再执行安装或卸载。"); }
-        catch(System.ComponentModel.Win32Exception){ throw new IOException("游戏正在运行，或无法确认游戏已经退出。请先退出游戏，再执行安装或卸载。"); }
-        catch(InvalidOperationException){ throw new IOException("游戏正在运行，或无法确认游戏已经退出。请先退出游戏，再执行安装或卸载。"); } }
+      foreach(Process process in Process.GetProcessesByName("Bunny eShop")) using(process) try { if(!process.HasExited && SafeFiles.Comparer.Equals(SafeFiles.Root(Path.GetDirectoryName(process.MainModule.FileName)),root)) throw new IOException(Text.Running); }
+        catch(System.ComponentModel.Win32Exception){ throw new IOException(Text.Running); }
+        catch(InvalidOperationException){ throw new IOException(Text.Running); } }
     internal string Install(string candidate){ string root=Validate(candidate); bool installed=IsInstalled(root); bool externalTargets=OtherMods(root); var receipt=_payload.ReadReceipt(root);
       // Legacy files still on disk go into the receipt, so a later uninstall also removes them.
       if(installed) foreach(string legacy in _payload.LegacyFiles) if(File.Exists(SafeFiles.Under(root,legacy))) receipt.Add(legacy);
@@ -102,17 +99,17 @@ namespace BunnyEShopAccess.Setup {
         // Shared components are checked only when other mods exist or this mod is not installed.
         // Any existing copy whose hash differs stops the install. With only this mod present,
         // updates may overwrite.
-        if(File.Exists(current) && !SafeFiles.Comparer.Equals(SafeFiles.Hash(current),target.Value)) throw new IOException("目标目录中存在不同版本或归属不明的共用组件。为避免误覆盖其他模组，未执行安装。"); }
-      string[] targets=_payload.Files.Keys.Concat(new[]{@"UserData\BunnyEShopAccessInstaller\files.txt"}).ToArray(); SafeFiles.Preflight(root,targets);
+        if(File.Exists(current) && !SafeFiles.Comparer.Equals(SafeFiles.Hash(current),target.Value)) throw new IOException(Text.SharedConflict); }
+      string[] targets=_payload.Files.Keys.Concat(new[]{Payload.Receipt}).ToArray(); SafeFiles.Preflight(root,targets);
       string transaction=NewTransaction(root); string stage=Path.Combine(transaction,"stage"); Directory.CreateDirectory(stage);
       // The staged receipt merges the old entries with the payload list. It is one of the targets,
       // so it replaces files.txt in the same transaction.
       try { _payload.Extract(stage); _payload.WriteReceipt(stage,receipt.Concat(_payload.Files.Keys)); _ensureIdle(root); Execute(root,transaction,targets,stage); }
       catch(Exception error) { if(Directory.Exists(transaction) && !Directory.Exists(Path.Combine(transaction,"backup"))) SafeFiles.RemovePrivateTree(root,transaction); throw new IOException(error.Message,error); }
-      return "安装完成。已有模组文件已覆盖更新。"; }
-    internal string Uninstall(string candidate){ string root=Validate(candidate); bool installed=IsInstalled(root); var oldBackups=LegacySaveBackups(root); if(!installed && oldBackups.Count==0) return "模组已卸载或未安装，无需卸载。";
+      return Text.Installed; }
+    internal string Uninstall(string candidate){ string root=Validate(candidate); bool installed=IsInstalled(root); var oldBackups=LegacySaveBackups(root); if(!installed && oldBackups.Count==0) return Text.NotInstalled;
       bool otherMods=installed && OtherMods(root); var targets=new HashSet<string>(oldBackups,SafeFiles.Comparer);
-      if(installed){ targets.UnionWith(_payload.Files.Keys); targets.UnionWith(_payload.LegacyFiles); targets.UnionWith(_payload.ReadReceipt(root)); targets.Add(@"UserData\BunnyEShopAccessInstaller\files.txt");
+      if(installed){ targets.UnionWith(_payload.Files.Keys); targets.UnionWith(_payload.LegacyFiles); targets.UnionWith(_payload.ReadReceipt(root)); targets.Add(Payload.Receipt);
         // With other mods present, only this mod's own files and old save backups are removed.
         // Otherwise logs, caches and loader config go too.
         if(otherMods) targets.RemoveWhere(path=>!Personal(path) && !oldBackups.Contains(path)); else { targets.Add(@"MelonLoader\Latest.log"); foreach(var log in SafeFiles.TreeFiles(root,@"MelonLoader\Logs")) if(log.EndsWith(".log",StringComparison.OrdinalIgnoreCase))targets.Add(log);
@@ -125,13 +122,13 @@ namespace BunnyEShopAccess.Setup {
       // version.dll goes first and the receipt last, with all other paths sorted by name so the
       // order is stable. The receipt is one of the two files IsInstalled checks, so it is the last
       // to go.
-      string[] ordered=targets.OrderBy(p=>p=="version.dll" ? 0 : p==@"UserData\BunnyEShopAccessInstaller\files.txt" ? 2 : 1).ThenBy(p=>p).ToArray(); _ensureIdle(root); string transaction=NewTransaction(root); Execute(root,transaction,ordered,null); SafeFiles.Prune(root,ordered); SafeFiles.PruneEmptyOwnedTree(root,SaveBackupRoot);
+      string[] ordered=targets.OrderBy(p=>p=="version.dll" ? 0 : p==Payload.Receipt ? 2 : 1).ThenBy(p=>p).ToArray(); _ensureIdle(root); string transaction=NewTransaction(root); Execute(root,transaction,ordered,null); SafeFiles.Prune(root,ordered); SafeFiles.PruneEmptyOwnedTree(root,SaveBackupRoot);
       // Empty cache and log folders and their anchor files are pruned only when this mod was the
       // only one.
       if(installed && !otherMods){ foreach(string directory in CacheDirectories.Concat(new[]{@"MelonLoader\Logs"})) SafeFiles.PruneEmptyOwnedTree(root,directory);
         SafeFiles.Prune(root,CacheDirectories.Concat(new[]{@"MelonLoader\Logs",@"Mods",@"Plugins",@"UserLibs"}).Select(p=>p+@"\.empty-directory-anchor")); }
-      if(installed) return otherMods ? "检测到其他模组，已卸载本模组并清理旧删档备份；共用加载器、读屏组件、日志及配置予以保留，以免影响其他模组。" : "卸载完成，模组文件、旧删档备份及相关日志、缓存已清理。游戏和当前存档未修改。";
-      return "模组未安装；旧版删除存档备份已清理。游戏和当前存档未修改。"; }
+      if(installed) return otherMods ? Text.Shared : Text.Uninstalled;
+      return Text.BackupsCleaned; }
     static HashSet<string> LegacySaveBackups(string root){ var result=new HashSet<string>(SafeFiles.Comparer); const string prefix=SaveBackupRoot+"\\";
       // A file qualifies only at exactly two levels below the backup root, under a folder that
       // matches the pattern with slot 0–65. Its name must repeat the parsed slot: a folder
@@ -140,11 +137,11 @@ namespace BunnyEShopAccess.Setup {
         if(parts.Length!=2)continue; var folder=LegacyBackupFolder.Match(parts[0]); int slot; if(!folder.Success)continue; if(!int.TryParse(folder.Groups["slot"].Value,out slot) || slot>65)continue;
         if(parts[1].Equals(slot+".nvlsav",StringComparison.OrdinalIgnoreCase)||parts[1].Equals("nvlmaker_save"+slot+".jpg",StringComparison.OrdinalIgnoreCase))result.Add(path); }
       return result; }
-    string Validate(string candidate){ string root=SafeFiles.Root(candidate); if(!SafeFiles.IsGame(root))throw new IOException("该目录并非有效的游戏文件夹。回车浏览。");
+    string Validate(string candidate){ string root=SafeFiles.Root(candidate); if(!SafeFiles.IsGame(root))throw new IOException(Text.NotGame);
       // Any leftover transaction folder blocks all changes, since it may still hold the only copy
       // of backed-up files.
-      _ensureIdle(root); string[] leftovers=Directory.GetDirectories(root,".BunnyEShopAccess-setup-*",SearchOption.TopDirectoryOnly); if(leftovers.Length>0)throw new IOException("发现上次未完成操作留下的文件，已停止自动修改。请保留此目录以便恢复："+leftovers[0]); return root; }
-    internal static bool IsInstalled(string root){return File.Exists(SafeFiles.Under(root,@"Mods\BunnyEShopAccess.dll"))||File.Exists(SafeFiles.Under(root,@"UserData\BunnyEShopAccessInstaller\files.txt"));}
+      _ensureIdle(root); string[] leftovers=Directory.GetDirectories(root,".BunnyEShopAccess-setup-*",SearchOption.TopDirectoryOnly); if(leftovers.Length>0)throw new IOException(Text.Recovery+leftovers[0]); return root; }
+    internal static bool IsInstalled(string root){return File.Exists(SafeFiles.Under(root,@"Mods\BunnyEShopAccess.dll"))||File.Exists(SafeFiles.Under(root,Payload.Receipt));}
     static bool Personal(string path){return SafeFiles.Comparer.Equals(path,@"Mods\BunnyEShopAccess.dll")||path.StartsWith(@"UserData\BunnyEShopAccessInstaller\",StringComparison.OrdinalIgnoreCase);}
     /// <summary>
     /// Any entry in Mods, Plugins or UserLibs other than this mod's DLL and the folders' anchor files counts as another mod.
@@ -162,10 +159,10 @@ namespace BunnyEShopAccess.Setup {
           if(File.Exists(current)){ Directory.CreateDirectory(Path.GetDirectoryName(backup)); File.Move(current,backup); change.OriginalMoved=true; }
           if(stage!=null){ Directory.CreateDirectory(Path.GetDirectoryName(current)); File.Move(SafeFiles.Under(stage,relative),current); change.Installed=true; } if(AfterMove!=null) AfterMove(changes.Count); } }
       catch(Exception error){ try { foreach(Change change in changes.AsEnumerable().Reverse()){ string current=SafeFiles.Under(root,change.Relative); if(change.Installed)File.Delete(current); if(change.OriginalMoved)File.Move(SafeFiles.Under(backupRoot,change.Relative),current); } SafeFiles.RemovePrivateTree(root,transaction); SafeFiles.Prune(root,selected); }
-        catch(Exception recoveryError){ throw new IOException("操作失败，且部分文件未能还原。请保留恢复目录："+transaction+"\r\n"+error.Message+"\r\n"+recoveryError.Message,recoveryError); }
-        throw new IOException("操作失败，已还原本次修改。原因："+error.Message,error); }
+        catch(Exception recoveryError){ throw new IOException(Text.RollbackFailed+transaction+"\r\n"+error.Message+"\r\n"+recoveryError.Message,recoveryError); }
+        throw new IOException(Text.RollbackDone+error.Message,error); }
       // A cleanup failure here is reported apart from the main work, because every file is already
       // in its final place.
-      try { SafeFiles.RemovePrivateTree(root,transaction); } catch(Exception error){ throw new IOException("文件操作已完成，但临时文件尚未清理干净，请保留并处理此目录："+transaction+"\r\n"+error.Message,error); } }
+      try { SafeFiles.RemovePrivateTree(root,transaction); } catch(Exception error){ throw new IOException(Text.CleanupFailed+transaction+"\r\n"+error.Message,error); } }
   }
 }
