@@ -27,13 +27,13 @@ namespace BunnyEShopAccess.Setup
                 if (view == RegistryView.Registry64 && !Environment.Is64BitOperatingSystem) continue;
                 Action read = () =>
                 {
-                    using (RegistryKey basic = RegistryKey.OpenBaseKey(hive, view))
+                    using (RegistryKey baseKey = RegistryKey.OpenBaseKey(hive, view))
                     {
                         // The app id here must match the manifest file name and the appid check in
                         // FindInSteamRoot.
-                        using (RegistryKey app = basic.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\Steam App 1111460"))
+                        using (RegistryKey app = baseKey.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\Steam App 1111460"))
                             if (app != null) AddGame(games, app.GetValue("InstallLocation") as string);
-                        using (RegistryKey steam = basic.OpenSubKey(@"Software\Valve\Steam"))
+                        using (RegistryKey steam = baseKey.OpenSubKey(@"Software\Valve\Steam"))
                         {
                             // Returning here ends only this hive/view pass, because the uninstall
                             // entry has already been checked.
@@ -51,9 +51,8 @@ namespace BunnyEShopAccess.Setup
                 };
                 Inspect("Steam 注册表", read);
             }
-            foreach (string path in steamRoots)
+            foreach (string steamRoot in steamRoots)
             {
-                string steamRoot = path;
                 Inspect(steamRoot, () => FindInSteamRoot(steamRoot, games));
             }
             // The installer's own folder counts when it has been placed inside the game folder.
@@ -67,11 +66,10 @@ namespace BunnyEShopAccess.Setup
             // The Steam root is itself a library, even when no libraryfolders.vdf lists it.
             HashSet<string> libraries = new HashSet<string>(SafeFiles.Comparer) { SafeFiles.Root(steamRoot) };
             // Both known locations are read, and each one's failure is reported separately.
-            foreach (string candidate in new[] {
+            foreach (string file in new[] {
                 SafeFiles.Under(steamRoot, @"steamapps\libraryfolders.vdf"),
                 SafeFiles.Under(steamRoot, @"config\libraryfolders.vdf") })
             {
-                string file = candidate;
                 if (!File.Exists(file)) continue;
                 Inspect(file, () =>
                 {
@@ -79,10 +77,9 @@ namespace BunnyEShopAccess.Setup
                     if (root == null) throw new InvalidDataException("Steam 游戏库配置缺少 libraryfolders。");
                     foreach (KeyValuePair<string, object> pair in root.Values)
                     {
-                        int number;
                         // Only numeric keys are library entries. An entry may be a plain path
                         // string or a block with a path value.
-                        if (!int.TryParse(pair.Key, out number)) continue;
+                        if (!int.TryParse(pair.Key, out _)) continue;
                         Vdf group = pair.Value as Vdf;
                         string candidatePath = group == null ? pair.Value as string : group.String("path");
                         if (!string.IsNullOrWhiteSpace(candidatePath)) libraries.Add(SafeFiles.Root(candidatePath));
@@ -91,9 +88,8 @@ namespace BunnyEShopAccess.Setup
             }
             // Each library is inspected on its own, so one unreadable drive adds a warning without
             // hiding the others.
-            foreach (string path in libraries)
+            foreach (string library in libraries)
             {
-                string library = path;
                 Inspect(library, () =>
                 {
                     string manifest = SafeFiles.Under(library, @"steamapps\appmanifest_1111460.acf");

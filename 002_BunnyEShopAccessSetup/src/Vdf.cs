@@ -30,8 +30,7 @@ namespace BunnyEShopAccess.Setup
 
         internal static Vdf Parse(string text)
         {
-            VdfParser parser = new VdfParser(text);
-            return parser.Read(false, 0);
+            return new VdfParser(text).Read(false, 0);
         }
 
         private sealed class VdfParser
