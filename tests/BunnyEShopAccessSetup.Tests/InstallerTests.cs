@@ -12,7 +12,6 @@ namespace BunnyEShopAccess.Setup.Tests;
 
 public sealed class InstallerTests : IDisposable
 {
-    const string ReceiptPath = @"UserData\BunnyEShopAccessInstaller\files.txt";
     readonly string _root = Directory.CreateTempSubdirectory("bunny-game-").FullName;
 
     public InstallerTests() { Write("Bunny eShop.exe"); Directory.CreateDirectory(At("Bunny eShop_Data")); }
@@ -20,7 +19,7 @@ public sealed class InstallerTests : IDisposable
 
     string At(string relative) => Path.Combine(_root, relative.Replace('\\', '/'));
     void Write(string relative, string text = "x") { Directory.CreateDirectory(Path.GetDirectoryName(At(relative))); File.WriteAllText(At(relative), text); }
-    string[] Receipt => File.ReadAllLines(At(ReceiptPath));
+    string[] Receipt => File.ReadAllLines(At(Payload.Receipt));
     string[] Entries(string relative = "") => Directory.GetFileSystemEntries(At(relative)).Select(Path.GetFileName).Order(StringComparer.Ordinal).ToArray();
 
     /// <summary>The mod and one shared reader library, with a manifest as the build writes it.</summary>
@@ -28,7 +27,7 @@ public sealed class InstallerTests : IDisposable
     {
         var files = new Dictionary<string, byte[]> { [@"Mods\BunnyEShopAccess.dll"] = Encoding.UTF8.GetBytes(mod), ["Tolk.dll"] = Encoding.UTF8.GetBytes("reader") };
         string manifest = string.Join("\n", files.Select(f => Convert.ToHexString(SHA256.HashData(f.Value)) + " " + f.Key)) + (legacy == null ? "" : "\n- " + legacy);
-        return new InstallerEngine(new Payload(name => name == "payload.txt" ? new MemoryStream(Encoding.UTF8.GetBytes(manifest))
+        return new InstallerEngine(new Payload(name => name == Payload.Manifest ? new MemoryStream(Encoding.UTF8.GetBytes(manifest))
             : files.TryGetValue(name["payload/".Length..].Replace('/', '\\'), out var data) ? new MemoryStream(damaged ? new byte[1] : data) : null), _ => { });
     }
 
@@ -75,7 +74,7 @@ public sealed class InstallerTests : IDisposable
     {
         Engine().Install(_root);
         foreach (var file in new[] { @"MelonLoader\Latest.log", @"MelonLoader\Logs\old.log", @"MelonLoader\Il2CppAssemblies\Game.dll", "Listed.dll", @"Plugins\.empty-directory-anchor" }) Write(file);
-        File.AppendAllLines(At(ReceiptPath), new[] { "Listed.dll" });
+        File.AppendAllLines(At(Payload.Receipt), new[] { "Listed.dll" });
         Assert.Equal(Text.Uninstalled, Engine().Uninstall(_root));
         Assert.Equal(new[] { "Bunny eShop.exe", "Bunny eShop_Data", "Plugins" }, Entries());
         Assert.Equal(Text.NotInstalled, Engine().Uninstall(_root));
@@ -96,7 +95,7 @@ public sealed class InstallerTests : IDisposable
     public void LeftoverTransactionFolderAndUnsafeReceiptPathStopChanges()
     {
         Engine().Install(_root);
-        File.AppendAllLines(At(ReceiptPath), new[] { @"..\outside.txt" });
+        File.AppendAllLines(At(Payload.Receipt), new[] { @"..\outside.txt" });
         Assert.StartsWith(Text.UnsafePath, Assert.Throws<IOException>(() => Engine().Uninstall(_root)).Message);
         Directory.CreateDirectory(At(".BunnyEShopAccess-setup-old"));
         Assert.StartsWith(Text.Recovery, Assert.Throws<IOException>(() => Engine().Install(_root)).Message);
