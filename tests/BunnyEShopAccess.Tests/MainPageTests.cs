@@ -4,7 +4,7 @@ using Xunit;
 
 namespace BunnyEShopAccess.Tests;
 
-/// <summary>G5 (main page, shop information, results, warehouse, menu, quests, manual) and G6 (settings and voice).</summary>
+/// <summary>The main page, shop information, results, warehouse, menu, quests, manual, settings and voice.</summary>
 public class MainPageTests
 {
     private static SpriteControl Modal(Controller c, int index, SerializableControl? parent = null)

@@ -69,7 +69,7 @@ public class MarketOutingTests
         return game;
     }
 
-    // ---- Market (G8) ----
+    // ---- Market ----
 
     private static string Category(int n) => Loc.Get("product_category_" + n);
 
@@ -334,7 +334,7 @@ public class MarketOutingTests
         Assert.Null(game.Input._focus);
     }
 
-    // ---- Chat, Sunday, talent market, outings (G11) ----
+    // ---- Chat, Sunday, talent market, outings ----
 
     /// <summary>A card button with its image 10001 and a six-entry jump.</summary>
     private static ButtonControl Card(Controller c, int index, SerializableControl parent, string image, params string[] jump)

@@ -82,7 +82,7 @@ public class TitleSaveTests
     private static List<string> Walk(Game game, int presses) =>
         Enumerable.Range(0, presses).Select(_ => string.Join("|", game.Frame(KeyCode.DownArrow))).ToList();
 
-    /// <summary>The title page as TitleTests lays it out, with the given buttons (J31 is TitleTests' test).</summary>
+    /// <summary>The title page as TitleTests lays it out, with the given buttons.</summary>
     private static Action<Controller> Title(params (int Index, string? Action)[] buttons) => c =>
     {
         var logo = c.Create<SpriteControl>(1000);
