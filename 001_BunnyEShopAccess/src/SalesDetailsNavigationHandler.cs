@@ -5,7 +5,6 @@ using Il2Cpp;
 using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppEnhancedUI.EnhancedScroller;
 using Il2CppNVLMaker;
-using ScrollerCell = Il2CppEnhancedUI.EnhancedScroller.EnhancedScrollerCellView;
 
 namespace BunnyEShopAccess
 {
@@ -213,7 +212,7 @@ namespace BunnyEShopAccess
             // Cell views are recycled, so a view is trusted only while it is active and its data
             // index still equals `_row`.
             if (visual is null || !visual || !visual.gameObject.activeInHierarchy ||
-                ((ScrollerCell)visual).dataIndex != _row ||
+                visual.dataIndex != _row ||
                 item.Length == 0 || count.Length == 0)
             {
                 // Logged only, because the label itself already speaks the failure.

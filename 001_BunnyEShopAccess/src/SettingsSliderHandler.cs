@@ -30,7 +30,7 @@ namespace BunnyEShopAccess
             // assignment, so whatever the control stores is what gets logged and spoken.
             slider.Value = before + direction;
             DebugLogger.Log(LogCategory.Handler, "SettingsSlider",
-                $"index={((SerializableControl)slider).Index}, before={before}, after={slider.Value}");
+                $"index={slider.Index}, before={before}, after={slider.Value}");
             ScreenReader.Say(Loc.Get("slider_changed_value", slider.Value));
         }
 

@@ -38,11 +38,11 @@ internal static partial class WarehouseCapacityNavigationHandler
         var candidate = input._controller.GetSprite(2301)?.TryCast<SpriteControl>();
         // Sprite 2300 must be the topmost modal, with 2300 and 2000 both shown. 2301 must be the
         // fully opaque submenu frame owned by 2300.
-        if (back is null || !(bool)back || background is null || !(bool)background || !background.Visible ||
+        if (back is null || !back || background is null || !background || !background.Visible ||
             !background.gameObject.activeInHierarchy || !back.Visible ||
             !back.gameObject.activeInHierarchy || input._modals[^1] != back.UID ||
             !TitlePageNavigationHandler.BelongsTo(back, background) ||
-            candidate is null || !(bool)candidate || candidate._file != "edu_submenu_frame" ||
+            candidate is null || !candidate || candidate._file != "edu_submenu_frame" ||
             !candidate.Visible || !candidate.gameObject.activeInHierarchy ||
             candidate.Alpha < 1f || !input.IsValidNav(candidate) ||
             !TitlePageNavigationHandler.BelongsTo(candidate, back))

@@ -53,7 +53,7 @@ internal static partial class WeekendNavigationHandler
     /// Rows that are partly faded count as hidden.
     /// </summary>
     private static bool Shown(SerializableControl? row) =>
-        row is not null && (bool)row && row.Visible && row.Alpha >= 1 && row.gameObject.activeInHierarchy;
+        row is not null && row && row.Visible && row.Alpha >= 1 && row.gameObject.activeInHierarchy;
 
     // Card artwork: a locked card's own image, otherwise the button's image 10001.
     private static string? Image(SerializableControl row) =>
@@ -92,7 +92,7 @@ internal static partial class WeekendNavigationHandler
     }
 
     internal static bool IsInformation(SerializableControl? row) =>
-        row is not null && (bool)row && _information.ContainsKey(GameAccess.PointerOf(row));
+        row is not null && row && _information.ContainsKey(GameAccess.PointerOf(row));
 
     /// <summary>
     /// Heading, locked cards and action cards of the live page. An action card reads its activity

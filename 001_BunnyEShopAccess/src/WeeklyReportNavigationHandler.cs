@@ -69,7 +69,7 @@ internal static partial class WeeklyReportNavigationHandler
     }
 
     private static bool IsShown(SerializableControl? control, SerializableControl root) =>
-        control is not null && (bool)control && control.Visible &&
+        control is not null && control && control.Visible &&
         control.gameObject.activeInHierarchy && control.Alpha >= 1f &&
         TitlePageNavigationHandler.BelongsTo(control, root);
 
@@ -86,7 +86,7 @@ internal static partial class WeeklyReportNavigationHandler
         var button = controller.GetSprite(3003)?.TryCast<ButtonControl>();
         // Root 3000 must be the topmost modal, with report frame 3001 and OK button 3003 shown,
         // navigable and registered.
-        if (candidate is null || !(bool)candidate || !candidate.Visible ||
+        if (candidate is null || !candidate || !candidate.Visible ||
             !candidate.gameObject.activeInHierarchy ||
             input._modals[^1] != candidate.UID ||
             frame?._file != "edu_weekly_report_frame" ||

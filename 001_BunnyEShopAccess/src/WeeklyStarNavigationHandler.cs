@@ -131,7 +131,7 @@ internal static partial class WeeklyStarNavigationHandler
         // On the result page, focus starts on sprite 2512 rather than the page.
         var heading = sprite._file == "dlc_weekly_star_panel_result"
             ? input._controller.GetSprite(2512)
-            : (SerializableControl)sprite;
+            : sprite;
         var entered = input.EnterNav(heading);
         DebugLogger.Log(LogCategory.Handler, "WeeklyStar",
             $"Initial heading;uid={sprite.UID};entered={entered}");
