@@ -205,11 +205,11 @@ internal static class WeekendFocusPatch
 internal static class WeekendConfirmPatch
 {
     /// <summary>
-    /// Priority 800 runs this prefix ahead of normal-priority ones. Cancel always passes through,
+    /// Priority.First runs this prefix ahead of normal-priority ones. Cancel always passes through,
     /// and while the page is pending every other input is swallowed.
     /// </summary>
     [HarmonyLib.HarmonyPrefix]
-    [HarmonyLib.HarmonyPriority(800)]
+    [HarmonyLib.HarmonyPriority(HarmonyLib.Priority.First)]
     private static bool Prefix(InputManager __instance)
     {
         if (__instance.CancelKeyPressed()) return true;
@@ -224,7 +224,7 @@ internal static class WeekendConfirmPatch
 internal static class WeekendEnterPatch
 {
     [HarmonyLib.HarmonyPrefix]
-    [HarmonyLib.HarmonyPriority(800)]
+    [HarmonyLib.HarmonyPriority(HarmonyLib.Priority.First)]
     private static bool Prefix(InputManager __instance, ref bool __result)
     {
         // While pending, EnterNav reports false and the native method is skipped.

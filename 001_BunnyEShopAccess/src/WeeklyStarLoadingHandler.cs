@@ -15,7 +15,7 @@ internal static class WeeklyStarLoadingHandler
 [HarmonyLib.HarmonyPatch(typeof(InputManager), nameof(InputManager.EnterNav))]
 internal static class WeeklyStarLoadingEnterPatch
 {
-    [HarmonyLib.HarmonyPriority(800)]
+    [HarmonyLib.HarmonyPriority(HarmonyLib.Priority.First)]
     [HarmonyLib.HarmonyPrefix]
     private static bool Prefix(InputManager __instance, ref bool __result)
     {
@@ -32,7 +32,7 @@ internal static class WeeklyStarLoadingConfirmPatch
     /// <summary>
     /// While pending, only cancel reaches native navigation.
     /// </summary>
-    [HarmonyLib.HarmonyPriority(800)]
+    [HarmonyLib.HarmonyPriority(HarmonyLib.Priority.First)]
     [HarmonyLib.HarmonyPrefix]
     private static bool Prefix(InputManager __instance) =>
         !WeeklyStarLoadingHandler.IsPending(__instance) || __instance.CancelKeyPressed();
