@@ -6,7 +6,6 @@ using Il2CppNVLMaker;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 namespace BunnyEShopAccess
 {
-    // SPC-component: SaveLoadPageEventPatch
     [HarmonyPatch(typeof(Controller), nameof(Controller.SendEvent), new[]
     {
         typeof(IScriptValue),
@@ -26,7 +25,6 @@ namespace BunnyEShopAccess
         }
     }
 
-    // SPC-component: SaveLoadNavigationPolicy
     internal static class SaveLoadNavigationPolicy
     {
         internal static bool TryGetPageNumber(string callback, string argument, out int page)
@@ -70,7 +68,6 @@ namespace BunnyEShopAccess
         }
     }
 
-    // SPC-component: SaveLoadPageHandler
     internal static class SaveLoadPageHandler
     {
         private static SerializableControl _pageChangeContent;
