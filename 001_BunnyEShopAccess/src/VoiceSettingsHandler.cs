@@ -29,7 +29,7 @@ internal static class VoiceSettingsHandler
         if (!TryGetRow(action.ParentControl, out row, out name) || row is null) return false;
         // A checkbox must be the exact switch child of its action sprite and any other control the
         // exact button child; merely sitting under the sprite is not enough.
-        var native = isSwitch ? 10005 : 10002;
-        return GameAccess.PointerOf(action.GetDetachedByIndex(native)) == GameAccess.PointerOf(control);
+        var detachedIndex = isSwitch ? 10005 : 10002;
+        return GameAccess.PointerOf(action.GetDetachedByIndex(detachedIndex)) == GameAccess.PointerOf(control);
     }
 }

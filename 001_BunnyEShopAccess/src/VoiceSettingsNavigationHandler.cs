@@ -115,9 +115,9 @@ internal static partial class VoiceSettingsNavigationHandler
         foreach (var card in cards)
         {
             var columns = new List<SerializableControl>();
-            foreach (var native in new[] { 10002, 10005 })
+            foreach (var detachedIndex in new[] { 10002, 10005 })
             {
-                var action = card.GetDetachedByIndex(native);
+                var action = card.GetDetachedByIndex(detachedIndex);
                 if (action is not null && VoiceSettingsHandler.TryGetAction(action, out var owner, out _, out _) &&
                     GameAccess.PointerOf(owner) == GameAccess.PointerOf(card) && input.IsValidNav(action))
                     columns.Add(action);

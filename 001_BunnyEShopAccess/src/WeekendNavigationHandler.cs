@@ -70,11 +70,11 @@ internal static partial class WeekendNavigationHandler
             NativeExitPopupHandler.BlocksGameplay(input)) return false;
         var root = controller.GetSprite(2000);
         if (root is null || !root || input._modals[^1] != root.UID) return false;
-        foreach (var uid in new[] { 2022, 2002, 2003, 2004, 2005, 2006 })
+        foreach (var index in new[] { 2022, 2002, 2003, 2004, 2005, 2006 })
         {
-            var row = controller.GetSprite(uid);
+            var row = controller.GetSprite(index);
             if (row is null || !TitlePageNavigationHandler.BelongsTo(row, root) ||
-                (uid != 2022 && !WeekendLabelPolicy.TryGetCard(Image(row), out _, out _))) return false;
+                (index != 2022 && !WeekendLabelPolicy.TryGetCard(Image(row), out _, out _))) return false;
         }
         page = root;
         return true;
@@ -86,8 +86,8 @@ internal static partial class WeekendNavigationHandler
         if (!Surface(input, out page) || !input.EnableNavigation || input._navs is null ||
             !input._controller._executor.IsStable() || input._controller._waiter?._waiting is not null ||
             input._controller._popupMgr?.IsShowing() == true) return false;
-        foreach (var uid in new[] { 2022, 2002, 2003, 2004, 2005, 2006 })
-            if (!Shown(input._controller.GetSprite(uid))) return false;
+        foreach (var index in new[] { 2022, 2002, 2003, 2004, 2005, 2006 })
+            if (!Shown(input._controller.GetSprite(index))) return false;
         return true;
     }
 
@@ -143,12 +143,12 @@ internal static partial class WeekendNavigationHandler
         if (!Page(input, out var page)) return;
         var scoped = new List<SerializableControl>();
         // Fixed order: 2022 first, then cards 2002 to 2006.
-        foreach (var uid in new[] { 2022, 2002, 2003, 2004, 2005, 2006 })
+        foreach (var index in new[] { 2022, 2002, 2003, 2004, 2005, 2006 })
         {
-            var row = input._controller.GetSprite(uid);
+            var row = input._controller.GetSprite(index);
             // The heading and locked cards become informational. Unlocked cards stay only when
             // they are natively registered.
-            var scope = uid == 2022 || Locked(row);
+            var scope = index == 2022 || Locked(row);
             if (!scope && !input.IsRegistered(row)) continue;
             if (scope) _information[GameAccess.PointerOf(row)] = row;
             // Existing copies are removed, then the scoped rows are inserted at the front in the

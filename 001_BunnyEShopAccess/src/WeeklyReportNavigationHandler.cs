@@ -153,7 +153,7 @@ internal static partial class WeeklyReportNavigationHandler
         label = string.Empty;
         if (!IsInformation(control) || !TryGetPage(control._controller.GetInput(), out var root, out _))
             return false;
-        var page = control._controller;
+        var controller = control._controller;
         foreach (var field in Fields)
         {
             // Matching is by the control's index, so only anchor controls get labels.
@@ -178,14 +178,14 @@ internal static partial class WeeklyReportNavigationHandler
                 }
                 return true;
             }
-            var name = GameplayResultHandler.ReadText(page, field.Anchor, root);
+            var name = GameplayResultHandler.ReadText(controller, field.Anchor, root);
             // Field 3016, for example, speaks name 3016 with value 3037, then wraps both with
             // change 3038.
             label = field.Value == 0 ? Loc.Get("dialog_text", name) :
-                Loc.Get("weekly_report_value", name, GameplayResultHandler.ReadText(page, field.Value, root));
+                Loc.Get("weekly_report_value", name, GameplayResultHandler.ReadText(controller, field.Value, root));
             if (field.Change != 0)
                 label = Loc.Get("weekly_report_change", label,
-                    GameplayResultHandler.ReadText(page, field.Change, root));
+                    GameplayResultHandler.ReadText(controller, field.Change, root));
             // Only the first row carries the entry wording, which is heard when the page opens.
             if (field.Anchor == Fields[0].Anchor)
                 label = Loc.Get("weekly_report_entry", label);
