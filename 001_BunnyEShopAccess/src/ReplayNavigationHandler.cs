@@ -113,7 +113,7 @@ namespace BunnyEShopAccess
         /// </summary>
         internal static bool IsPending(InputManager input)
         {
-            return Surface(input, out var frame) && !Page(input, out _);
+            return Surface(input, out _) && !Page(input, out _);
         }
 
         /// <summary>

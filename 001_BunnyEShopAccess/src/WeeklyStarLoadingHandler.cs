@@ -8,7 +8,7 @@ internal static class WeeklyStarLoadingHandler
     /// Pending while the star surface is shown but its page has not yet passed TryGetPage.
     /// </summary>
     internal static bool IsPending(InputManager input) =>
-        WeeklyStarNavigationHandler.TryGetSurface(input, out var page) &&
+        WeeklyStarNavigationHandler.TryGetSurface(input, out _) &&
         !WeeklyStarNavigationHandler.TryGetPage(input, out _, out _);
 }
 
