@@ -8,14 +8,14 @@ internal static class WeeklyStarLoadingHandler
     /// Pending while the star surface is shown but its page has not yet passed TryGetPage.
     /// </summary>
     internal static bool IsPending(InputManager input) =>
-        WeeklyStarNavigationHandler.TryGetSurface(input, out var page) &&
+        WeeklyStarNavigationHandler.TryGetSurface(input, out _) &&
         !WeeklyStarNavigationHandler.TryGetPage(input, out _, out _);
 }
 
 [HarmonyLib.HarmonyPatch(typeof(InputManager), nameof(InputManager.EnterNav))]
 internal static class WeeklyStarLoadingEnterPatch
 {
-    [HarmonyLib.HarmonyPriority(800)]
+    [HarmonyLib.HarmonyPriority(HarmonyLib.Priority.First)]
     [HarmonyLib.HarmonyPrefix]
     private static bool Prefix(InputManager __instance, ref bool __result)
     {
@@ -32,7 +32,7 @@ internal static class WeeklyStarLoadingConfirmPatch
     /// <summary>
     /// While pending, only cancel reaches native navigation.
     /// </summary>
-    [HarmonyLib.HarmonyPriority(800)]
+    [HarmonyLib.HarmonyPriority(HarmonyLib.Priority.First)]
     [HarmonyLib.HarmonyPrefix]
     private static bool Prefix(InputManager __instance) =>
         !WeeklyStarLoadingHandler.IsPending(__instance) || __instance.CancelKeyPressed();
