@@ -157,7 +157,7 @@ namespace BunnyEShopAccess
         public int SpeakSsml(string ssml)
         {
             // asynchronous is false, so the call returns after speaking. Speak relies on this to
-            // mark Completed.
+            // mark the subtitle Idle.
             return SpeakSsmlNative(ssml, -1,
                 0, false);
         }
