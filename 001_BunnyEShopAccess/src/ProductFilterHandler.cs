@@ -143,7 +143,7 @@ namespace BunnyEShopAccess
             try {
                 // The global script dictionary "f" holds the native UI settings. A missing
                 // "fliter_soldout" entry reads as false.
-                var settings = input._controller.EvalScript("f", (ScriptDictionary)null)?.TryCast<ScriptDictionary>();
+                var settings = input._controller.EvalScript("f", null)?.TryCast<ScriptDictionary>();
                 if (settings == null) { ReportFailure("Native product UI settings are unavailable."); return false; }
                 stock = settings.GetBool("fliter_soldout", false); return true;
             } catch (Exception ex) { DebugLogger.Error("Reading native product stock filter failed", ex); ScreenReader.Say(Loc.Get("product_filter_failed"), true); return false; }
