@@ -15,8 +15,8 @@ internal static class FreeResearchInvestmentHandler
         FreeResearchNavigationHandler.OwnsInformation(input) &&
         FreeResearchNavigationHandler.TryGetPage(
             input,
-            out var save,
-            out var confirm) && !confirm;
+            out var frame,
+            out var projects) && !projects;
 
     /// <summary>
     /// Left or Right on the 2314 row goes to the screen's native key event, which the game uses to
