@@ -87,23 +87,23 @@ internal static partial class FreeDailyReportNavigationHandler
             return false;
         }
 
-        var root0 = controller.GetSprite(3000);
+        var page = controller.GetSprite(3000);
         var left = controller.GetSprite(3100);
         var right = controller.GetSprite(3200);
         var leftFrame = controller.GetSprite(3101)?.TryCast<Il2CppNVLMaker.SpriteControl>();
         var rightFrame = controller.GetSprite(3201)?.TryCast<Il2CppNVLMaker.SpriteControl>();
-        var confirm0 = controller.GetSprite(3211)?.TryCast<Il2CppNVLMaker.ButtonControl>();
+        var button = controller.GetSprite(3211)?.TryCast<Il2CppNVLMaker.ButtonControl>();
         // The whole chain from root to panels, frames and confirm must be present, with the
         // expected frame and button images, before any text is read.
-        if (!Shown(root0) || !ChildOf(left, root0) || !ChildOf(right, root0) ||
+        if (!Shown(page) || !ChildOf(left, page) || !ChildOf(right, page) ||
             !ChildOf(leftFrame, left) ||
             leftFrame._file != "dlc_daily_report_frame_left" ||
             !ChildOf(rightFrame, right) ||
             rightFrame._file != "dlc_daily_report_frame_right" ||
-            !ChildOf(confirm0, rightFrame) ||
-            !input.IsValidNav(confirm0) ||
-            !input.IsRegistered(confirm0) ||
-            confirm0.GetDetachedByIndex(10001)?
+            !ChildOf(button, rightFrame) ||
+            !input.IsValidNav(button) ||
+            !input.IsRegistered(button) ||
+            button.GetDetachedByIndex(10001)?
                 .TryCast<Il2CppNVLMaker.SpriteControl>()?._file !=
             "edu_btn_result_ok_a")
         {
@@ -113,7 +113,7 @@ internal static partial class FreeDailyReportNavigationHandler
         // Either the root or the right panel may be the top modal. Update widens the right panel
         // case to the root.
         var activeModal = input._modals[^1];
-        if (activeModal != root0.UID && activeModal != right.UID) return false;
+        if (activeModal != page.UID && activeModal != right.UID) return false;
 
         foreach (var index in RequiredText)
         {
@@ -126,8 +126,8 @@ internal static partial class FreeDailyReportNavigationHandler
             }
         }
 
-        root = root0;
-        confirm = confirm0;
+        root = page;
+        confirm = button;
         return true;
     }
 
