@@ -28,7 +28,7 @@ internal static partial class FreeWeeklyReportNavigationHandler
     /// taken once it is fully visible.
     /// </summary>
     private static bool Shown(SerializableControl? row) =>
-        row is not null && (bool)row && row.Visible &&
+        row is not null && row && row.Visible &&
         row.Alpha >= 1f && row.gameObject.activeInHierarchy;
 
     private static bool ChildOf(SerializableControl? row, SerializableControl parent) =>
@@ -58,13 +58,13 @@ internal static partial class FreeWeeklyReportNavigationHandler
         SerializableControl panel = controller.GetSprite(3000)!;
         SerializableControl left = controller.GetSprite(3100)!;
         SerializableControl right = controller.GetSprite(3200)!;
-        SpriteControl? lf = controller.GetSprite(3101)?.TryCast<SpriteControl>();
-        SpriteControl? rf = controller.GetSprite(3201)?.TryCast<SpriteControl>();
+        SpriteControl? leftFrame = controller.GetSprite(3101)?.TryCast<SpriteControl>();
+        SpriteControl? rightFrame = controller.GetSprite(3201)?.TryCast<SpriteControl>();
         ButtonControl? button = controller.GetSprite(3202)?.TryCast<ButtonControl>();
         if (!Shown(panel) || !ChildOf(left, panel) || !ChildOf(right, panel) ||
-            !ChildOf(lf, left) || lf!._file != "dlc_weekly_report_frame_left" ||
-            !ChildOf(rf, right) || rf!._file != "dlc_weekly_report_frame_right" ||
-            !ChildOf(button, rf) || !input.IsValidNav(button!) ||
+            !ChildOf(leftFrame, left) || leftFrame!._file != "dlc_weekly_report_frame_left" ||
+            !ChildOf(rightFrame, right) || rightFrame!._file != "dlc_weekly_report_frame_right" ||
+            !ChildOf(button, rightFrame) || !input.IsValidNav(button!) ||
             !input.IsRegistered(button!) ||
             button!.GetDetachedByIndex(10001)?.TryCast<SpriteControl>()?._file !=
                 "edu_btn_result_ok_a")
@@ -78,7 +78,7 @@ internal static partial class FreeWeeklyReportNavigationHandler
             FreeWeeklyReportFormatter.Fields)
         {
             // Title indices below 3200 live in the left frame and the rest in the right frame.
-            SerializableControl parent = field.Title < 3200 ? lf! : rf!;
+            SerializableControl parent = field.Title < 3200 ? leftFrame! : rightFrame!;
             // A Change index of 0 means the field has no change text to check.
             if (!HasText(controller, field.Title, parent) ||
                 !HasText(controller, field.Value, parent) ||
