@@ -34,19 +34,19 @@ internal static partial class GameplayNoticeNavigationHandler
             return null;
         // Requires the research button (2207 with edubtn_research) among navigable controls, which
         // ties notices to the operating page.
-        bool researchVariable = false;
+        bool researchButtonFound = false;
         foreach (SerializableControl item in input._navs)
         {
             if (item.Index != 2207) continue;
             if (item.TryCast<ClickableControl>()?.OnEnter?.AsString() ==
-                "edubtn_research") { researchVariable = true; break; }
+                "edubtn_research") { researchButtonFound = true; break; }
         }
-        if (!researchVariable) return null;
+        if (!researchButtonFound) return null;
 
         // A visible subtitle body is preferred. Otherwise a click-to-continue text wait over
         // exactly one window is used.
-        if (SystemTipSubtitleHandler.TryGetVisibleBody(input, out TextSpriteControl? piece))
-            return piece;
+        if (SystemTipSubtitleHandler.TryGetVisibleBody(input, out TextSpriteControl? subtitleBody))
+            return subtitleBody;
         WaitTextTimeRequest? wait = input._controller._waiter?._waiting
             ?.TryCast<WaitTextTimeRequest>();
         if (wait == null || !wait.onclick || wait.indices == null ||
