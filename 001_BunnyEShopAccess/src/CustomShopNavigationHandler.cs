@@ -185,11 +185,11 @@ internal static partial class CustomShopNavigationHandler
             if (row.Index == 7001) label = Loc.Get("custom_shop_heading");
             else if (row.Index is 7535 or 7537 or 7539)
             {
-                // 7535, 7537 and 7539 map to 0, 1 and 2. The title sprite at 7523+parts must
+                // 7535, 7537 and 7539 map to 0, 1 and 2. The title sprite at 7523+inheritance must
                 // match, and the value is read from Index+1.
-                var parts = (row.Index - 7535) / 2;
-                if (row._controller.GetSprite(7523 + parts)?.TryCast<SpriteControl>()?._file != "dlc_ngp_title_0" + (parts + 1)) return false;
-                label = Loc.Get("custom_shop_inherited", Loc.Get("custom_shop_inherit_" + parts), Read(row), Read(row._controller.GetSprite(row.Index + 1)));
+                var inheritance = (row.Index - 7535) / 2;
+                if (row._controller.GetSprite(7523 + inheritance)?.TryCast<SpriteControl>()?._file != "dlc_ngp_title_0" + (inheritance + 1)) return false;
+                label = Loc.Get("custom_shop_inherited", Loc.Get("custom_shop_inherit_" + inheritance), Read(row), Read(row._controller.GetSprite(row.Index + 1)));
             }
             else label = Loc.Get("dialog_text", Read(row));
             return true;
