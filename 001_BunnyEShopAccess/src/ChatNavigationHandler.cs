@@ -112,10 +112,10 @@ namespace BunnyEShopAccess {
             int character = button.Index - 2302;
             // A talked-with character is locked natively and keeps its text but loses its command.
             bool talked = button.Disabled && button.OnClick == null;
-            string label = ChatLabelPolicy.Key(image, character, talked);
+            string key = ChatLabelPolicy.Key(image, character, talked);
             // An untalked card must be enabled, jump to *chat with f.submenubtn=N, and carry hover
             // key edusub5_hintN. A talked card is judged by its image alone.
-            return label == null
+            return key == null
                    || (!talked
                        && (button.Disabled
                            || !Action(
@@ -126,7 +126,7 @@ namespace BunnyEShopAccess {
                            || button.OnEnter?.AsString()
                            != "edusub5_hint" + character))
                 ? null
-                : label;
+                : key;
         }
 
         /// <summary>
