@@ -3,7 +3,6 @@ using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppNVLMaker;
 using UnityEngine;
-using DebugLogger = BunnyEShopAccess.DebugLogger;
 
 namespace BunnyEShopAccess;
 

@@ -2,8 +2,6 @@ using HarmonyLib;
 using Il2CppInterop.Runtime;
 using Il2CppNVLMaker;
 using UnityEngine;
-using DebugLogger = BunnyEShopAccess.DebugLogger;
-using Loc = BunnyEShopAccess.Loc;
 
 namespace BunnyEShopAccess;
 

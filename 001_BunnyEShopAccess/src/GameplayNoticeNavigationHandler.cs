@@ -3,8 +3,6 @@ using Il2CppNVLMaker;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
-using DebugLogger = BunnyEShopAccess.DebugLogger;
-using Loc = BunnyEShopAccess.Loc;
 
 namespace BunnyEShopAccess;
 
