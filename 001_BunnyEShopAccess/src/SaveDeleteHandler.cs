@@ -7,7 +7,6 @@ using UnityEngine.UI;
 
 namespace BunnyEShopAccess
 {
-    // SPC-component: SalesDetailsFocusPatch
     [HarmonyPatch(typeof(InputManager), nameof(InputManager.Focus))]
     internal static class SalesDetailsFocusPatch
     {
@@ -20,7 +19,6 @@ namespace BunnyEShopAccess
             !SalesDetailsNavigationHandler.IsBody(sc);
     }
 
-    // SPC-component: SalesDetailsConfirmPatch
     [HarmonyPatch(typeof(InputManager), nameof(InputManager.UpdateNavigation))]
     internal static class SalesDetailsConfirmPatch
     {
@@ -46,7 +44,6 @@ namespace BunnyEShopAccess
         }
     }
 
-    // SPC-component: SaveCompletionHandler
     internal static class SaveCompletionHandler
     {
         private static IntPtr _controller;
@@ -115,7 +112,6 @@ namespace BunnyEShopAccess
         }
     }
 
-    // SPC-component: ManualSaveSlotPatch
     [HarmonyPatch(typeof(SaveManager), nameof(SaveManager.SaveSlot), new[]
     {
         typeof(Controller),
@@ -130,7 +126,6 @@ namespace BunnyEShopAccess
         private static void Postfix(Controller controller) => SaveCompletionHandler.Saved(controller);
     }
 
-    // SPC-component: SaveDeleteHandler
     internal static partial class SaveDeleteHandler
     {
         private static Request _pending;
@@ -435,7 +430,6 @@ namespace BunnyEShopAccess
         }
     }
 
-    // SPC-component: SaveDeleteStringChoicePatch
     [HarmonyPatch(typeof(Controller), nameof(Controller.SendEvent), new[]
     {
         typeof(string),
@@ -455,7 +449,6 @@ namespace BunnyEShopAccess
         }
     }
 
-    // SPC-component: SaveDeleteTypedChoicePatch
     [HarmonyPatch(typeof(Controller), nameof(Controller.SendEvent), new[]
     {
         typeof(IScriptValue),
@@ -475,7 +468,6 @@ namespace BunnyEShopAccess
         }
     }
 
-    // SPC-component: SaveDeleteOpeningPatch
     [HarmonyPatch(typeof(InputManager), nameof(InputManager.UpdateNavigation))]
     internal static class SaveDeleteOpeningPatch
     {
@@ -487,7 +479,6 @@ namespace BunnyEShopAccess
             !SaveDeleteHandler.IsOpening(__instance);
     }
 
-    // SPC-component: SaveDeletePolicy
     internal static class SaveDeletePolicy
     {
         internal static bool TryGetSlot(string action, int rowIndex, string file,
