@@ -89,12 +89,12 @@ namespace BunnyEShopAccess
         {
             Controller controller = report._controller;
             string animal = ReadText(controller, 3032, report), daily = ReadText(controller, 3033, report),
-                temp = ReadText(controller, 3034, report);
+                temperature = ReadText(controller, 3034, report);
             // Animal, daily and temperature are required. The other three fields may read empty
             // and still fill the template.
-            if (animal.Length == 0 || daily.Length == 0 || temp.Length == 0) return string.Empty;
+            if (animal.Length == 0 || daily.Length == 0 || temperature.Length == 0) return string.Empty;
             return Loc.Get("daily_report", ReadText(controller, 3015, report), animal,
-                ReadText(controller, 3017, report), temp, ReadText(controller, 3016, report), daily);
+                ReadText(controller, 3017, report), temperature, ReadText(controller, 3016, report), daily);
         }
 
         internal static string ReadText(Controller controller, int index, SerializableControl root)
@@ -111,19 +111,19 @@ namespace BunnyEShopAccess
             label = string.Empty;
             ButtonControl button = control.TryCast<ButtonControl>();
             SpriteControl detached = button?.GetDetached(0)?.TryCast<SpriteControl>();
-            string nextImage = null;
+            string reportFrame = null;
             if (button is { Index: 3003 or 7009 } && detached?._file == "edu_btn_result_ok_a")
             {
                 // Button 3003 pairs with root 3000 and 7009 with root 7000, and the icon sits at
                 // root + 1. For example, 7009 uses root 7000 and icon 7001.
-                int caption = button.Index == 3003 ? 3000 : 7000;
-                SerializableControl root = control._controller.GetSprite(caption);
-                SpriteControl icon = control._controller.GetSprite(caption + 1)?.TryCast<SpriteControl>();
+                int rootIndex = button.Index == 3003 ? 3000 : 7000;
+                SerializableControl root = control._controller.GetSprite(rootIndex);
+                SpriteControl icon = control._controller.GetSprite(rootIndex + 1)?.TryCast<SpriteControl>();
                 if (root is not null && icon is not null && TitlePageNavigationHandler.BelongsTo(control, root) &&
-                    TitlePageNavigationHandler.BelongsTo(icon, root)) nextImage = icon._file;
+                    TitlePageNavigationHandler.BelongsTo(icon, root)) reportFrame = icon._file;
             }
-            // nextImage stays null unless the button and the icon share that root.
-            string key = ReportButtonLabelPolicy.KeyFor(detached?._file, control.Index, nextImage);
+            // reportFrame stays null unless the button and the icon share that root.
+            string key = ReportButtonLabelPolicy.KeyFor(detached?._file, control.Index, reportFrame);
             if (key is null) return false;
             label = Loc.Get(key);
             return true;
