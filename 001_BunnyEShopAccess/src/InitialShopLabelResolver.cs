@@ -60,10 +60,10 @@ internal static class InitialShopLabelResolver
             return false;
         }
         // Detached sprite 10001 may be absent; its null file then fails the image match.
-        SpriteControl remaining = button.GetDetachedByIndex(10001)?.TryCast<SpriteControl>();
+        SpriteControl image = button.GetDetachedByIndex(10001)?.TryCast<SpriteControl>();
         return InitialShopLabelPolicy.TryResolve(
             parent._file,
-            remaining?._file,
+            image?._file,
             script[0]?.AsString(),
             script[1]?.AsString(),
             script[2]?.AsString(),
