@@ -51,7 +51,7 @@ internal static partial class ManualNavigationHandler
         if (input._controller == null || input._navs == null || input._modals == null ||
             input._modals.Count == 0)
             return false;
-        SerializableControl editor = TitlePageNavigationHandler.GetPageRoot(input);
+        SerializableControl root = TitlePageNavigationHandler.GetPageRoot(input);
         SpriteControl? background =
             input._controller.GetSprite(7001)?.TryCast<SpriteControl>();
         SpriteControl? content =
@@ -60,15 +60,15 @@ internal static partial class ManualNavigationHandler
             input._controller.GetSprite(7009)?.TryCast<ButtonControl>();
         // The page counts only when its root is the topmost modal and the images and return button
         // all match.
-        if (editor is null || !editor || input._modals[input._modals.Count - 1] != editor.UID ||
+        if (root is null || !root || input._modals[input._modals.Count - 1] != root.UID ||
             !ManualContentPolicy.MatchesImages(background?._file, content?._file) ||
-            background is null || content is null || !TitlePageNavigationHandler.BelongsTo(background, editor) ||
-            !TitlePageNavigationHandler.BelongsTo(content, editor) ||
+            background is null || content is null || !TitlePageNavigationHandler.BelongsTo(background, root) ||
+            !TitlePageNavigationHandler.BelongsTo(content, root) ||
             content.Alpha <= 0f || !input.IsValidNav(content) ||
             close?.OnClick?.AsString() != "btn_return" || !input.IsValidNav(close) ||
             !input.IsRegistered(close))
             return false;
-        page = editor;
+        page = root;
         body = content;
         return true;
     }
