@@ -19,12 +19,12 @@ internal static class MarketManagementHandler
         if (val?.TryCast<ScriptDataString>()?.AsString() != "market_item"
             || !MarketNavigationHandler.TryGetPage(__instance.GetInput(), out _))
             return true;
-        ScriptDictionary parameters = __instance._executor?._contexts?.global?.variables;
-        ScriptDictionary marketType = parameters != null && parameters.ContainsKey("tf")
-            ? parameters["tf"]?.TryCast<ScriptDictionary>() : null;
+        ScriptDictionary variables = __instance._executor?._contexts?.global?.variables;
+        ScriptDictionary temporaryFlags = variables != null && variables.ContainsKey("tf")
+            ? variables["tf"]?.TryCast<ScriptDictionary>() : null;
         // Without the variable the event is cancelled and a failure is spoken, instead of opening
         // on an unknown category.
-        if (marketType == null || !marketType.ContainsKey("select_market_type"))
+        if (temporaryFlags == null || !temporaryFlags.ContainsKey("select_market_type"))
         {
             DebugLogger.Warning("The native market management category parameter is unavailable.");
             ScreenReader.Say(Loc.Get("market_read_failed"), interrupt: true);
@@ -32,7 +32,7 @@ internal static class MarketManagementHandler
             return false;
         }
         // Set before the native event runs, so management opens on all categories.
-        marketType["select_market_type"] = ScriptData.Create(0).Cast<IScriptValue>();
+        temporaryFlags["select_market_type"] = ScriptData.Create(0).Cast<IScriptValue>();
         DebugLogger.Log(LogCategory.Handler, nameof(MarketManagementHandler),
             "Opening native management with all categories.");
         return true;
