@@ -106,7 +106,7 @@ internal static class LogFileRetention
     }
 }
 
-/// <summary>Rate-limits log maintenance without the negative Environment.TickCount wrap during long uptime.＜/summary＞
+/// <summary>Rate-limits log maintenance without the negative Environment.TickCount wrap during long uptime.</summary>
 internal sealed class LogCleanupSchedule
 {
     private TimeSpan _next;
@@ -122,7 +122,7 @@ internal sealed class LogCleanupSchedule
     }
 }
 
-/// <summary>Runs the disk query away from the Unity frame and surfaces only a short issue notice.＜/summary＞
+/// <summary>Runs the disk query away from the Unity frame and surfaces only a short issue notice.</summary>
 internal static class LogMaintenanceHandler
 {
     private static readonly Stopwatch Clock = new();

@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace BunnyEShopAccess;
 
-/// <summary>Adds Ctrl+S and Ctrl+O shortcuts that click the main page's native save and menu buttons.＜/summary＞
+/// <summary>Adds Ctrl+S and Ctrl+O shortcuts that click the main page's native save and menu buttons.</summary>
 internal static class MainMenuShortcutHandler
 {
     internal static void Update(InputManager input)

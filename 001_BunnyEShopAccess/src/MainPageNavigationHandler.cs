@@ -2,7 +2,7 @@ using Il2CppNVLMaker;
 
 namespace BunnyEShopAccess;
 
-/// <summary>Re-enables navigation on the main page's item and menu buttons when the game has disabled it.＜/summary＞
+/// <summary>Re-enables navigation on the main page's item and menu buttons when the game has disabled it.</summary>
 internal static class MainPageNavigationHandler
 {
     internal static void Update(InputManager input)

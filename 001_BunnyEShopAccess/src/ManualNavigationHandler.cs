@@ -3,7 +3,7 @@ using Il2CppNVLMaker;
 
 namespace BunnyEShopAccess;
 
-/// <summary>Holds the manual page's instruction rows and its expected images.＜/summary＞
+/// <summary>Holds the manual page's instruction rows and its expected images.</summary>
 internal static class ManualContentPolicy
 {
     /// <summary>
