@@ -72,13 +72,13 @@ internal sealed class ModalContentNavigationHandler
 			_activeBody = IntPtr.Zero;
 			return;
 		}
-		IntPtr pointer2 = GameAccess.PointerOf(row.Body);
-		Rows[pointer2] = row;
+		IntPtr bodyPointer = GameAccess.PointerOf(row.Body);
+		Rows[bodyPointer] = row;
 		// Focus is entered once per body. Later frames with the same body return here, so the
 		// player's own moves are not undone.
-		if (_activeBody == pointer2)
+		if (_activeBody == bodyPointer)
 			return;
-		_activeBody = pointer2;
+		_activeBody = bodyPointer;
 		bool entered = input.EnterNav(row.Body);
 		DebugLogger.Log(LogCategory.Handler, "ModalContent", $"initial body={row.Body.Index}, entered={entered}");
 		if (!entered)
