@@ -143,17 +143,17 @@ namespace BunnyEShopAccess
         internal static void Update(InputManager input)
         {
             if (!Page(input, out _)) return;
-            var entered = input._controller.GetSprite(7002);
+            var list = input._controller.GetSprite(7002);
             // Runs once per list instance instead of every frame, so focus is not pulled back to
             // the heading repeatedly.
-            if (GameAccess.PointerOf(entered) == GameAccess.PointerOf(_enteredList)) return;
-            _enteredList = entered;
+            if (GameAccess.PointerOf(list) == GameAccess.PointerOf(_enteredList)) return;
+            _enteredList = list;
             // Called with a throwaway list only to refresh _heading.
             SelectScope(input, new List<SerializableControl>());
             FocusRevision++;
-            var enteredOutside = input.EnterNav(_heading);
-            DebugLogger.Log(LogCategory.Handler, "OutingCity", $"List ready;uid={entered.UID};entered={enteredOutside}");
-            if (!enteredOutside)
+            var entered = input.EnterNav(_heading);
+            DebugLogger.Log(LogCategory.Handler, "OutingCity", $"List ready;uid={list.UID};entered={entered}");
+            if (!entered)
             {
                 DebugLogger.Warning("The native city heading could not receive focus.");
                 ScreenReader.Say(Loc.Get("outing_city_focus_failed"), true);
