@@ -22,10 +22,10 @@ internal static class PaneEscapeNavigationHandler
         }
         // Still held after a press closed a pane: keep swallowing it until release.
         if (_consumedPress) return true;
-        bool native = UnityEngine.Application.isFocused
+        bool pressed = UnityEngine.Application.isFocused
                       && !MenuBoundaryNavigationHandler.HasModifier()
                       && UnityEngine.Input.GetKeyDown(Key.Escape);
-        if (!native) return false;
+        if (!pressed) return false;
 
         // The order sets priority: shop, then product information, then filter pane. Only the
         // first that closes consumes the press.
