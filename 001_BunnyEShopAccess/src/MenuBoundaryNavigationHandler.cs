@@ -31,8 +31,7 @@ internal static class MenuBoundaryNavigationHandler
             int target = MenuNavigationPolicy.BoundaryIndex(controls.Count, wantsFirst,
                 wantsLast, input.EnableNavigation, textInput, modified);
             if (target < 0) return;
-            var pointer = GameAccess.PointerOf(controls[target]);
-            if (pointer == GameAccess.PointerOf(input._focus)) return;
+            if (GameAccess.PointerOf(controls[target]) == GameAccess.PointerOf(input._focus)) return;
             bool entered = input.EnterNav(controls[target]);
             if (entered) GameMenuNavigationHandler.LeavingVirtualRow();
             DebugLogger.Log(LogCategory.Handler, "MenuBoundary",
