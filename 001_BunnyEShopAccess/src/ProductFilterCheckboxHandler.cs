@@ -18,12 +18,12 @@ internal static class ProductFilterCheckboxHandler
     /// Cells are numbered row * 2 + column. Cell 4 (row 2, column 0) is batch list and cell 5 (row
     /// 2, column 1) is batch unlist.
     /// </summary>
-    private const int ListRow = 4;
+    private const int ListCell = 4;
 
     private static Il2CppNVLMaker.SerializableControl? _page;
     private static Il2CppNVLMaker.SerializableControl? _anchor;
     // Selected header cell; starts at the batch list cell.
-    private static int _row = ListRow;
+    private static int _cell = ListCell;
     private static Il2CppNVLMaker.SerializableControl? _lastFocus;
     private static bool _initial;
     private static bool _suspended;
@@ -57,7 +57,7 @@ internal static class ProductFilterCheckboxHandler
 
     internal static bool IsBatchFocused(Il2CppNVLMaker.InputManager input, bool list)
         => IsFocused(input)
-           && _row == ListRow + (list ? 0 : 1);
+           && _cell == ListCell + (list ? 0 : 1);
 
     internal static bool HandleHorizontal(Il2CppNVLMaker.InputManager input)
     {
@@ -71,8 +71,8 @@ internal static class ProductFilterCheckboxHandler
         // Both arrows, neither, or an arrow with Up/Down held: swallowed without moving.
         if (left == right || UnityEngine.Input.GetKey(Key.UpArrow)
             || UnityEngine.Input.GetKey(Key.DownArrow)) return true;
-        int next = ProductHeaderGridPolicy.Horizontal(_row, left ? -1 : 1);
-        if (next != _row) Select(input, next);
+        int next = ProductHeaderGridPolicy.Horizontal(_cell, left ? -1 : 1);
+        if (next != _cell) Select(input, next);
         return true;
     }
 
@@ -145,9 +145,9 @@ internal static class ProductFilterCheckboxHandler
         {
             // Moving down past the header's last row returns false so native navigation moves into
             // the products.
-            if (ProductHeaderGridPolicy.LeavesForProducts(_row, offset)) return false;
-            int next = ProductHeaderGridPolicy.Vertical(_row, offset);
-            if (next != _row) Select(input, next);
+            if (ProductHeaderGridPolicy.LeavesForProducts(_cell, offset)) return false;
+            int next = ProductHeaderGridPolicy.Vertical(_cell, offset);
+            if (next != _cell) Select(input, next);
             return true;
         }
 
@@ -158,7 +158,7 @@ internal static class ProductFilterCheckboxHandler
             // Up from the first control after the header returns to the header cell.
             if (offset < 0 && Same(input._focus, topControls[1]))
             {
-                Select(input, ProductHeaderGridPolicy.FromProducts(_row));
+                Select(input, ProductHeaderGridPolicy.FromProducts(_cell));
                 return true;
             }
             // With no focus, enter the first result.
@@ -183,26 +183,26 @@ internal static class ProductFilterCheckboxHandler
         // Home selects the header's first cell; End is left to the product list.
         if (!home) return false;
         // Re-select even when already on cell 0 if focus has left the anchor.
-        if (_row != 0 || !Same(input._focus, _anchor))
+        if (_cell != 0 || !Same(input._focus, _anchor))
             Select(input, 0);
         return true;
     }
 
-    private static void Select(Il2CppNVLMaker.InputManager input, int row)
+    private static void Select(Il2CppNVLMaker.InputManager input, int cell)
     {
-        _row = row;
+        _cell = cell;
         // The anchor becomes the last focus, so a suspension returns to the header.
         _lastFocus = _anchor;
         ProductFilterPaneHandler.NotifyFocusChanged();
         if (!input.EnterNav(_anchor!)) ReportFailure();
         DebugLogger.Log(LogCategory.Handler, "ProductFilterCheckbox",
-            $"cell={_row};row={_row / 2};column={_row % 2}");
+            $"cell={_cell};row={_cell / 2};column={_cell % 2}");
     }
 
     internal static void RestoreAfterRefresh(Il2CppNVLMaker.InputManager input)
     {
         // Re-enter the anchor on the same cell after a refresh.
-        if (Prepare(input)) Select(input, _row);
+        if (Prepare(input)) Select(input, _cell);
     }
 
     internal static bool TryGetLabel(Il2CppNVLMaker.SerializableControl? control, out string label)
@@ -211,9 +211,9 @@ internal static class ProductFilterCheckboxHandler
         if (control is null || !control || control._controller == null
             || !Prepare(control._controller.GetInput()) || !Same(control, _anchor))
             return false;
-        label = ProductHeaderGridPolicy.IsFilter(_row)
-            ? ProductFilterHandler.DescribeCheckbox(control._controller.GetInput(), Keys[_row])
-            : Loc.Get(_row == ListRow ? "product_batch_list" : "product_batch_unlist");
+        label = ProductHeaderGridPolicy.IsFilter(_cell)
+            ? ProductFilterHandler.DescribeCheckbox(control._controller.GetInput(), Keys[_cell])
+            : Loc.Get(_cell == ListCell ? "product_batch_list" : "product_batch_unlist");
         return true;
     }
 
@@ -225,13 +225,13 @@ internal static class ProductFilterCheckboxHandler
         if (!UnityEngine.Input.GetKey(Key.Space) && !input.ConfirmKeyPressed()) return false;
         if (ProductFilterPaneHandler.IsPending || !UnityEngine.Application.isFocused
             || MenuBoundaryNavigationHandler.HasModifier()) return true;
-        bool keypad = UnityEngine.Input.GetKeyDown(Key.Return)
+        bool enter = UnityEngine.Input.GetKeyDown(Key.Return)
                       || UnityEngine.Input.GetKeyDown(Key.KeypadEnter);
-        if (ProductHeaderGridPolicy.Activates(_row, UnityEngine.Input.GetKeyDown(Key.Space), keypad))
+        if (ProductHeaderGridPolicy.Activates(_cell, UnityEngine.Input.GetKeyDown(Key.Space), enter))
         {
-            if (ProductHeaderGridPolicy.IsFilter(_row))
-                ProductFilterPaneHandler.QueueCheckbox(Keys[_row]);
-            else ProductBatchListingHandler.Start(input, _row == ListRow);
+            if (ProductHeaderGridPolicy.IsFilter(_cell))
+                ProductFilterPaneHandler.QueueCheckbox(Keys[_cell]);
+            else ProductBatchListingHandler.Start(input, _cell == ListCell);
         }
         return true;
     }
@@ -248,7 +248,7 @@ internal static class ProductFilterCheckboxHandler
         _anchor = null;
         _page = null;
         // The next entry starts on the batch list cell.
-        _row = ListRow;
+        _cell = ListCell;
         _initial = _suspended = false;
     }
 }
