@@ -29,12 +29,12 @@ internal static partial class ProductListingHandler {
     internal static bool IsPage(InputManager input) {
         // The page needs navigation, at least one modal, and no popup showing.
         if (!input.EnableNavigation || input._controller is null || input._navs is null || input._modals is null || input._modals.Count == 0 || input._controller._popupMgr?.IsShowing() == true) return false;
-        var back = input._controller.GetSprite(7000);
+        var page = input._controller.GetSprite(7000);
         var backButton = input._controller.GetSprite(7009)?.TryCast<ButtonControl>();
         var header = input._controller.GetSprite(7800);
         // The top modal must be 7000, with its 7009 back button wired to item_return and the 7800
         // header under it.
-        if (Shown(back) && input._modals[^1] == back.UID && Shown(backButton) && backButton.OnClick?.AsString() == "item_return" && input.IsValidNav(backButton) && TitlePageNavigationHandler.BelongsTo(backButton, back)) return Shown(header) && TitlePageNavigationHandler.BelongsTo(header, back);
+        if (Shown(page) && input._modals[^1] == page.UID && Shown(backButton) && backButton.OnClick?.AsString() == "item_return" && input.IsValidNav(backButton) && TitlePageNavigationHandler.BelongsTo(backButton, page)) return Shown(header) && TitlePageNavigationHandler.BelongsTo(header, page);
         return false;
     }
 
