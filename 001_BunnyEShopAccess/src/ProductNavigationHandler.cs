@@ -71,10 +71,10 @@ internal sealed class ProductNavigationHandler {
   internal static bool IsCatalogRow(SerializableControl control) {
     if(!control || control._controller == null)
       return false;
-    var buttonText = control.TryCast<SpriteControl>()?.OnClick?.AsString();
-    if(buttonText == null ||
-        !buttonText.StartsWith("item_readonly_btn_", StringComparison.Ordinal) ||
-        !int.TryParse(buttonText.Substring(18), out var itemIndex) ||
+    var onClick = control.TryCast<SpriteControl>()?.OnClick?.AsString();
+    if(onClick == null ||
+        !onClick.StartsWith("item_readonly_btn_", StringComparison.Ordinal) ||
+        !int.TryParse(onClick.Substring(18), out var itemIndex) ||
         itemIndex < 0)
       return false;
     var panel =
@@ -425,7 +425,7 @@ internal static partial class PromotionSelectionNavigationHandler {
         input.IsValidNav(promotionHeading) &&
         soldItemName is { _file: "select_sale_item_stitle" } &&
         Shown(soldItemName) &&
-        candidateBack is { OnClick: { } back7009 } && back7009.AsString() == "selitem_return" &&
+        candidateBack is { OnClick: { } backClick } && backClick.AsString() == "selitem_return" &&
         Shown(candidateBack) && !candidateBack.Disabled &&
         input.IsValidNav(candidateBack) &&
         TitlePageNavigationHandler.BelongsTo(candidateBack, candidate) &&
