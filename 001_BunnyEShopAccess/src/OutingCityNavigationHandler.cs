@@ -168,7 +168,7 @@ namespace BunnyEShopAccess
 
         internal static bool TryGetLabel(SerializableControl row, out string label)
         {
-            label = System.String.Empty;
+            label = string.Empty;
             // Only rows parented to the current page frame get a label. Any other index returns
             // false with an empty label.
             if (!row || row._controller is null || !Page(row._controller.GetInput(), out var frame)

@@ -21,7 +21,7 @@ namespace BunnyEShopAccess
             var normal = (control.GetDetachedByIndex(10001)?.TryCast<SpriteControl>())?._file;
             var over = (control.GetDetachedByIndex(10002)?.TryCast<SpriteControl>())?._file;
             freeMode = normal == "dlc_mapbutton_normal" && over == "dlc_mapbutton_over";
-            return action is not null && action.StartsWith("placebtn_", System.StringComparison.Ordinal)
+            return action is not null && action.StartsWith("placebtn_", StringComparison.Ordinal)
                 && row.ParentControl?.Index == 7002 && (freeMode || normal == "mapbtn_normal" && over == "mapbtn_over");
         }
 
@@ -38,7 +38,7 @@ namespace BunnyEShopAccess
         /// </summary>
         internal static bool TryGetLabel(SerializableControl control, out string label)
         {
-            label = System.String.Empty;
+            label = string.Empty;
             if (!IsRow(control, out var freeMode)) return false;
             var name = control.GetDetachedByIndex(10001)?.GetDetachedByIndex(10003)
                 ?.TryCast<TextSpriteControl>();
@@ -90,7 +90,7 @@ namespace BunnyEShopAccess
                 }
                 DebugLogger.Warning("The native place collection binding or counts were invalid.");
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 DebugLogger.Error("Reading native place collection counts failed", ex);
             }

@@ -50,7 +50,7 @@ namespace BunnyEShopAccess
         private static bool Surface(InputManager input, out SpriteControl frame, out string file)
         {
             frame = null;
-            file = Context(input) ?? System.String.Empty;
+            file = Context(input) ?? string.Empty;
             if (file.Length == 0 || input._modals is null || input._modals.Count == 0
                 || NativeExitPopupHandler.BlocksGameplay(input)) return false;
             var owner = input._controller.GetSprite(2000);
@@ -174,7 +174,7 @@ namespace BunnyEShopAccess
 
         internal static bool TryGetLabel(SerializableControl control, out string label)
         {
-            label = System.String.Empty;
+            label = string.Empty;
             if (!IsAnchor(control) || control._controller is null
                 || !Page(control._controller.GetInput(), out var frame, out var file)) return false;
             var rows = Rows(control._controller.GetInput(), frame, file);
