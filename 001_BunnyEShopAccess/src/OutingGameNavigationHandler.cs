@@ -42,7 +42,7 @@ namespace BunnyEShopAccess
             foreach (var context in contexts)
             {
                 var file = context.GetFile();
-                if (file == "free_ui_gacha" || file == "free_ui_fudai") return context.GetFile();
+                if (file == "free_ui_gacha" || file == "free_ui_fudai") return file;
             }
             return null;
         }
