@@ -23,8 +23,8 @@ internal static class PaneEscapeNavigationHandler
         // Still held after a press closed a pane: keep swallowing it until release.
         if (_consumedPress) return true;
         bool pressed = UnityEngine.Application.isFocused
-                      && !MenuBoundaryNavigationHandler.HasModifier()
-                      && UnityEngine.Input.GetKeyDown(Key.Escape);
+                       && !MenuBoundaryNavigationHandler.HasModifier()
+                       && UnityEngine.Input.GetKeyDown(Key.Escape);
         if (!pressed) return false;
 
         // The order sets priority: shop, then product information, then filter pane. Only the

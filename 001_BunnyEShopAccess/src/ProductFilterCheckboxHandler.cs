@@ -226,7 +226,7 @@ internal static class ProductFilterCheckboxHandler
         if (ProductFilterPaneHandler.IsPending || !UnityEngine.Application.isFocused
             || MenuBoundaryNavigationHandler.HasModifier()) return true;
         bool enter = UnityEngine.Input.GetKeyDown(Key.Return)
-                      || UnityEngine.Input.GetKeyDown(Key.KeypadEnter);
+                     || UnityEngine.Input.GetKeyDown(Key.KeypadEnter);
         if (ProductHeaderGridPolicy.Activates(_cell, UnityEngine.Input.GetKeyDown(Key.Space), enter))
         {
             if (ProductHeaderGridPolicy.IsFilter(_cell))
