@@ -7,8 +7,8 @@ namespace BunnyEShopAccess
     internal static class NativePopupNavigationPatch
     {
         /// <summary>
-        /// Priority 801 runs this before the result prefix at 800, so a blocking exit popup takes
-        /// precedence.
+        /// Priority 801 runs this before the result prefix at Priority.First (800), so a blocking
+        /// exit popup takes precedence.
         /// </summary>
         [HarmonyPrefix]
         [HarmonyPriority(801)]

@@ -245,7 +245,7 @@ namespace BunnyEShopAccess
     internal static class NewsTrendEnterPatch
     {
         [HarmonyPrefix]
-        [HarmonyPriority(800)]
+        [HarmonyPriority(Priority.First)]
         private static bool Prefix(InputManager __instance, SerializableControl target, ref bool __result)
         {
             // Refuses to enter a chart row while the page is not shown, and reports false to the

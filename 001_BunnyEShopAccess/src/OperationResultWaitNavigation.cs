@@ -155,7 +155,7 @@ namespace BunnyEShopAccess
     internal static class OperationResultConfirmPatch
     {
         [HarmonyPrefix]
-        [HarmonyPriority(800)]
+        [HarmonyPriority(Priority.First)]
         private static bool Prefix(InputManager __instance)
         {
             // Returning false skips native navigation while the result is current, so only the
